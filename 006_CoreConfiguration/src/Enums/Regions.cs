@@ -1,0 +1,11 @@
+namespace Core.Configuration.Enums
+{
+    /// <summary>
+    /// Regions the agent can be configured for.
+    /// </summary>
+    public enum Regions
+    {
+        US,
+        EU
+    }
+}

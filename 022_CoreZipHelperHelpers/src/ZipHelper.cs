@@ -1,0 +1,19 @@
+using System.IO.Compression;
+namespace Core.ZipHelper.Helpers
+{
+    public class ZipHelper
+    {
+        public static void CreateZipFile(string path, string filenamePath)
+        {
+            // Throws IOException if the archive file already exists.
+            ZipFile.CreateFromDirectory(path, filenamePath);
+        }
+
+        public static void ExtractZipFile(string zipPath, string folder)
+        {
+            // Throws IOException if any entry's file already exists in the folder; nothing is
+            // overwritten.
+            ZipFile.ExtractToDirectory(zipPath, folder);
+        }
+    }
+}
