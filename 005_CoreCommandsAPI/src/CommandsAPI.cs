@@ -30,10 +30,8 @@ using System.Text;
 using System.Threading.Tasks;
 using Core.ADConnectHelper;
 using Telmevo.Agent.FenvoDex;
-using Telmevo.Agent.FenvoDex.Models.TelmeVoServer;
 using TelmeVo.Agent.UploadFiles;
 using Telmevo.Agent.Passwordless;
-using Telmevo.Agent.Passwordless.Exceptions;
 using Telmevo.Agent.EndUserElevation;
 
 namespace Core.CommandsAPI

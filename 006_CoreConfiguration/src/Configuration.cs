@@ -329,7 +329,7 @@ namespace Core.Configuration
 				scope.SetTag("serverName", ServerName);
 				scope.SetTag("agentRole", AgentRole);
 				scope.SetTag("windowsVersion", WindowsVersion);
-				scope.User = new Sentry.User
+				scope.User = new Sentry.SentryUser
 				{
 					Username = QpUniqueAgentId
 				};

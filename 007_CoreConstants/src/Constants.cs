@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace Core.Constants
 {
@@ -15,6 +16,10 @@ namespace Core.Constants
         /// </summary>
         public static Dictionary<string, string> RegionServers = new Dictionary<string, string>()
         {{"US", "https://api.agent-service.example"}, {"EU", "https://eu-api.agent-service.example"}};
+        /// <summary>
+        /// The region used when the configuration names none; a key of RegionServers.
+        /// </summary>
+        public const string DEFAULT_REGION = "US";
         public const string CompanyName = "WelbeNia";
         public const string TelmeVoInstallerFileName = "Telmevo-Agent-Setup.exe";
         /// <summary>
@@ -52,5 +57,10 @@ namespace Core.Constants
         /// because a service running as SYSTEM stores its data there.
         /// </summary>
         public static string AppDataSystemProfile = Environment.GetFolderPath(Environment.SpecialFolder.System) + Path.DirectorySeparatorChar + "config" + Path.DirectorySeparatorChar + "systemprofile" + Path.DirectorySeparatorChar + "AppData" + Path.DirectorySeparatorChar + "Local" + Path.DirectorySeparatorChar + "Telmevo Software" + Path.DirectorySeparatorChar;
+
+        /// <summary>
+        /// The line number of the caller, used as the id of an event log entry.
+        /// </summary>
+        public static int GetLine([CallerLineNumber] int line = 0) => line;
     }
 }

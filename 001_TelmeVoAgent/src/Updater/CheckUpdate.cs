@@ -15,7 +15,6 @@ using Core.CheckSumUtils.Helpers;
 using System.Text;
 using TelmeVo.Agent.UploadFiles.Interfaces;
 using System.Linq;
-using Core.Configuration.Models;
 
 namespace TelmeVo.Agent.Updater
 {
