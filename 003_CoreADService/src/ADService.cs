@@ -259,7 +259,7 @@ namespace Core.ADService
             return usersEnabled;
         }
 
-        public IEnumerable<UserEnabled> SetUsersEnabledWithMultiGroup(IEnumerable<string> guids, bool enable, List<string> privilegedGroup, int? expirationInMinutes)
+        public IEnumerable<UserEnabled> SetUsersEnabledWithMultiGroup(IEnumerable<string> guids, bool enable, List<string> privilegedGroup, int? expirationInMinutes = null)
         {
             var usersEnabled = new List<UserEnabled>();
             var adUtils = new ADUtils();
@@ -600,7 +600,7 @@ namespace Core.ADService
             }
         }
 
-        public IEnumerable<OrganizatinalUnit> GetOrganizationalUnits(bool calculateUsers, bool includeJitOU)
+        public IEnumerable<OrganizatinalUnit> GetOrganizationalUnits(bool calculateUsers, bool includeJitOU = false)
         {
             var adUnits = new List<OrganizatinalUnit>();
 

@@ -35,7 +35,7 @@ namespace Core.ADService
         /// <param name="calculateUsers"></param>
         /// <param name="includeJitOU"></param>
         /// <returns>the list of the organizational units</returns>
-        IEnumerable<OrganizatinalUnit> GetOrganizationalUnits(bool calculateUsers, bool includeJitOU);
+        IEnumerable<OrganizatinalUnit> GetOrganizationalUnits(bool calculateUsers, bool includeJitOU = false);
 
         /// <summary>
         /// A method to get all the users with id as login and following role
@@ -69,7 +69,7 @@ namespace Core.ADService
         /// Same as SetUsersEnabled, but several privileged groups are given by name at once, with
         /// an optional expiry in minutes.
         /// </summary>
-        IEnumerable<UserEnabled> SetUsersEnabledWithMultiGroup(IEnumerable<string> accounts, bool enabled, List<string> privilegedGroup, int? expirationInMinutes);
+        IEnumerable<UserEnabled> SetUsersEnabledWithMultiGroup(IEnumerable<string> accounts, bool enabled, List<string> privilegedGroup, int? expirationInMinutes = null);
 
         /// <summary>
         /// Method to set users enabled/disabled

@@ -1761,12 +1761,33 @@ namespace Core.CommandsAPI
             return response;
         }
 
+        /// <summary>
+        /// The server's acknowledgements need no work from the agent.
+        /// </summary>
+        public bool Ack()
+        {
+            return true;
+        }
+
         SocketClientCallback LaunchADSync()
         {
             SocketClientCallback response = new SocketClientCallback();
 
-            // The helper is disposed as soon as the sync call returns. The sync outcome is
-            // recorded only in the event log.
+            // The sync outcome is recorded only in the event log.
+            LaunchADConnectSync();
+
+            response.Payload = new ResponsePayload
+            {
+                Status = StatusType.Success,
+                Values = new { },
+            };
+
+            return response;
+        }
+
+        public bool LaunchADConnectSync()
+        {
+            // The helper is disposed as soon as the sync call returns.
             using (ADConnectHelper.ADConnectHelper adConnectHelper = new ADConnectHelper.ADConnectHelper())
             {
                 ADConnectTaskStatus res = adConnectHelper.RunADSync();
@@ -1779,15 +1800,9 @@ namespace Core.CommandsAPI
                 {
                     _eventLogger.Log("AD Connect sync failed: " + res.ErrorMessage, EventLogEntryType.Warning, 60002);
                 }
+
+                return res.Success;
             }
-
-            response.Payload = new ResponsePayload
-            {
-                Status = StatusType.Success,
-                Values = new { },
-            };
-
-            return response;
         }
 
         SocketClientCallback StartProfiling()
@@ -2334,6 +2349,7 @@ namespace Core.CommandsAPI
                 }
                 else
                 {
+                    response.Status = StatusType.Error;
                     response.Payload = new ResponsePayload
                     {
                         Values = new { },
@@ -2353,6 +2369,7 @@ namespace Core.CommandsAPI
                 // The response message includes the stack trace, source and data. The event log
                 // gets only a fixed failure text.
                 var message = $"message: {ex.Message} \n stacktrace: {ex.StackTrace} \n data: {ex.Data} \n source: {ex.Source}";
+                response.Status = StatusType.Error;
                 response.Payload = new ResponsePayload
                 {
                     Values = new { },

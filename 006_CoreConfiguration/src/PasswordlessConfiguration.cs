@@ -55,7 +55,7 @@ namespace Core.Configuration
                 var currentImage = _regHelper.GetSystemRegValue(@"SOFTWARE\Telmevo Software", "image");
                 if (!imageName.Equals(currentImage))
                 {
-                    var path = Constants.Constants.AppDataSystemProfile + "Logo";
+                    var path = Core.Constants.Constants.AppDataSystemProfile + "Logo";
                     if (!Directory.Exists(path))
                     {
                         Directory.CreateDirectory(path);

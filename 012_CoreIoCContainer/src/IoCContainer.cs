@@ -11,7 +11,6 @@ using Core.Profiling;
 using Core.SocketClient;
 using Core.TaskHelper;
 using Core.TaskHelper.Interfaces;
-using Core.UnitOfWork;
 using Core.WCFServer;
 using Microsoft.Extensions.DependencyInjection;
 using Telmevo.Agent.EndUserElevation;
@@ -45,7 +44,6 @@ namespace Core.IoCContainer
             services.AddSingleton<ICommandService, Core.SocketClient.SocketClient>();
             services.AddSingleton<IWCFServer, WCFService>();
             services.AddSingleton<ISocketServer, SocketServer>();
-            services.AddSingleton<IUnitOfWork, Core.UnitOfWork.UnitOfWork>();
             services.AddSingleton<IProfileApp, ProfileApp>();
             // UpdaterBaseContainer calls Init on this shared instance, so the initialised state is
             // seen by every other consumer too.

@@ -1,6 +1,7 @@
 using Core.EventLogger;
 using Core.MessagingQueue.Models;
 using Core.SocketClient;
+using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TelmeVo.Agent.LocalDataBase;
@@ -45,7 +46,7 @@ namespace Core.MessagingQueue
             try
             {
                 // Ordering by Id resends stored messages in the order they were saved.
-                var messages = (await _localDataBase.GetAll(_localDataBase.Messages))
+                var messages = (await _localDataBase.GetAll<DbSet<Message>, Message>(_localDataBase.Messages))
                     .OrderBy(m => m.Id);
 
                 foreach (var message in messages)
@@ -134,7 +135,7 @@ namespace Core.MessagingQueue
         public async Task AckMessage(Guid refId)
         {
             var message = await _localDataBase
-                .Find(_localDataBase.Messages, m => m.RefId == refId);
+                .Find<DbSet<Message>, Message>(_localDataBase.Messages, m => m.RefId == refId);
 
             if (message != null)
             {
@@ -155,7 +156,7 @@ namespace Core.MessagingQueue
         public async Task SetDelayedMessage(Guid refId)
         {
             var message = await _localDataBase
-                .Find(_localDataBase.Messages, m => m.RefId == refId);
+                .Find<DbSet<Message>, Message>(_localDataBase.Messages, m => m.RefId == refId);
 
             if (message != null)
             {

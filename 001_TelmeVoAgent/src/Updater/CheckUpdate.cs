@@ -77,7 +77,6 @@ namespace TelmeVo.Agent.Updater
             {
                 _eventLogger.Log($"Update Failed: {ex.Message}", EventLogEntryType.Error, 5001);
                 tcs.SetResult(false);
-                tcs.SetException(ex);
             }
 
             return await tcs.Task;
@@ -180,7 +179,7 @@ namespace TelmeVo.Agent.Updater
 
             if (fileInformation != null)
             {
-                await _uploadInstallLogFile.UploadFileAsync(_fenvoDex, fileInformation.FullName, _configuration.QpUniqueAgentId);
+                await _uploadInstallLogFile.UploadFileAsync(_fenvoDex, _configuration.QpUniqueAgentId, fileInformation.FullName);
             }
 
         }

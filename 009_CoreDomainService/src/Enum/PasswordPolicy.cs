@@ -13,5 +13,11 @@ namespace Core.DomainService.Enum
         DOMAIN_LOCKOUT_ADMINS = 8,
         DOMAIN_PASSWORD_STORE_CLEARTEXT = 16,
         DOMAIN_REFUSE_PASSWORD_CHANGE = 32,
+        /// <summary>
+        /// The local policy's two states, whose names are what the server receives. They share no
+        /// value with the flags above, so each value has one name.
+        /// </summary>
+        PasswordPolicyNone = 0,
+        PasswordPolicyComplexity = 256,
     }
 }

@@ -11,6 +11,8 @@ namespace Core.SocketClient.Enums
 
         Failed,
         
-        Forbidden
+        Forbidden,
+
+        Error
     }
 }

@@ -122,7 +122,7 @@ namespace TelmeVo.Agent.Notifications.Models
         /// </summary>
         public ChangedUserValues(string SID) : this()
         {
-            var users = _getAllUsers.GetAllUsers(sids: new[] { SID }.ToList()).ToList();
+            var users = _getAllUsers.GetAllUsers(includedIds: new[] { SID }.ToList(), withStatus: true).ToList();
 
             if (users == null)
             {
@@ -149,6 +149,7 @@ namespace TelmeVo.Agent.Notifications.Models
             AddValue("useraccountcontrol", new DirectoryAttribute("useraccountcontrol", attributeValue.ToString()));
 
             this.SID = localAccount.SID.ToString();
+            Id = localAccount.Id;
             IsLocalAccount = true;
 
             // The assignments after LoadValues overwrite what it derived from the empty pwdlastset
@@ -190,6 +191,7 @@ namespace TelmeVo.Agent.Notifications.Models
             #endregion Add Values
 
             this.SID = SID;
+            Id = deletedUserInfo.Id;
             IsLocalAccount = true;
 
             // As in the local constructor, the stored values below must be applied after
