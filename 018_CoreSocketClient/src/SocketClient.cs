@@ -111,7 +111,7 @@ namespace Core.SocketClient
             {
                 if (IsConnected)
                 {
-                    Log(string.Format(SocketClientConstants.SocketServerOutgoingMessage, JObject.FromObject(command)["command"]), EventLogEntryType.Information, ErrorCode.SocketOut);
+                    Log(string.Format(SocketClientConstants.SocketServerOutgoingMessage, JObject.FromObject(command).GetValue("command", StringComparison.OrdinalIgnoreCase)), EventLogEntryType.Information, ErrorCode.SocketOut);
                     var acknowledged = new TaskCompletionSource<bool>();
                     await _client.EmitAsync(RPCEvents.AgentNotification.GetName(), response => acknowledged.TrySetResult(response.Count > 0 && response.GetValue<bool>(0)), command);
                     delivered = await Task.WhenAny(acknowledged.Task, Task.Delay(AckTimeout)) == acknowledged.Task && acknowledged.Task.Result;

@@ -317,7 +317,7 @@ namespace Core.TaskHelper
                 Guid timestamp = Guid.NewGuid();
                 _messageQueue.EnqueueMessage(new {
                     Command = $"{UPDATED_SERVICE_ACCOUNT_EVENT}",
-                    MessageId = timestamp,
+                    messageId = timestamp,
                     AgentId = _configuration.AgentId,
                     Data = new
                     {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading.Tasks;
+using Telmevo.Agent.FenvoDex.Models;
 
 public class EndUserElevationTrayServer : EndUserElevationServer
 {
@@ -129,14 +130,16 @@ public class EndUserElevationTrayServer : EndUserElevationServer
     // These methods just forward the notification to the connected tray client
     internal Task ApproveRequest(string userSID, string activationLink, int duration)
     {
-        // The property names form the message shape the tray reads. Type carries the enum as an
-        // int.
+        // The lower-case keys are the ones the tray client reads (command, status, link, and
+        // duration in the unit its dialog reads: minutes when approved, seconds when started).
+        // Sid and Type are extra.
         var notificationData = new
         {
-            MessageType = 0,
+            command = (int)EndUserElevationCommands.UpdateRequest,
+            status = (int)EndUserElevationStatus.AWAITING_ACTIVATION,
             Sid = userSID,
-            ActivationLink = activationLink,
-            DurationSeconds = duration,
+            link = activationLink,
+            duration = duration,
             Type = (int)EndUserElevationCommandType.ApproveRequest,
         };
 
@@ -147,7 +150,8 @@ public class EndUserElevationTrayServer : EndUserElevationServer
     {
         var notificationData = new
         {
-            MessageType = 0,
+            command = (int)EndUserElevationCommands.UpdateRequest,
+            status = (int)EndUserElevationStatus.DENIED,
             Sid = userSID,
             Type = (int)EndUserElevationCommandType.DenyRequest
         };
@@ -159,9 +163,10 @@ public class EndUserElevationTrayServer : EndUserElevationServer
     {
         var notificationData = new
         {
-            MessageType = 0,
+            command = (int)EndUserElevationCommands.UpdateRequest,
+            status = (int)EndUserElevationStatus.ACTIVATED,
             Sid = userSID,
-            DurationSeconds = durationSeconds,
+            duration = durationSeconds,
             Type = (int)EndUserElevationCommandType.ActivateRequest,
         };
 
@@ -172,7 +177,8 @@ public class EndUserElevationTrayServer : EndUserElevationServer
     {
         var notificationData = new
         {
-            MessageType = 0,
+            command = (int)EndUserElevationCommands.UpdateRequest,
+            status = (int)EndUserElevationStatus.EXPIRED,
             Sid = userSID,
             Type = (int)EndUserElevationCommandType.CompleteRequest
         };

@@ -22,7 +22,8 @@ namespace TelmeVo.Agent.ServerAgent
 
         static int Main(string[] args)
         {
-            using (SentrySdk.Init(options => options.Environment = AgentServiceConstants.AgentServiceSentryLogEnvironment))
+            // No DSN is configured here, so Sentry records nothing.
+            using (SentrySdk.Init(options => { options.Dsn = string.Empty; options.Environment = AgentServiceConstants.AgentServiceSentryLogEnvironment; }))
             {
                 BaseContainer container;
                 Timer syncTimer;
