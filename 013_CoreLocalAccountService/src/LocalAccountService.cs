@@ -597,12 +597,11 @@ namespace Core.LocalAccountService
             {
                 foreach (var groupSID in groupsToAdd)
                 {
-                    // The result holds group names, not SIDs, even though the caller passes it on
-                    // as SIDs. Groups the user already belongs to are dropped from it, since they
-                    // need no add.
+                    // The result holds SIDs, as the caller adds by SID. Groups the user already
+                    // belongs to are dropped from it, since they need no add.
                     GroupPrincipal principalGroup = GroupPrincipal.FindByIdentity(ouContext, groupSID);
                     if (principalGroup != null)
-                        finalPrivilegedGroups.Add(principalGroup.Name);
+                        finalPrivilegedGroups.Add(principalGroup.Sid.Value);
                 }
             }
             return finalPrivilegedGroups;
@@ -689,19 +688,19 @@ namespace Core.LocalAccountService
             try
             {
                 var users = GetAllUsers(withStatus: true)
+                                    .Where(user => user.PasswordExpirationDate.HasValue)
                                     .Where(user =>
                                     {
-                                        // Days are rounded up, so 0.2 days left counts as 1. A
-                                        // user with no expiration date makes .Value throw, and the
-                                        // catch below turns that into a generic Exception.
+                                        // Days are rounded up, so 0.2 days left counts as 1. Users
+                                        // with no expiration date (password never expires) were
+                                        // left out just above.
                                         double totalDays = Math.Ceiling((user.PasswordExpirationDate?.ToLocalTime() - DateTime.Now).Value.TotalDays);
                                         return totalDays <= daysInterval && totalDays > -1 && !user.UserMustChangePassword;
                                     })
                                     .Select(user =>
                                     {
                                         double totalDays = Math.Ceiling((user.PasswordExpirationDate?.ToLocalTime() - DateTime.Now).Value.TotalDays);
-                                        // The result of this conversion is discarded. The call
-                                        // still throws if RemainingSecondsToExpire is null.
+                                        // The result of this conversion is discarded.
                                         TimeSpan.FromSeconds(user.RemainingSecondsToExpire.Value);
                                         return new UserNotificationPasswordExpire(user.SID, user.PasswordExpirationDate, (int)totalDays) { };
                                     });
