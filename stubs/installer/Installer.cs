@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 
 namespace Telmevo.Stubs.Installer
@@ -13,9 +15,23 @@ namespace Telmevo.Stubs.Installer
         /// <summary>
         /// Arguments as the Updater passes them (GUID, PASSWORD, MSGURI, FROMUPDATER, REGION, MSA, AGENTROLE),
         /// plus APIURI (where the cloud listens), INSTALLDIR (default: the registry's InstallPath, else the
-        /// current folder) and EXITCODE (the code to end with; anything but 0 installs nothing).
+        /// current folder) and EXITCODE (the code to end with, else the INSTALLER_EXIT_CODE environment variable;
+        /// anything but 0 installs nothing).
         /// </summary>
         public static int Main(string[] args)
+        {
+            // Started from the Updater's download folder, it takes the agent's libraries from the install folder.
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
+            {
+                var folder = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Telmevo Software\\Telmevo Server Agent")?.GetValue("InstallPath") as string;
+                var file = Path.Combine(folder ?? Directory.GetCurrentDirectory(), new AssemblyName(e.Name).Name + ".dll");
+                return File.Exists(file) ? Assembly.LoadFrom(file) : null;
+            };
+            return Install(args);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int Install(string[] args)
         {
             var values = args.Where(a => a.Contains("=")).ToDictionary(a => a.Substring(0, a.IndexOf('=')).ToUpperInvariant(), a => a.Substring(a.IndexOf('=') + 1).Trim('"'));
             string Value(string key) => values.TryGetValue(key, out var value) ? value : null;
@@ -23,7 +39,7 @@ namespace Telmevo.Stubs.Installer
             var registryHelper = new Core.RegistryHelper.RegistryHelper();
             string installDir = Value("INSTALLDIR") ?? registryHelper.GetRegValue("InstallPath");
             installDir = Path.GetFullPath(string.IsNullOrEmpty(installDir) ? Directory.GetCurrentDirectory() : installDir);
-            int exitCode = int.Parse(Value("EXITCODE") ?? "0");
+            int exitCode = int.Parse(Value("EXITCODE") ?? Environment.GetEnvironmentVariable("INSTALLER_EXIT_CODE") ?? "0");
 
             var log = new List<string> { $"Arguments: {string.Join(" ", args.Select(a => a.StartsWith("PASSWORD=", StringComparison.OrdinalIgnoreCase) ? "PASSWORD=***" : a))}", $"Install folder: {installDir}" };
             try
