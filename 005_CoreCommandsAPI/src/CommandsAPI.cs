@@ -1773,12 +1773,12 @@ namespace Core.CommandsAPI
         {
             SocketClientCallback response = new SocketClientCallback();
 
-            // The sync outcome is recorded only in the event log.
-            LaunchADConnectSync();
+            // The sync outcome is recorded in the event log and is the reply's status.
+            response.Status = LaunchADConnectSync() ? StatusType.Success : StatusType.Error;
 
             response.Payload = new ResponsePayload
             {
-                Status = StatusType.Success,
+                Status = response.Status,
                 Values = new { },
             };
 

@@ -147,7 +147,8 @@ namespace Core.ADService.Utils
 				return null;
 			}
 
-			return lastPasswordSetTime.AddYears(YEAR_OFFSET).Add(domainMaxPasswordAge);
+			// The date is already a calendar date, so no year offset is added.
+			return lastPasswordSetTime.Add(domainMaxPasswordAge);
 		}
 
 		public long? GetRemainingSeconndsToExpire(DateTime? passwordExpirationDate)
