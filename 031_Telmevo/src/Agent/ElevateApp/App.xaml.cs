@@ -14,6 +14,7 @@ using Microsoft.Extensions.Hosting;
 using Telmevo.Desktop.App.Utils;
 using Telmevo.ElevateApp;
 using Application = System.Windows.Application;
+using IConfiguration = Microsoft.Extensions.Configuration.IConfiguration;
 
 namespace Telmevo.Agent.ElevateApp
 {
