@@ -58,6 +58,7 @@ namespace TelmeVo.Agent.Notifications
         private ICheckUserValuesHelper _checkUserValues;
         private TimerNotificationManager _unlockTimers;
         private EventLogWatcher _logonWatcher;
+        private bool _unlockTimersRestarted;
         private readonly Core.RegistryHelper.RegistryHelper _registryHelper = new Core.RegistryHelper.RegistryHelper();
         /// <summary>
         /// One database job at a time: the syncs, the change callbacks and the unlock timers share
@@ -306,12 +307,20 @@ namespace TelmeVo.Agent.Notifications
 
             foreach (var user in users)
             {
-                var update = await StoreUser(user, storedById[user.Id].FirstOrDefault());
+                var storedUser = storedById[user.Id].FirstOrDefault();
+                // Timers do not outlive a restart: the first sync starts them again for the
+                // accounts still locked.
+                if (!_unlockTimersRestarted && storedUser != null && storedUser.IsLocked && user.IsLocked)
+                {
+                    StartUnlockTimer(user, storedUser.Id);
+                }
+                var update = await StoreUser(user, storedUser);
                 if (update != null && stored.Count > 0)
                 {
                     updates.Add(update);
                 }
             }
+            _unlockTimersRestarted = true;
             foreach (var gone in stored.Where(u => !u.IsDeleted && !liveIds.Contains(u.Id)))
             {
                 gone.IsDeleted = true;
@@ -345,6 +354,12 @@ namespace TelmeVo.Agent.Notifications
             {
                 wasLocked = stored.IsLocked;
                 DateTime? lastPasswordSet = stored.LastPasswordSet;
+                // A local account's date is now minus its password age in whole seconds, so two
+                // reads of one unchanged password may differ by a second.
+                if (lastPasswordSet != null && user.LastPasswordSet != null && Math.Abs((user.LastPasswordSet.Value - lastPasswordSet.Value).TotalSeconds) < 2)
+                {
+                    user.LastPasswordSet = lastPasswordSet;
+                }
                 bool changed = _checkUserValues.HasChanged(user, stored);
                 passwordHasChanged = lastPasswordSet != stored.LastPasswordSet;
                 // Mobile is not stored, so a phone change is only seen while this run remembers it.
@@ -385,9 +400,19 @@ namespace TelmeVo.Agent.Notifications
         /// </summary>
         private void StartUnlockTimer(IQPUser user, string id)
         {
-            TimeSpan remaining = _isDomainController
-                ? _domainService.GetCurrentDomainPolicy().LockoutDuration
-                : _localAccountService.GetLocalPasswordPolicies().LockoutDuration;
+            TimeSpan remaining;
+            try
+            {
+                remaining = _isDomainController
+                    ? _domainService.GetCurrentDomainPolicy().LockoutDuration
+                    : _localAccountService.GetLocalPasswordPolicies().LockoutDuration;
+            }
+            catch (Exception ex)
+            {
+                // Without the policy the lock is still stored and sent; only its end goes unseen.
+                _eventLogger.Log($"Unable to read the lockout duration for {user.SamAccountName}: {ex.Message}", EventLogEntryType.Warning, (int)LoggerCodes.ACCOUNT_LOCKED_NOTIFICATION);
+                return;
+            }
             if (remaining <= TimeSpan.Zero || remaining == TimeSpan.MaxValue)
             {
                 return;
