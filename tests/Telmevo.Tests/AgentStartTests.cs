@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -52,6 +53,24 @@ namespace Telmevo.Tests
             var task = _agent.Model()["ScheduledTasks"].First(t => (string)t["Name"] == "Telmevo Updater");
             Assert.EndsWith("AgentUpdater.exe", (string)task.SelectToken("$..Path"));
             AgentHost.WaitFor(() => _agent.Sent("rest").Any(e => (string)e["path"] == "/Customer/getLastestAgentVersionInfo"), 60);
+        }
+
+        [Fact]
+        public void AMessageTheCloudRefusedIsStoredAndResentAfterTheCloudRestarts()
+        {
+            _agent.Set(new { notificationAck = false });
+            _agent.Command("EnableLocalAccounts", new { userIds = new[] { LocalJobsTests.Machine + "1004" }, enabled = true });
+            JObject refused = null;
+            AgentHost.WaitFor(() => (refused = _agent.Sent("notification").LastOrDefault(n => (bool?)n["acked"] == false)) != null, 60);
+            string messageId = (string)refused["payload"]["messageId"];
+
+            _agent.Set(new { notificationAck = true });
+            int logins = _agent.Sent("login").Count();
+            _agent.StopCloud();
+            _agent.StartCloud();
+
+            AgentHost.WaitFor(() => _agent.Sent("login").Count() > logins, 90);
+            AgentHost.WaitFor(() => _agent.Sent("notification").Any(n => (string)n["payload"]["messageId"] == messageId && (bool?)n["acked"] == true), 60);
         }
     }
 }
