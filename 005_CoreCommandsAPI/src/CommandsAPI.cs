@@ -1660,10 +1660,9 @@ namespace Core.CommandsAPI
                 }
 
 
-                // The complete input list is handed to the local resource update, including
-                // entries that failed the username lookup. Those entries were only collected into
-                // the error list.
-                List<ServiceAccountsUpdateResults> processResult = _taskHelper.UpdateLocalResources(domain, passwordsList);
+                // Only the cleaned list is handed to the local resource update: entries that failed
+                // the username lookup and invalid userIds are left out.
+                List<ServiceAccountsUpdateResults> processResult = _taskHelper.UpdateLocalResources(domain, credentials);
                 for (int i = 0; i < processResult.Count; i++)
                 {
                     ServiceAccountsUpdateResults result = processResult[i];
@@ -1672,16 +1671,14 @@ namespace Core.CommandsAPI
                         _eventLogger.Log(result.Resource.ServiceAccountResourceType + " - " + result.Resource.ServiceAccountResourceName + " - Password update: Success",
                             EventLogEntryType.Information, 9997);
                     }
-                    else if (!errors.Exists((ResetPasswordError err) => err.userId == result.Credentials.userId))
+                    else if (!errors.Exists((ResetPasswordError err) => err.userId == result.Credentials?.userId))
                     {
-                        errors.Add(new ResetPasswordError(result.Credentials.userId, result.GetError()));
+                        errors.Add(new ResetPasswordError(result.Credentials?.userId, result.GetError()));
                     }
                 }
 
-                // A credential counts as succeeded when no error entry carries its userId. The
-                // list is built from the full input, so entries skipped above without an error
-                // entry still land in "succeeded".
-                success.AddRange(passwordsList.FindAll((ResetPasswords pw) => !errors.Exists((ResetPasswordError err) => err.userId == pw.userId)).Select((ResetPasswords pw) => pw.userId));
+                // A credential counts as succeeded when no error entry carries its userId.
+                success.AddRange(credentials.FindAll((ResetPasswords pw) => !errors.Exists((ResetPasswordError err) => err.userId == pw.userId)).Select((ResetPasswords pw) => pw.userId));
                 _eventLogger.Log("UpdateServiceAccounts processed successfully.", EventLogEntryType.Information, 9997);
 
                 socketClientCallback.Status = StatusType.Success;

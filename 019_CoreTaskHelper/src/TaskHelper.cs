@@ -146,11 +146,12 @@ namespace Core.TaskHelper
                     && definition.Principal.Account != null
                     && definition.Principal.LogonType == TaskLogonType.Password)
                     {                        
+                        ResetPasswords validServiceAccount = null;
                         try {                            
                             Console.WriteLine(t.Definition);
                             Console.WriteLine(t.Name);
                             Console.WriteLine(definition.Principal.LogonType);                            
-                            ResetPasswords validServiceAccount = GetServiceAccountMatch(definition, domain, passwords);                                                
+                            validServiceAccount = GetServiceAccountMatch(definition, domain, passwords);                                                
                             if (validServiceAccount != null)
                             {                                                                
                                 // Re-registering in the task's own folder with the same definition
@@ -162,9 +163,9 @@ namespace Core.TaskHelper
                         }
                         catch (Exception e)
                         {                            
-                            // A failure on one task is recorded with null credentials and the loop
-                            // carries on with the rest.
-                            results.Add(new ServiceAccountsUpdateResults(null, "Scheduled Task", t.Name, false, e.ToString()));
+                            // A failure on one task is recorded with the entry it matched, if any,
+                            // and the loop carries on with the rest.
+                            results.Add(new ServiceAccountsUpdateResults(validServiceAccount, "Scheduled Task", t.Name, false, e.ToString()));
                         }
                     }                    
                 }
@@ -241,9 +242,10 @@ namespace Core.TaskHelper
                     {                                                
                         if (service != null)                        
                         {                            
+                            ResetPasswords validServiceAccount = null;
                             try
                             {                                
-                                ResetPasswords validServiceAccount = GetServiceAccountMatch(service, domain, passwords);
+                                validServiceAccount = GetServiceAccountMatch(service, domain, passwords);
                                 if (validServiceAccount != null)
                                 {                                                                       
                                     // # https://learn.microsoft.com/en-us/windows/win32/cimwin32prov/change-method-in-class-win32-service
@@ -253,7 +255,7 @@ namespace Core.TaskHelper
                             }
                             catch (Exception e)
                             {
-                                results.Add(new ServiceAccountsUpdateResults(null, "Windows Service", service.GetPropertyValue("name").ToString(), false, e.ToString()));                                
+                                results.Add(new ServiceAccountsUpdateResults(validServiceAccount, "Windows Service", service.GetPropertyValue("name").ToString(), false, e.ToString()));                                
                             }                            
                         }                        
                     }

@@ -62,6 +62,8 @@ namespace Telmevo.Tests
 
         public string BaseUri => $"http://127.0.0.1:{Port}";
 
+        public Process AgentProcess => _agent;
+
         public void StartCloud()
         {
             _cloud = Run("node", $"\"{Path.Combine(Root, "stubs", "cloud", "server.js")}\"");

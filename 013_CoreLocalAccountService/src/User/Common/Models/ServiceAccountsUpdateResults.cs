@@ -9,7 +9,7 @@ namespace Core.User.Common.Models
         private readonly string error;
 
         /// <summary>
-        /// The entry whose account the resource runs under; null when the update failed.
+        /// The entry whose account the resource runs under; null when no entry matched.
         /// </summary>
         public ResetPasswords Credentials { get; }
         public ServiceAccountResource Resource { get; }
