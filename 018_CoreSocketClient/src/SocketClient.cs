@@ -136,6 +136,7 @@ namespace Core.SocketClient
         {
             Close();
             _client?.Dispose();
+            _client = null;
         }
 
         private async Task Login()
