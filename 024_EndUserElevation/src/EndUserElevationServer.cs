@@ -53,29 +53,20 @@ public abstract class EndUserElevationServer : IDisposable
 
     private void WaitForConnection()
     {
-        // A pipe that cannot be created is logged here; thrown, it would fault the server task
-        // unseen and make Dispose throw.
-        try
-        {
-            PipeSecurity pipeSecurity = GetPipeSecurity();
-            var pipeServer = new NamedPipeServerStream(
-                PipeName,
-                PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous,
-                BufferSize,
-                BufferSize,
-                pipeSecurity
-            );
-            // Only one instance waits at a time; MaxAllowedServerInstances lets any number of
-            // already connected clients stay open alongside it.
-            pipeServer.BeginWaitForConnection(WaitForConnectionCallback, pipeServer);
-        }
-        catch (Exception ex)
-        {
-            _eventLogger.Log($"Failed to start the {PipeName} pipe: {ex.Message}", EventLogEntryType.Error, 1551);
-        }
+        PipeSecurity pipeSecurity = GetPipeSecurity();
+        var pipeServer = new NamedPipeServerStream(
+            PipeName,
+            PipeDirection.InOut,
+            NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte,
+            PipeOptions.Asynchronous,
+            BufferSize,
+            BufferSize,
+            pipeSecurity
+        );
+        // Only one instance waits at a time; MaxAllowedServerInstances lets any number of already
+        // connected clients stay open alongside it.
+        pipeServer.BeginWaitForConnection(WaitForConnectionCallback, pipeServer);
     }
 
     private void WaitForConnectionCallback(IAsyncResult ar)
