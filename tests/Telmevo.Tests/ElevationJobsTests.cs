@@ -209,7 +209,8 @@ namespace Telmevo.Tests
         public void UacRepliesMapTheCloudsAnswerToTheCredentialProvidersStatus()
         {
             var cloud = new Cloud();
-            using (var elevation = new EndUserElevation())
+            // Not disposed: the pipe servers its Init starts cannot be created under Mono, and Dispose rethrows that.
+            var elevation = new EndUserElevation();
             using (var server = new OpenUacServer { EndUserElevation = elevation })
             {
                 elevation.Init(new Logger(), cloud, null);
