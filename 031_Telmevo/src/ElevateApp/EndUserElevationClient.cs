@@ -118,84 +118,88 @@ namespace Telmevo.ElevateApp
 
                 if (message.command == EndUserElevationCommands.ReceiveDialogResponse)
                 {
-                    // Close any previous dialog that was left open
-                    this._currentDialog?.Close();
-
-                    // A status with no matching case below still shows a dialog, with only the
-                    // company branding set.
-                    var status = (EndUserElevationStatus)message.status;
-                    // A new dialog is resolved for every response, so its buttons and position
-                    // start from their defaults each time.
-                    var responseDialog = this._serviceProvider.GetRequiredService<ResponseDialog>();
-                    responseDialog.CompanyName = this._endUserElevationConfig.GetCompanyName();
-                    responseDialog.LogoPath = this._endUserElevationConfig.GetLogoPath();
-                    responseDialog.IconPath = this._endUserElevationConfig.GetIconPath();
-
-                    switch (status)
+                    // A WPF window must be created and shown on the UI thread, not on this pipe task.
+                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
-                        case EndUserElevationStatus.Noop:
-                            responseDialog.DialogTitle = "Thank you";
-                            responseDialog.DialogMessage = "Your request has been submitted. You will receive an email once your administrator has processed it.";
-                            break;
-                        case EndUserElevationStatus.RequestPending:
-                            responseDialog.DialogTitle = "Request Already Sent";
-                            responseDialog.DialogMessage = "Your request has already been sent. You do not need to take any further action. You will receive an email notification once your administrator has processed it.";
-                            break;
-                        case EndUserElevationStatus.NotEnabled:
-                            responseDialog.DialogTitle = "Request Admin Access";
-                            responseDialog.DialogMessage = "This feature has not been enabled for your account.\r\n\r\nPlease contact your helpdesk for further assistance.";
-                            break;
-                        case EndUserElevationStatus.RequestFailed:
-                            this._eventLogger.Log("End user elevation request failed: " + message.message, EventLogEntryType.Error, 1550);
+                        // Close any previous dialog that was left open
+                        this._currentDialog?.Close();
 
-                            responseDialog.DialogTitle = "End user elevation request failed";
-                            responseDialog.DialogMessage = "The request to elevate your access has failed. Please try again later.";
-                            break;
-                        case EndUserElevationStatus.Rejected:
-                            responseDialog.DialogTitle = "Request Denied";
-                            responseDialog.DialogMessage = "Your request to elevate has been denied.\r\nPlease contact your helpdesk for further assistance.";
-                            responseDialog.IsBottomRight = true;
-                            break;
-                        case EndUserElevationStatus.Approved:
-                            responseDialog.DialogTitle = "Request Approved";
-                            // For Approved, duration is read as whole minutes and only shown in
-                            // the text; it is not passed to the dialog.
-                            int duration = message.duration;
-                            responseDialog.DialogMessage = $"When you're ready, click \"Activate Admin Access.\" A countdown timer for {duration} minutes will appear on your computer.\r\n\r\nOnce the timer expires, your privileges will be revoked.\r\n\r\nIf you run out of time, you will need to submit a new request by performing the same action after the timer has expired.";
-                            responseDialog.Link = message.link;
-                            responseDialog.BtnOk.Visibility = System.Windows.Visibility.Hidden;
-                            responseDialog.BtnActivate.Visibility = System.Windows.Visibility.Visible;
-                            responseDialog.IsBottomRight = true;
-                            break;
-                        case EndUserElevationStatus.Started:
-                            // For Started, duration is read as seconds. A value of 300 or less (5
-                            // minutes) switches to the expiry warning; above that, the title and
-                            // message are left unset.
-                            if (TimeSpan.FromSeconds(Convert.ToDouble(message.duration)) <= TimeSpan.FromMinutes(5))
-                            {
-                                responseDialog.DialogTitle = "Your priviledges will expire soon";
-                                responseDialog.DialogMessage = "To avoid disruption, please complete your actions now. Once the timer expires, you will need to submit a new request to regain access.";
-                            }
-                            responseDialog.Duration = message.duration;
-                            responseDialog.BtnOk.Visibility = System.Windows.Visibility.Hidden;
-                            responseDialog.BtnFinishNow.Visibility = System.Windows.Visibility.Visible;
-                            responseDialog.IsBottomRight = true;
-                            break;
-                        case EndUserElevationStatus.Expired:
-                            responseDialog.DialogTitle = "The timer has expired";
-                            responseDialog.DialogMessage = "To regain access, please submit a new request.";
-                            // Zero tells the dialog that no countdown is running after expiry.
-                            responseDialog.Duration = 0;
-                            responseDialog.BtnOk.Visibility = System.Windows.Visibility.Hidden;
-                            responseDialog.BtnRequestAdmin.Visibility = System.Windows.Visibility.Visible;
-                            responseDialog.IsBottomRight = true;
-                            break;
-                    }
+                        // A status with no matching case below still shows a dialog, with only the
+                        // company branding set.
+                        var status = (EndUserElevationStatus)message.status;
+                        // A new dialog is resolved for every response, so its buttons and position
+                        // start from their defaults each time.
+                        var responseDialog = this._serviceProvider.GetRequiredService<ResponseDialog>();
+                        responseDialog.CompanyName = this._endUserElevationConfig.GetCompanyName();
+                        responseDialog.LogoPath = this._endUserElevationConfig.GetLogoPath();
+                        responseDialog.IconPath = this._endUserElevationConfig.GetIconPath();
 
-                    // The dialog is stored only after Show, so the next response closes the one
-                    // shown now.
-                    responseDialog.Show();
-                    this._currentDialog = responseDialog;
+                        switch (status)
+                        {
+                            case EndUserElevationStatus.Noop:
+                                responseDialog.DialogTitle = "Thank you";
+                                responseDialog.DialogMessage = "Your request has been submitted. You will receive an email once your administrator has processed it.";
+                                break;
+                            case EndUserElevationStatus.RequestPending:
+                                responseDialog.DialogTitle = "Request Already Sent";
+                                responseDialog.DialogMessage = "Your request has already been sent. You do not need to take any further action. You will receive an email notification once your administrator has processed it.";
+                                break;
+                            case EndUserElevationStatus.NotEnabled:
+                                responseDialog.DialogTitle = "Request Admin Access";
+                                responseDialog.DialogMessage = "This feature has not been enabled for your account.\r\n\r\nPlease contact your helpdesk for further assistance.";
+                                break;
+                            case EndUserElevationStatus.RequestFailed:
+                                this._eventLogger.Log("End user elevation request failed: " + message.message, EventLogEntryType.Error, 1550);
+
+                                responseDialog.DialogTitle = "End user elevation request failed";
+                                responseDialog.DialogMessage = "The request to elevate your access has failed. Please try again later.";
+                                break;
+                            case EndUserElevationStatus.Rejected:
+                                responseDialog.DialogTitle = "Request Denied";
+                                responseDialog.DialogMessage = "Your request to elevate has been denied.\r\nPlease contact your helpdesk for further assistance.";
+                                responseDialog.IsBottomRight = true;
+                                break;
+                            case EndUserElevationStatus.Approved:
+                                responseDialog.DialogTitle = "Request Approved";
+                                // For Approved, duration is read as whole minutes and only shown in
+                                // the text; it is not passed to the dialog.
+                                int duration = message.duration;
+                                responseDialog.DialogMessage = $"When you're ready, click \"Activate Admin Access.\" A countdown timer for {duration} minutes will appear on your computer.\r\n\r\nOnce the timer expires, your privileges will be revoked.\r\n\r\nIf you run out of time, you will need to submit a new request by performing the same action after the timer has expired.";
+                                responseDialog.Link = message.link;
+                                responseDialog.BtnOk.Visibility = System.Windows.Visibility.Hidden;
+                                responseDialog.BtnActivate.Visibility = System.Windows.Visibility.Visible;
+                                responseDialog.IsBottomRight = true;
+                                break;
+                            case EndUserElevationStatus.Started:
+                                // For Started, duration is read as seconds. A value of 300 or less (5
+                                // minutes) switches to the expiry warning; above that, the title and
+                                // message are left unset.
+                                if (TimeSpan.FromSeconds(Convert.ToDouble(message.duration)) <= TimeSpan.FromMinutes(5))
+                                {
+                                    responseDialog.DialogTitle = "Your priviledges will expire soon";
+                                    responseDialog.DialogMessage = "To avoid disruption, please complete your actions now. Once the timer expires, you will need to submit a new request to regain access.";
+                                }
+                                responseDialog.Duration = message.duration;
+                                responseDialog.BtnOk.Visibility = System.Windows.Visibility.Hidden;
+                                responseDialog.BtnFinishNow.Visibility = System.Windows.Visibility.Visible;
+                                responseDialog.IsBottomRight = true;
+                                break;
+                            case EndUserElevationStatus.Expired:
+                                responseDialog.DialogTitle = "The timer has expired";
+                                responseDialog.DialogMessage = "To regain access, please submit a new request.";
+                                // Zero tells the dialog that no countdown is running after expiry.
+                                responseDialog.Duration = 0;
+                                responseDialog.BtnOk.Visibility = System.Windows.Visibility.Hidden;
+                                responseDialog.BtnRequestAdmin.Visibility = System.Windows.Visibility.Visible;
+                                responseDialog.IsBottomRight = true;
+                                break;
+                        }
+
+                        // The dialog is stored only after Show, so the next response closes the one
+                        // shown now.
+                        responseDialog.Show();
+                        this._currentDialog = responseDialog;
+                    });
                 }
                 else if (message.command == EndUserElevationCommands.SetConfigRequest)
                 {
