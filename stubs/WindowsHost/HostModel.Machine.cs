@@ -19,6 +19,8 @@ namespace WindowsHost
         /// <summary>Name of the OS process kept alive while the service runs (e.g. miiserver for ADSync), or null.</summary>
         public string ProcessName { get; set; }
         public int ProcessId { get; set; }
+        /// <summary>The service's start and stop triggers as sc.exe triggerinfo sets them (e.g. start/networkon).</summary>
+        public List<string> Triggers { get; set; } = new List<string>();
     }
 
     public class ProcessEntry

@@ -310,6 +310,9 @@ namespace WindowsHost
 
         private void Seed()
         {
+            // This machine is a member of the seeded domain, so the domain holds its computer account.
+            if (Domain.Joined && !Domain.Objects.Any(o => o.Is("computer") && Eq(RdnValue(o.Dn), MachineName)))
+                Domain.Objects.Add(new DirObject { Dn = $"CN={MachineName},CN=Computers,{Domain.NC}", A = { ["objectClass"] = new List<object> { "computer" }, ["dNSHostName"] = new List<object> { MachineName + "." + Domain.DnsName } } });
             foreach (var o in Domain.Objects)
             {
                 string pw = o["unicodePwd"] as string;
