@@ -33,7 +33,9 @@ namespace Telmevo.Tests
         private string Reg(string hive, string key, string name)
         {
             var file = Path.Combine(new[] { _agent.Environment["MONO_REGISTRY_PATH"], hive }.Concat(key.ToLowerInvariant().Split('\\')).Concat(new[] { "values.xml" }).ToArray());
-            return File.Exists(file) ? XDocument.Load(file).Root.Elements("value").FirstOrDefault(v => (string)v.Attribute("name") == name)?.Value : null;
+            for (int tries = 0; ; tries++)
+                try { return File.Exists(file) ? XDocument.Load(file).Root.Elements("value").FirstOrDefault(v => (string)v.Attribute("name") == name)?.Value : null; }
+                catch (System.Xml.XmlException) when (tries < 20) { System.Threading.Thread.Sleep(100); } // read while Mono rewrites it
         }
 
         /// <summary>Mono writes a changed key to its file a few seconds later.</summary>
