@@ -66,6 +66,8 @@ namespace WindowsHost
         public string TargetSid { get; set; }
         public string TargetUserName { get; set; }
         public string TargetDomainName { get; set; }
+        /// <summary>A logon's (4624) type: 2 interactive, 3 network, 4 batch, 5 service, 10 remote interactive, 11 cached interactive.</summary>
+        public int LogonType { get; set; }
     }
 
     public class AdSyncEntry
@@ -99,7 +101,7 @@ namespace WindowsHost
         public int DomainRole => Domain.Joined && Eq(Domain.DcName, MachineName) ? 5
             : (Domain.Joined ? 1 : 0) + ((OsCaption ?? "").Contains("Server") ? 2 : 0);
 
-        partial void RaiseSecurityEvent(int eventId, string targetSid, string targetUserName, string targetDomainName)
+        partial void RaiseSecurityEvent(int eventId, string targetSid, string targetUserName, string targetDomainName, int logonType)
         {
             Update(m =>
             {
@@ -110,7 +112,8 @@ namespace WindowsHost
                     TimeCreated = DateTime.Now,
                     TargetSid = targetSid,
                     TargetUserName = targetUserName,
-                    TargetDomainName = targetDomainName
+                    TargetDomainName = targetDomainName,
+                    LogonType = logonType
                 });
                 if (m.SecurityLog.Count > 1000)
                     m.SecurityLog.RemoveAt(0);
@@ -118,15 +121,15 @@ namespace WindowsHost
             System.Diagnostics.Eventing.Reader.EventLogWatcher.NotifyAll();
         }
 
-        /// <summary>A service or task logon: built-in service accounts need no password, an installed managed service account gets its own.</summary>
-        internal bool CheckLogon(string account, string password)
+        /// <summary>A service (logon type 5) or task (4) logon: built-in service accounts need no password, an installed managed service account gets its own.</summary>
+        internal bool CheckLogon(string account, string password, int logonType)
         {
             if (string.IsNullOrEmpty(account) || Eq(account, "LocalSystem") || Eq(account, "SYSTEM")
                 || account.StartsWith("NT AUTHORITY\\", StringComparison.OrdinalIgnoreCase) || account.StartsWith("NT SERVICE\\", StringComparison.OrdinalIgnoreCase))
                 return true;
             if (account.EndsWith("$"))
                 return InstalledServiceAccounts.Contains(account.Split('\\').Last().TrimEnd('$'), StringComparer.OrdinalIgnoreCase);
-            return Logon(account, password);
+            return Logon(account, password, logonType);
         }
 
         internal string SidOf(SessionEntry s) => s.Sid ?? ResolveAccount(s.Domain + "\\" + s.UserName)?.Sid;

@@ -150,7 +150,10 @@ namespace WindowsHost
         internal static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         /// <summary>Open change-notification searches of this process: called with (dn, attributes) after each domain change.</summary>
         internal static readonly List<Action<string, Dictionary<string, List<object>>>> Watchers = new List<Action<string, Dictionary<string, List<object>>>>();
-        private readonly List<(int, string, string, string)> events = new List<(int, string, string, string)>();
+        /// <summary>The domain's objects as this process last read or wrote the file, as JSON by GUID: what differs at a reload was changed by another process.</summary>
+        private static Dictionary<Guid, string> seen;
+        /// <summary>Security-log events of the changes not yet saved: event id, target SID, name, domain and (4624) logon type.</summary>
+        private readonly List<(int, string, string, string, int)> events = new List<(int, string, string, string, int)>();
         private readonly List<DirObject> changed = new List<DirObject>();
 
         public DomainData Domain { get; set; } = new DomainData();
@@ -244,12 +247,13 @@ namespace WindowsHost
                     File.Move(tmp, path);
                 stamp = File.GetLastWriteTimeUtc(path);
                 current = this;
+                seen = Snapshot(this);
                 if (depth == 0)
                     Flush();
             }
         }
 
-        partial void RaiseSecurityEvent(int eventId, string targetSid, string targetUserName, string targetDomainName);
+        partial void RaiseSecurityEvent(int eventId, string targetSid, string targetUserName, string targetDomainName, int logonType);
 
         partial void OnLoaded();
 
@@ -279,7 +283,26 @@ namespace WindowsHost
                 }
             }
             current = m;
+            var before = seen;
+            seen = Snapshot(m);
+            if (before != null)
+            {
+                // A domain controller notifies every change, whoever made it: the objects another process added, changed or deleted.
+                foreach (var o in m.Domain.Objects.Where(o => o["objectGUID"] is byte[] && !(before.TryGetValue(o.Guid, out var json) && json == seen[o.Guid])))
+                    m.changed.Add(o);
+                foreach (var gone in before.Keys.Except(seen.Keys))
+                    m.changed.Add(m.Tombstone(m.Fix(JsonConvert.DeserializeObject<DirObject>(before[gone]))));
+                m.Flush();
+            }
             m.OnLoaded();
+        }
+
+        private static Dictionary<Guid, string> Snapshot(HostModel m)
+        {
+            var d = new Dictionary<Guid, string>();
+            foreach (var o in m.Domain.Objects.Where(o => o["objectGUID"] is byte[]))
+                d[o.Guid] = JsonConvert.SerializeObject(o);
+            return d;
         }
 
         private static HostModel FromSeed()
@@ -305,7 +328,13 @@ namespace WindowsHost
         private void Fix()
         {
             foreach (var o in Domain.Objects)
-                o.A = o.A.ToDictionary(k => k.Key, k => k.Value.Select(v => Typed(k.Key, v)).ToList(), StringComparer.OrdinalIgnoreCase);
+                Fix(o);
+        }
+
+        private DirObject Fix(DirObject o)
+        {
+            o.A = o.A.ToDictionary(k => k.Key, k => k.Value.Select(v => Typed(k.Key, v)).ToList(), StringComparer.OrdinalIgnoreCase);
+            return o;
         }
 
         private void Seed()
@@ -346,7 +375,7 @@ namespace WindowsHost
             var ev = events.ToList();
             events.Clear();
             foreach (var e in ev)
-                RaiseSecurityEvent(e.Item1, e.Item2, e.Item3, e.Item4);
+                RaiseSecurityEvent(e.Item1, e.Item2, e.Item3, e.Item4, e.Item5);
             var ch = changed.Distinct().ToList();
             changed.Clear();
             foreach (var o in ch)
@@ -802,8 +831,9 @@ namespace WindowsHost
             return false;
         }
 
-        /// <summary>A logon attempt with a password ("DOMAIN\user", ".\user", "user@domain", "user"): counts bad passwords and locks out as the policy says.</summary>
-        public static bool Logon(string account, string password)
+        /// <summary>A logon attempt with a password ("DOMAIN\user", ".\user", "user@domain", "user"): counts bad passwords and locks out as the policy says;
+        /// a logon this machine grants is Security event 4624 with its type (2 interactive, 3 network, 4 batch, 5 service, 10 remote interactive).</summary>
+        public static bool Logon(string account, string password, int logonType = 3)
         {
             bool ok = false;
             Update(m =>
@@ -812,6 +842,7 @@ namespace WindowsHost
                 if (a == null || a.IsGroup) return;
                 if (a.IsLocal) ok = m.LocalLogon(m.FindLocalUser(a.Sid), password);
                 else ok = m.DomainLogon(m.GetObjectBySid(a.Sid), password);
+                if (ok) m.events.Add((4624, a.Sid, a.Name, a.Domain, logonType));
             });
             return ok;
         }
@@ -821,7 +852,7 @@ namespace WindowsHost
         public LocalUser FindLocalUser(string nameOrSid) => Local.Users.FirstOrDefault(u => Eq(u.Name, nameOrSid) || Eq(u.Sid, nameOrSid));
         public LocalGroup FindLocalGroup(string nameOrSid) => Local.Groups.FirstOrDefault(g => Eq(g.Name, nameOrSid) || Eq(g.Sid, nameOrSid));
 
-        private void Event(int id, LocalUser u) => events.Add((id, u.Sid, u.Name, MachineName));
+        private void Event(int id, LocalUser u) => events.Add((id, u.Sid, u.Name, MachineName, 0));
 
         public LocalUser AddLocalUser(LocalUser u, string password)
         {

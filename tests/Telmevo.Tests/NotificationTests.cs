@@ -27,7 +27,7 @@ namespace Telmevo.Tests
         }
     }
 
-    /// <summary>Notifications on a domain controller (DESIGN.md job 12): user, group and policy changes, natural unlock and password-filter messages.</summary>
+    /// <summary>Notifications on a domain controller: user, group and policy changes (whoever made them), natural unlock and password-filter messages.</summary>
     public class ADNotificationTests : IClassFixture<ADServerAgent>
     {
         private readonly ADServerAgent _agent;
@@ -60,9 +60,9 @@ namespace Telmevo.Tests
         }
 
         [Fact]
-        public void AChangedLockedUserIsReportedAndThenUnlockedWhenItsLockoutEnds()
+        public void ALockoutWrittenByAnotherProcessIsReportedAndThenUnlockedWhenItEnds()
         {
-            // The domain controller locks dave after bad passwords, under a one-minute lockout.
+            // Another process writes that the domain controller locked dave out after bad passwords, under a one-minute lockout.
             var lockedAt = DateTime.UtcNow;
             _agent.EditModel(m =>
             {
@@ -72,11 +72,8 @@ namespace Telmevo.Tests
                 dave["lockoutTime"] = new JArray(lockedAt.ToFileTimeUtc());
                 dave["badPwdCount"] = new JArray(5);
             });
-            // The stand-in notifies only changes made in the agent's own process: the password change makes it report dave.
             string id = _agent.Id("dave");
-            Ok("ChangePwd", new { userId = id, newPassword = "Kq8#vTz3mRd" });
-            var changed = Notifications.Wait(_agent, "UPDATEDUSER", u => (string)u["UserId"] == id);
-            Assert.True((bool)changed["IsLocked"] && (bool)changed["passwordHasChanged"]);
+            Notifications.Wait(_agent, "UPDATEDUSER", u => (string)u["UserId"] == id && (bool)u["IsLocked"], 20);
 
             // The unlock is counted from the lockout time, not from the report.
             Assert.False((bool)Notifications.Wait(_agent, "NATURALUNLOCK", u => (string)u["UserId"] == id, 90)["IsLocked"]);
@@ -109,7 +106,7 @@ namespace Telmevo.Tests
         }
     }
 
-    /// <summary>Notifications of this machine's local accounts (DESIGN.md job 12).</summary>
+    /// <summary>Notifications of this machine's local accounts and of Windows logons at this machine.</summary>
     public class LocalNotificationTests : IClassFixture<WorkstationAgent>
     {
         private readonly WorkstationAgent _agent;
@@ -144,6 +141,24 @@ namespace Telmevo.Tests
 
             Ok("DeleteJITLocalAccount", new { userId = sid });
             Notifications.Wait(_agent, "UPDATEDUSER", u => mine(u) && (bool)u["Deleted"]);
+        }
+
+        [Fact]
+        public void InteractiveLogonsOfLocalAndDomainUsersAreReportedAndAServiceLogonIsNot()
+        {
+            // Logons at this machine as the README gives them, the service's first.
+            foreach (var logon in new[] { "svc_sql@corp.example.com Sql!Service2024 5", "jdoe Jd0e#Local", "alice@corp.example.com Sales#Pass01 10" })
+            {
+                var process = _agent.Run(Path.Combine(_agent.InstallDir, "logon.exe"), logon);
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+            var jdoe = Notifications.Wait(_agent, "LOGONREGISTERED", l => (string)l["SamAccountName"] == "jdoe");
+            var alice = Notifications.Wait(_agent, "LOGONREGISTERED", l => (string)l["SamAccountName"] == "alice");
+            Assert.Equal((LocalJobsTests.Machine + "1001", Environment.MachineName, "2"), ((string)jdoe["UserId"], (string)jdoe["Domain"], (string)jdoe["LogonType"]));
+            Assert.StartsWith((string)_agent.Model()["Domain"]["Sid"] + "-", (string)alice["UserId"]);
+            Assert.Equal(("CORP", "10"), ((string)alice["Domain"], (string)alice["LogonType"]));
+            Assert.Equal(2, Notifications.Of(_agent, "LOGONREGISTERED").Length);
         }
     }
 

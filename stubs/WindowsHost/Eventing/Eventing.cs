@@ -62,7 +62,10 @@ namespace System.Diagnostics.Eventing.Reader
             Id = r.EventId;
             Data["TargetUserName"] = r.TargetUserName;
             Data["TargetDomainName"] = r.TargetDomainName;
-            Data["TargetSid"] = new SecurityIdentifier(r.TargetSid);
+            // A logon (4624) names its account TargetUserSid and gives its type; the account events name it TargetSid.
+            Data[r.EventId == 4624 ? "TargetUserSid" : "TargetSid"] = new SecurityIdentifier(r.TargetSid);
+            if (r.EventId == 4624)
+                Data["LogonType"] = (uint)r.LogonType;
         }
 
         /// <summary>Selects Event/EventData/Data[@Name='X'] or Event/System/EventID.</summary>
@@ -178,8 +181,9 @@ namespace System.Diagnostics.Eventing.Reader
                 foreach (var r in records.Where(r => r.RecordId > _last).OrderBy(r => r.RecordId))
                 {
                     _last = r.RecordId;
-                    if (Enabled && _query.Matches(r.EventId, n => n == "TargetSid" ? r.TargetSid : n == "TargetUserName" ? r.TargetUserName : n == "TargetDomainName" ? r.TargetDomainName : null))
-                        EventRecordWritten?.Invoke(this, new EventRecordWrittenEventArgs(new EventLogRecord(r)));
+                    var record = new EventLogRecord(r);
+                    if (Enabled && _query.Matches(r.EventId, n => record.Data.TryGetValue(n, out var v) ? v?.ToString() : null))
+                        EventRecordWritten?.Invoke(this, new EventRecordWrittenEventArgs(record));
                 }
             }
         }

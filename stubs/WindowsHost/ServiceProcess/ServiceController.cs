@@ -58,7 +58,7 @@ namespace System.ServiceProcess
             if (IsRunning(s))
                 throw new InvalidOperationException($"Cannot start service {ServiceName} on computer '.'.", new Win32Exception(1056));
             // The logon (and any bad-password count it causes) stands even when the start fails.
-            if (!HostModel.Current.CheckLogon(s.StartName, s.Password))
+            if (!HostModel.Current.CheckLogon(s.StartName, s.Password, 5))
                 throw new InvalidOperationException($"Cannot start service {ServiceName} on computer '.'.", new Win32Exception(1069));
             HostModel.Update(h =>
             {

@@ -160,7 +160,7 @@ namespace Microsoft.Win32.TaskScheduler
         public Task RegisterTaskDefinition(string path, TaskDefinition definition, TaskCreation createType, string userId,
             string password = null, TaskLogonType logonType = TaskLogonType.S4U, string sddl = null)
         {
-            if (logonType == TaskLogonType.Password && !HostModel.Current.CheckLogon(userId, password))
+            if (logonType == TaskLogonType.Password && !HostModel.Current.CheckLogon(userId, password, 4))
                 throw new UnauthorizedAccessException("The user name or password is incorrect. (Exception from HRESULT: 0x8007052E)");
             HostModel.Update(h =>
             {

@@ -406,6 +406,12 @@ namespace System.DirectoryServices.Protocols
                     throw new DirectoryOperationException(new SearchResponse(baseDn, new List<SearchResultEntry>()), Text(ResultCode.NoSuchObject));
                 HostModel.Watchers.Add(p.Watcher);
             }
+            // The model file is read again each second, so changes written by another process reach the watcher too.
+            p.Poll = new Timer(_ =>
+            {
+                try { HostModel.Read(m => m); }
+                catch (Exception) { }
+            }, null, 1000, 1000);
             lock (open) open.Add(p);
             return p;
         }
@@ -425,6 +431,7 @@ namespace System.DirectoryServices.Protocols
         {
             if (!(asyncResult is Pending p)) return;
             lock (HostModel.Sync) HostModel.Watchers.Remove(p.Watcher);
+            p.Poll?.Dispose();
             lock (open) open.Remove(p);
             p.Done.Set();
             p.IsCompleted = true;
@@ -442,6 +449,7 @@ namespace System.DirectoryServices.Protocols
             internal readonly List<object> Entries = new List<object>();
             internal readonly ManualResetEvent Done = new ManualResetEvent(false);
             internal Action<string, Dictionary<string, List<object>>> Watcher;
+            internal Timer Poll;
 
             internal Pending(object state)
             {
