@@ -47,7 +47,7 @@ namespace Telmevo.Tests
         public bool Logged(string text) => Directory.GetFiles(Path.Combine(EventLogDir, "Telmevo Events")).Any(f => File.ReadAllText(f).Contains(text));
     }
 
-    /// <summary>The Active Directory jobs (DESIGN.md section 5, jobs 2-5) through the running agent, and the rules they rest on.</summary>
+    /// <summary>The Active Directory jobs (queries, account actions, just-in-time accounts, AD Connect sync) through the running agent, and the rules they rest on.</summary>
     public class ADJobsTests : IClassFixture<ADServerAgent>
     {
         private const string JitOU = "OU=Just In Time Accounts,DC=corp,DC=example,DC=com";

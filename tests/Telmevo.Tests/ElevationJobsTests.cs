@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Telmevo.Tests
 {
-    /// <summary>End-user elevation, passwordless and credential validation (DESIGN.md jobs 13-15) through the running agent, and the UAC replies' mapping.</summary>
+    /// <summary>End-user elevation, passwordless and credential validation through the running agent, and the UAC replies' mapping.</summary>
     public class ElevationJobsTests : IClassFixture<WorkstationAgent>
     {
         private const string Kiosk = LocalJobsTests.Machine + "1003", OldUser = LocalJobsTests.Machine + "1004";
@@ -160,7 +160,7 @@ namespace Telmevo.Tests
             Assert.Equal("Passwordless Sign-in Disabled!", (string)off["Payload"]["Message"]);
             AssertReg(null, "LocalMachine", PasswordlessProvider, "");
 
-            // The credential provider's pipe never opened (DESIGN.md section 3): the answer has nowhere to go.
+            // The credential provider's pipe never opened (Mono cannot create the pipe servers): the answer has nowhere to go.
             var approve = _agent.Command("ApprovePasswordlessRequest", new { requestId = "elevtests-1", username = "kiosk", password = "pw" });
             Assert.Equal("ERROR", (string)approve["Status"]);
             Assert.Contains("stream", (string)approve["Payload"]["Message"]);

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Telmevo.Tests
 {
-    /// <summary>Reads and changes of this machine's local accounts through the running agent (DESIGN.md jobs 6 and 7).</summary>
+    /// <summary>Reads and changes of this machine's local accounts through the running agent: queries, unlock, enable and password resets.</summary>
     public class LocalJobsTests : IClassFixture<WorkstationAgent>
     {
         internal const string Machine = "S-1-5-21-2870113522-3190436215-1736042571-";
@@ -109,7 +109,7 @@ namespace Telmevo.Tests
         }
     }
 
-    /// <summary>Just-in-time local accounts through the running agent (DESIGN.md job 8).</summary>
+    /// <summary>Just-in-time local accounts through the running agent.</summary>
     public class LocalJitJobsTests : IClassFixture<WorkstationAgent>
     {
         private const string Administrators = "S-1-5-32-544", Users = "S-1-5-32-545", BackupOperators = "S-1-5-32-551", RemoteManagement = "S-1-5-32-580", NoGroup = "S-1-5-32-999";

@@ -91,7 +91,7 @@ namespace Telmevo.Tests
 
             _agent.Set(new { newestVersion = new { sha256Sum = (string)null } });
 
-            var failed = RunUpdater("1603");
+            var failed = RunUpdater("2");
 
             Assert.StartsWith("Update failed with code ", failed.Events.Last());
             var upload = failed.Sent.Single(e => (string)e["kind"] == "upload");
@@ -100,7 +100,7 @@ namespace Telmevo.Tests
             var unzipped = Path.Combine(_agent.Folder, "uploaded");
             Core.ZipHelper.Helpers.ZipHelper.ExtractZipFile((string)upload["parts"].Single(p => (string)p["name"] == "file")["savedAs"], unzipped);
             Assert.Equal(File.ReadAllText(SetupLogs().Last()), File.ReadAllText(Directory.GetFiles(unzipped).Single()));
-            Assert.EndsWith("Exit code: 1603", File.ReadAllText(SetupLogs().Last()).Trim());
+            Assert.EndsWith("Exit code: 2", File.ReadAllText(SetupLogs().Last()).Trim());
         }
     }
 }
