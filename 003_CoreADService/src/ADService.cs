@@ -116,9 +116,11 @@ namespace Core.ADService
                 CreateJitOU(domain);
             }
 
-            var userToMoveEntry = new DirectoryEntry("LDAP://" + domain.Name + "/" + distinguishedName);
-            var newOU = new DirectoryEntry(GetJitPath(domain));
-            userToMoveEntry.MoveTo(newOU);
+            using (var userToMoveEntry = new DirectoryEntry("LDAP://" + domain.Name + "/" + distinguishedName))
+            using (var newOU = new DirectoryEntry(GetJitPath(domain)))
+            {
+                userToMoveEntry.MoveTo(newOU);
+            }
         }
 
         private string GetJitPath(CurrentDomainPolicy currentDomain)
@@ -228,7 +230,7 @@ namespace Core.ADService
                                                 };
                                                 usersEnabled.Add(userResponse);
                                             }
-                                            catch (DirectoryServicesCOMException ex)
+                                            catch (Exception ex) when (ex is DirectoryServicesCOMException || (!enable && ex is JitException))
                                             {
                                                 UserEnabled userResponse = new UserEnabled
                                                 {
@@ -330,7 +332,7 @@ namespace Core.ADService
                                                 };
                                                 usersEnabled.Add(userResponse);
                                             }
-                                            catch (DirectoryServicesCOMException ex)
+                                            catch (Exception ex) when (ex is DirectoryServicesCOMException || (!enable && ex is JitException))
                                             {
                                                 UserEnabled userResponse = new UserEnabled
                                                 {
@@ -402,11 +404,12 @@ namespace Core.ADService
                                                     var expirationTime = DateTime.Now.AddMinutes(expirationInMinutes.Value);
                                                     userToUpdate.Properties["accountExpires"].Value = Convert.ToString(expirationTime.ToFileTime());
                                                 }
-                                                // This variant does not move the account. The
-                                                // SID-based group helper searches only the
-                                                // just-in-time unit, so an account outside it is not
-                                                // found and no groups are added.
+                                                var distinguishedName = userToUpdate.Properties["distinguishedName"].Value.ToString();
                                                 CommitChangesEnableAccount(userToUpdate);
+
+                                                // The SID-based group helper searches only the
+                                                // just-in-time unit, so the account is moved first.
+                                                MoveUserToJitOU(distinguishedName);
 
                                                 if (enable)
                                                 {
@@ -426,7 +429,7 @@ namespace Core.ADService
                                                 };
                                                 usersEnabled.Add(userResponse);
                                             }
-                                            catch (DirectoryServicesCOMException ex)
+                                            catch (Exception ex) when (ex is DirectoryServicesCOMException || (!enable && ex is JitException))
                                             {
                                                 UserEnabled userResponse = new UserEnabled
                                                 {
@@ -1277,9 +1280,9 @@ namespace Core.ADService
 
         private bool OrganizationalUnitExists(string organizationalUnit, bool includeJitOU)
         {
-            // The distinguished names are compared without regard to case. Each call enumerates
-            // every OU in the domain.
-            return GetOrganizationalUnits(false, includeJitOU).FirstOrDefault(o => o.OriginalName.ToLower() == organizationalUnit.ToLower()) != null;
+            // The unit is bound by its distinguished name, so an OU file that leaves it out of the
+            // unit list does not hide it.
+            return DirectoryEntry.Exists("LDAP://" + organizationalUnit);
         }
 
         private bool PrivilegedGroupExists(string privilegedGroup)
@@ -1288,7 +1291,7 @@ namespace Core.ADService
             {
                 // The result is only whether the identity resolves. The identity may be a name,
                 // SID or other form that FindByIdentity accepts.
-                using (var groupInfo = GroupPrincipal.FindByIdentity(new PrincipalContext(ContextType.Domain), privilegedGroup))
+                using (var groupInfo = GroupPrincipal.FindByIdentity(context, privilegedGroup))
                 {
                     if (groupInfo != null)
                         return true;
@@ -1308,7 +1311,8 @@ namespace Core.ADService
                 {
                     using (var user = UserPrincipal.FindByIdentity(jitPrincipalContext, IdentityType.SamAccountName, samAccountName))
                     {
-                        using (GroupPrincipal groupInfo = GroupPrincipal.FindByIdentity(new PrincipalContext(ContextType.Domain), privilegedGroup))
+                        using (var groupContext = new PrincipalContext(ContextType.Domain))
+                        using (GroupPrincipal groupInfo = GroupPrincipal.FindByIdentity(groupContext, privilegedGroup))
                         {
                             if (groupInfo != null)
                             {
@@ -1361,7 +1365,8 @@ namespace Core.ADService
                             privilegedGroups = CompareAndDeleteGroups(user, privilegedGroups);
                             foreach (string privilegedGroup in privilegedGroups)
                             {
-                                using (GroupPrincipal groupInfo = GroupPrincipal.FindByIdentity(new PrincipalContext(ContextType.Domain), privilegedGroup))
+                                using (var groupContext = new PrincipalContext(ContextType.Domain))
+                                using (GroupPrincipal groupInfo = GroupPrincipal.FindByIdentity(groupContext, privilegedGroup))
                                 {
                                     if (groupInfo != null)
                                     {
@@ -1461,7 +1466,8 @@ namespace Core.ADService
 
                 // A group that does not resolve is recorded by its original entry, not by the
                 // rebuilt SID, so the error message can map it back to a name.
-                using (GroupPrincipal groupInfo = GroupPrincipal.FindByIdentity(new PrincipalContext(ContextType.Domain), groupSid))
+                using (var groupContext = new PrincipalContext(ContextType.Domain))
+                using (GroupPrincipal groupInfo = GroupPrincipal.FindByIdentity(groupContext, groupSid))
                 {
                     if (groupInfo != null)
                     {
@@ -1531,11 +1537,14 @@ namespace Core.ADService
                 return privilegedGroupSIDs; //If user does not have any group      
             }
 
+            // Domain-relative entries are compared by the SID they stand for in this domain.
+            var requestedSIDs = privilegedGroupSIDs.Select(sid => sid.Contains("domain") ? domainSid + "-" + ADUtils.GetRid(sid) : sid).ToList();
+
             //Get groups that user does not have
-            var groupsToAdd = privilegedGroupSIDs.Except(privilegedGroupSIDsWithoutOU).ToList();
+            var groupsToAdd = privilegedGroupSIDs.Where((sid, index) => !privilegedGroupSIDsWithoutOU.Contains(requestedSIDs[index])).ToList();
 
             //Get groups that user has but it shouldn't
-            var groupsToRemove = privilegedGroupSIDsWithoutOU.Except(privilegedGroupSIDs).ToList();
+            var groupsToRemove = privilegedGroupSIDsWithoutOU.Except(requestedSIDs).ToList();
             // The domain SID plus "-513" is the well-known Domain Users group. It is kept out of
             // the removal list because it is normally the account's primary group, and it must not
             // be stripped when trimming memberships down to the requested SIDs.
@@ -1599,8 +1608,8 @@ namespace Core.ADService
                             }
 
                             // If not a single group could be removed, disabling is reported as
-                            // failed, even though the account flags were already committed by the
-                            // caller.
+                            // failed for this account, even though the account flags were already
+                            // committed by the caller.
                             if (!hasAuthorizationGroups)
                             {
                                 throw new JitException(ErrorMessages.JitDisabledFailed);
@@ -1674,7 +1683,15 @@ namespace Core.ADService
             // Add the command to the pipeline  
             pipeline.Commands.Add(syncCommand);
             // Execute the pipeline   
-            pipeline.Invoke();
+            try
+            {
+                pipeline.Invoke();
+            }
+            catch
+            {
+                runspace.Dispose();
+                throw;
+            }
 
             if (pipeline.HadErrors)
             {

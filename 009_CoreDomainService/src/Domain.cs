@@ -88,9 +88,9 @@ namespace Core.DomainService
             try
             {
                 string query = "SELECT DomainRole FROM Win32_ComputerSystem";
-                var domainRoleLookup = new ManagementObjectSearcher(query);
-
-                foreach (ManagementObject domainRole in domainRoleLookup.Get())
+                using (var domainRoleLookup = new ManagementObjectSearcher(query))
+                using (var domainRoles = domainRoleLookup.Get())
+                foreach (ManagementObject domainRole in domainRoles)
                 {
                     // Win32_ComputerSystem.DomainRole runs 0 to 5, and only 4 and 5 are the backup
                     // and primary domain controller roles.
@@ -212,10 +212,11 @@ namespace Core.DomainService
         private CurrentDomainPolicy ParseDomainPolicy(SearchResult domain, System.DirectoryServices.ActiveDirectory.Domain currentDomain)
         {
             // Directory intervals are stored as negative 100-nanosecond tick counts, and GetTicks
-            // converts them to positive spans; zero maps to TimeSpan.MaxValue.
+            // converts them to positive spans; zero maps to TimeSpan.MaxValue, or for the minimum
+            // password age to zero, as a change is then allowed at once.
             TimeSpan lockoutDuration = this.GetTicks(domain, "lockoutDuration", new TimeSpan?());
             TimeSpan maxPwdAge = this.GetTicks(domain, "maxPwdAge", new TimeSpan?());
-            TimeSpan minPwdAge = this.GetTicks(domain, "minPwdAge", new TimeSpan?());
+            TimeSpan minPwdAge = this.GetTicks(domain, "minPwdAge", TimeSpan.Zero);
             TimeSpan lockoutObservationWindow = this.GetTicks(domain, "lockoutObservationWindow", new TimeSpan?());
             int lockoutThreshold = this.GetIntValue(domain, "lockoutThreshold");
             int minPwdLength = this.GetIntValue(domain, "minPwdLength");
@@ -243,12 +244,11 @@ namespace Core.DomainService
         private string GetPasswordProperties(SearchResult domain)
         {
             int intValue = this.GetIntValue(domain, "pwdProperties");
-            // Only bit 1 is examined, so any value without the complexity bit is reported as
-            // STORE_CLEARTEXT whatever its other bits hold. Example: 17 gives COMPLEX, 16 and 0
-            // give STORE_CLEARTEXT.
+            // The complexity bit comes first, then the clear-text bit. Example: 17 gives COMPLEX,
+            // 16 gives STORE_CLEARTEXT and 0 gives PasswordPolicyNone.
             return ((Enum.PasswordPolicy)(intValue & 1) == Enum.PasswordPolicy.DOMAIN_PASSWORD_COMPLEX
                      ? Enum.PasswordPolicy.DOMAIN_PASSWORD_COMPLEX
-                     : Enum.PasswordPolicy.DOMAIN_PASSWORD_STORE_CLEARTEXT).ToString();
+                     : (Enum.PasswordPolicy)(intValue & 16)).ToString();
         }
 
         /// <summary>
@@ -276,12 +276,11 @@ namespace Core.DomainService
         /// </summary>
         private TimeSpan GetTicks(SearchResult domain, string value, TimeSpan? defaultValue = null)
         {
-            // The defaultValue argument is never read; a missing attribute throws on index 0
-            // instead.
+            // defaultValue stands for zero when given; a missing attribute throws on index 0.
             long ticks = this.GetAbsValue(domain.Properties[value][0]);
-            // Zero means never or none in these attributes, so it maps to TimeSpan.MaxValue.
-            // Example: -36288000000000 ticks gives 42 days.
-            return ticks > 0 ? TimeSpan.FromTicks(ticks) : TimeSpan.MaxValue;
+            // Zero means never or none in these attributes, so it maps to TimeSpan.MaxValue unless
+            // a default is given. Example: -36288000000000 ticks gives 42 days.
+            return ticks > 0 ? TimeSpan.FromTicks(ticks) : defaultValue ?? TimeSpan.MaxValue;
         }
 
         /// <summary>
@@ -343,8 +342,8 @@ namespace Core.DomainService
 
         public string GetRootDN()
         {
-            // The Domain object returned here is not disposed, unlike in the other members.
-            using (DirectoryEntry directoryEntry = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain().GetDirectoryEntry())
+            using (System.DirectoryServices.ActiveDirectory.Domain currentDomain = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain())
+            using (DirectoryEntry directoryEntry = currentDomain.GetDirectoryEntry())
             {
                 return directoryEntry.Properties["distinguishedname"][0].ToString();
             }
@@ -357,17 +356,25 @@ namespace Core.DomainService
         {
             try
             {
+                string domainName;
+                using (System.DirectoryServices.ActiveDirectory.Domain currentDomain = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain())
+                    domainName = currentDomain.Name;
                 var principalContext = new PrincipalContext(
                     ContextType.Domain,
-                    System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain().Name,
+                    domainName,
                     container,
                     ContextOptions.Negotiate,
                     serviceUser,
                     servicePassword);
 
-                // The caller owns the returned context and must dispose it. Null is returned when
-                // the bound context has no name.
-                return principalContext == null || string.IsNullOrEmpty(principalContext.Name) ? null : principalContext;
+                // The caller owns the returned context and must dispose it. Null is returned, and
+                // the context disposed, when the bound context has no name.
+                if (principalContext == null || string.IsNullOrEmpty(principalContext.Name))
+                {
+                    principalContext?.Dispose();
+                    return null;
+                }
+                return principalContext;
             }
             catch (PrincipalServerDownException)
             {
@@ -385,12 +392,10 @@ namespace Core.DomainService
         {
             try
             {
-                using (var principalContext = GetPrincipalContext(container, serviceUser, servicePassword))
-                {
-                    // The context is disposed when this method returns, so the returned principal
-                    // is detached from the context it was found in.
-                    return UserPrincipal.FindByIdentity(principalContext, IdentityType.SamAccountName, userName);
-                }
+                // The context stays open with the returned principal, which saves and queries
+                // groups through it.
+                var principalContext = GetPrincipalContext(container, serviceUser, servicePassword);
+                return UserPrincipal.FindByIdentity(principalContext, IdentityType.SamAccountName, userName);
             }
             catch (PrincipalOperationException ex)
             {

@@ -182,6 +182,21 @@ namespace Telmevo.Tests
             Assert.Contains("Unable to update account password policies", (string)Fails("UpdatePasswordPolicies", new { minPasswordLength = 12, passwordProperties = "DOMAIN_PASSWORD_NONE", lockoutThreshold = 3, passwordHistoryLength = 5 })["Message"]);
             Assert.Equal(10, (int)Ok("GetPwdPolicies")["Values"]["pwdPolicy"]["MinPasswordLength"]);
             Ok("UpdatePasswordPolicies", new { minPasswordLength = 8, passwordProperties = "DOMAIN_PASSWORD_COMPLEX", lockoutThreshold = 5, passwordHistoryLength = 24 });
+
+            // No minimum age lets a password change at once, and no complexity is not clear-text storage.
+            JToken Domain(JToken m) => m["Domain"]["Objects"].First(o => (string)o["Dn"] == "DC=corp,DC=example,DC=com")["A"];
+            var minPwdAge = Domain(_agent.Model())["minPwdAge"];
+            _agent.EditModel(m => { Domain(m)["minPwdAge"] = new JArray(0L); Domain(m)["pwdProperties"] = new JArray(0); });
+            try
+            {
+                policy = Ok("GetPwdPolicies")["Values"]["pwdPolicy"];
+                Assert.Equal("00:00:00", (string)policy["MinPasswordAge"]);
+                Assert.Equal("PasswordPolicyNone", (string)policy["PasswordProperties"]);
+            }
+            finally
+            {
+                _agent.EditModel(m => { Domain(m)["minPwdAge"] = minPwdAge; Domain(m)["pwdProperties"] = new JArray(1); });
+            }
         }
 
         [Fact]
@@ -228,6 +243,9 @@ namespace Telmevo.Tests
             Ok("EnableJITADAccountMultiGroupSIDs", new { userIds = new[] { _agent.Id("jitthree") }, enabled = false, privilegedGroupSIDs = new string[0] });
             Assert.Equal(2, _agent.Attr("jitthree", "userAccountControl") & 2);
             Assert.Empty(_agent.GroupsOf("jitthree"));
+            Ok("EnableJITADAccountMultiGroupSIDs", new { userIds = new[] { _agent.Id("henry") }, enabled = true, privilegedGroupSIDs = new[] { "S-1-5-32-551" }, expirationInMinutes = 60 });
+            Assert.Equal("CN=Henry Ward," + JitOU, (string)_agent.Account("henry")["Dn"]);
+            Assert.Equal(new[] { "Backup Operators" }, _agent.GroupsOf("henry"));
             Ok("EnableJITADAccountMultiGroupSIDs", new { userIds = new[] { _agent.Id("jitthree") }, enabled = true, privilegedGroupSIDs = new[] { "S-1-5-21-domain-512" }, expirationInMinutes = 120 });
             Assert.Equal(new[] { "Domain Admins" }, _agent.GroupsOf("jitthree"));
 
@@ -281,6 +299,25 @@ namespace Telmevo.Tests
             Assert.Equal(new[] { "alice", "carol" }, Sams(Ok("GetUnsyncedUsers", new { includedIds = new[] { alice, bob, carol }, excludedIds = new[] { bob } })["Values"]));
             Assert.Equal(new[] { "alice", "bob", "carol" }, Sams(Ok("GetUnsyncedUsers", new { ous = new[] { "Corp/Sales/" } })["Values"]));
             Assert.Equal(new[] { "alice", "bob", "carol", "dave" }, Sams(Ok("GetSyncedUsers", new { securityGroups = new[] { "Sales Team", "IT Admins" } })["Values"]));
+            const string opsDn = "CN=Ops (EU),OU=IT,OU=Corp,DC=corp,DC=example,DC=com";
+            _agent.EditModel(m =>
+            {
+                var group = m["Domain"]["Objects"].First(o => (string)o["A"]["sAMAccountName"]?[0] == "IT Admins").DeepClone();
+                group["Dn"] = opsDn;
+                foreach (var name in new[] { "cn", "name", "sAMAccountName" })
+                    group["A"][name] = new JArray("Ops (EU)");
+                group["A"]["objectGUID"] = new JArray(Convert.ToBase64String(Guid.NewGuid().ToByteArray()));
+                group["A"]["member"] = new JArray((string)_agent.Account("dave")["Dn"]);
+                ((JArray)m["Domain"]["Objects"]).Add(group);
+            });
+            try
+            {
+                Assert.Equal(new[] { "dave" }, Sams(Ok("GetSyncedUsers", new { securityGroups = new[] { "Ops (EU)" } })["Values"]));
+            }
+            finally
+            {
+                _agent.EditModel(m => m["Domain"]["Objects"].First(o => (string)o["Dn"] == opsDn).Remove());
+            }
 
             var ouFile = Path.Combine(Core.Constants.Constants.AppDataSystemProfile, "OrganizationalUnits.txt");
             var groupFile = Path.Combine(Core.Constants.Constants.AppDataSystemProfile, "SecurityGroups.txt");
@@ -311,6 +348,17 @@ namespace Telmevo.Tests
             Assert.DoesNotContain(Ok("GetOrgUnits")["Values"], u => ((string)u["OriginalName"]).Contains("Just In Time"));
             Assert.Empty(Ok("GetUnsyncedUsers", new { ous = new[] { "Just In Time Accounts/" } })["Values"]);
             Assert.Contains("jitunit", Sams(Ok("GetSyncedUsers", new { filterText = "jitunit" })["Values"]));
+            var ouFile = Path.Combine(Core.Constants.Constants.AppDataSystemProfile, "OrganizationalUnits.txt");
+            try
+            {
+                // An OU file that leaves out the unit does not hide it from the next creation.
+                File.WriteAllText(ouFile, "Corp/Sales\n");
+                Ok("CreateJITAccount", new { username = "jitunit2", password = "Qx7!mLp2wT", displayName = "Unit Temp 2", privilegedGroup = "Backup Operators", expirationInMinutes = 60 });
+            }
+            finally
+            {
+                File.Delete(ouFile);
+            }
 
             var objects = _agent.Model()["Domain"]["Objects"];
             bool Denies(string dn, ActiveDirectoryRights rights)

@@ -60,6 +60,7 @@ namespace TelmeVo.Agent.Updater
                         if (!await CheckSumVerifying(installerFilePath))
                         {
                             _eventLogger.Log("The checksum is not matching", EventLogEntryType.Error, 5001);
+                            File.Delete(installerFilePath);
                             throw new CheckSumException("The checksum is not matching");
                         }
 
@@ -168,6 +169,7 @@ namespace TelmeVo.Agent.Updater
 
             _eventLogger.Log(message, eventLogType, 5002);
 
+            installProcess.Dispose();
             File.Delete(setupFile);
         }
 

@@ -477,13 +477,12 @@ namespace Core.ADService.Utils
 
             // Takes the value of the first "OU=" found at index 1 or later. For
             // "CN=Ann,OU=Sales,DC=x" this gives "Sales". If there is no OU, IndexOf returns -1,
-            // startIndex becomes 2 and the substring is meaningless or throws. A Substring result
-            // is never null.
+            // startIndex becomes 2 and no unit is read, so the user is not converted.
             int startIndex = (usr.DistinguishedName.IndexOf("OU=", 1)) + 3;
 
-            int endIndex = usr.DistinguishedName.IndexOf(",", startIndex);
+            int endIndex = startIndex < 3 ? -1 : usr.DistinguishedName.IndexOf(",", startIndex);
 
-            string organizationalUnit =  usr.DistinguishedName.Substring(startIndex, endIndex - startIndex);
+            string organizationalUnit = endIndex < 0 ? null : usr.DistinguishedName.Substring(startIndex, endIndex - startIndex);
 
             if (organizationalUnit == null)
             {
@@ -538,9 +537,10 @@ namespace Core.ADService.Utils
 
         public string GetCurrentDomainPath()
         {
-            // This DirectoryEntry is not disposed, unlike the one in GetCurrentDomainContext.
-            DirectoryEntry dirEntry = new DirectoryEntry("LDAP://RootDSE");
-            return "LDAP://" + dirEntry.Properties["defaultNamingContext"][0].ToString();
+            using (DirectoryEntry dirEntry = new DirectoryEntry("LDAP://RootDSE"))
+            {
+                return "LDAP://" + dirEntry.Properties["defaultNamingContext"][0].ToString();
+            }
         }
 
         public string GetCurrentDomainContext()
@@ -638,8 +638,8 @@ namespace Core.ADService.Utils
             StringBuilder builder = new StringBuilder();
             foreach (var securityGroup in securityGroups)
             {
-                // Group paths are inserted without escaping.
-                builder.Append($"(memberOf={securityGroup})");
+                // Group paths are escaped, so a DN holding filter characters stays one value.
+                builder.Append($"(memberOf={EscapeLdapFilterValue(securityGroup)})");
             }
 
             return builder.ToString();

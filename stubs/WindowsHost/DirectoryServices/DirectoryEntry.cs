@@ -62,6 +62,20 @@ namespace System.DirectoryServices
 
         internal AdsPath Parsed => parsed ?? (parsed = AdsPath.Parse(path));
 
+        /// <summary>Whether the path binds to an object.</summary>
+        public static bool Exists(string path)
+        {
+            try
+            {
+                new DirectoryEntry(path).Bind();
+                return true;
+            }
+            catch (DirectoryServicesCOMException)
+            {
+                return false;
+            }
+        }
+
         internal Exception Err(HostError e) =>
             e.HResult == unchecked((int)0x80070005) ? new UnauthorizedAccessException(e.Message)
             : Parsed.WinNT ? new COMException(e.Message, e.HResult) : (Exception)new DirectoryServicesCOMException(e);

@@ -2,11 +2,12 @@ namespace Core.BaseException.Exceptions
 {
     public class ConfigurationDownloadException : TelmevoBaseException
     {
-        public ConfigurationDownloadException(string message) : base(message) { }
-
         /// <summary>
-        /// base.Message yields the generic agent text from GetMessage, after this prefix.
+        /// Kept here because the base Message reads only GetMessage, not Exception's own message.
         /// </summary>
-        public override string Message => $"Error while running an operation on Active Directory. {base.Message}";
+        public readonly string Msg;
+        public ConfigurationDownloadException(string message) : base(message) { Msg = message; }
+
+        public override string Message => $"Error while running an operation on Active Directory. {Msg}";
     }
 }
