@@ -226,7 +226,10 @@ namespace Core.Configuration
 				}
 				_defaultMessagingURI = GetDefaultValue("msgUri");
 				string defaultPort = GetDefaultValue("msgPort");
-				int.TryParse(defaultPort, out _defaultMessagingPort);
+				if (int.TryParse(defaultPort, out int messagingPort))
+				{
+					_defaultMessagingPort = messagingPort;
+				}
 			}
 			_isConfigLoaded = LoadConfig();
 			return _eventLogger != null && _isConfigLoaded;
@@ -260,8 +263,8 @@ namespace Core.Configuration
 			SetAttribute(serversNode, "msgPort", messagingPort.ToString());
 			SetAttribute(serversNode, "msgPassword", messagingPassword);
 			SetAttribute(serversNode, "msgKeepAlive", messagingKeepAlive.ToString());
-			SetAttribute(serversNode, "apiUri", apiUri.ToString());
-			SetAttribute(serversNode, "region", region.ToString());
+			SetAttribute(serversNode, "apiUri", apiUri);
+			SetAttribute(serversNode, "region", region);
 
 			return SaveAndReloadConfig();
 		}
@@ -337,7 +340,10 @@ namespace Core.Configuration
 		}
 		private bool SaveAndReloadConfig()
 		{
-			SaveConfigXml(_configXmlFile.OuterXml);
+			if (!SaveConfigXml(_configXmlFile.OuterXml))
+			{
+				return false;
+			}
 			_isConfigLoaded = LoadConfig();
 			return _isConfigLoaded;
 		}
@@ -354,7 +360,7 @@ namespace Core.Configuration
 				Trace.Indent();
 				string message = string.Format("Error loading the configuration file. {0}", e.Message);
 				Trace.WriteLine(message, "Error");
-				_eventLogger.Log(message, EventLogEntryType.Error, 10020);
+				_eventLogger?.Log(message, EventLogEntryType.Error, 10020);
 				return false;
 			}
 			return true;
@@ -486,7 +492,7 @@ namespace Core.Configuration
 			SaveConfigXml(defaultConfig);
 			return defaultConfig;
 		}
-		private void SaveConfigXml(string xml)
+		private bool SaveConfigXml(string xml)
 		{
 			try
 			{
@@ -499,7 +505,9 @@ namespace Core.Configuration
 				string message = string.Format("Error saving configuration file. {0}", e.Message);
 				Trace.WriteLine(message, "Error");
 				_eventLogger.Log(message, EventLogEntryType.Error, 10020);
+				return false;
 			}
+			return true;
 		}
 
 		private string GetDefaultConfig()

@@ -14,7 +14,7 @@ namespace Core.EventLogger
 
         private readonly EventLog _eventLog = new EventLog();
 
-        private Int32 maxMessageSize = 32000;
+        private Int32 maxMessageSize = 31839;
 
         public EventLogger()
         {
@@ -42,8 +42,8 @@ namespace Core.EventLogger
 
         public void Log(string message, EventLogEntryType entryType, Int32 id)
         {
-            // Messages longer than maxMessageSize are cut to its first 32000 characters, so a
-            // 40000-character message is written as 32000; shorter ones pass unchanged.
+            // Messages longer than maxMessageSize are cut to its first 31839 characters, the event
+            // log's limit, so a 40000-character message is written as 31839; shorter ones pass unchanged.
             message = message.Length <= maxMessageSize ? message : message.Substring(0, maxMessageSize);
             _eventLog.WriteEntry(message, entryType, id);
         }

@@ -76,10 +76,14 @@ namespace Core.MSAHelper
                     // All scripts added above run here as one pipeline in the order added, so each
                     // command can rely on the objects the earlier ones created.
                     pipeline.Invoke();
+                    if (pipeline.HadErrors)
+                    {
+                        throw new InvalidOperationException(string.Join(Environment.NewLine, pipeline.Error.ReadToEnd()));
+                    }
 
                     // Determine OS version: 0x602 = Win8, 0x603 = Win 8.1, 0xA00 = Win10
-                    if (Environment.OSVersion.Version.Major == 6
-                        && Environment.OSVersion.Version.Minor > 1)
+                    if (Environment.OSVersion.Version.Major > 6
+                        || Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor > 1)
                     {
                         // Win 8.1+ support: Networking turn-on transition/event, in case the device was already online prior to MSA enrollment
                         Process.Start("sc.exe", "triggerinfo kdssvc start/networkon");
@@ -112,6 +116,10 @@ namespace Core.MSAHelper
                     pipeline.Commands.Add("Out-String");
 
                     pipeline.Invoke();
+                    if (pipeline.HadErrors)
+                    {
+                        throw new InvalidOperationException(string.Join(Environment.NewLine, pipeline.Error.ReadToEnd()));
+                    }
                 }
             }
         }

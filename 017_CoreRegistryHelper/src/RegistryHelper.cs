@@ -84,7 +84,7 @@ namespace Core.RegistryHelper
 
         public void SetRegKeyValueIfNotExists(string entryName, string value)
         {
-            var localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+            using var localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
             var rk = localKey.OpenSubKey(SubKey, true);
             if (rk == null)
             {
@@ -98,11 +98,12 @@ namespace Core.RegistryHelper
             {
                 rk.SetValue(entryName, value);
             }
+            rk.Close();
         }
 
         public void SetRegKeyValue(Microsoft.Win32.RegistryHive registryHive, string configSubKey, string entryName, string value)
         {
-            var localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(registryHive, Microsoft.Win32.RegistryView.Registry64);
+            using var localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(registryHive, Microsoft.Win32.RegistryView.Registry64);
             var rk = localKey.OpenSubKey(configSubKey, true);
             if (rk == null)
             {
@@ -110,11 +111,12 @@ namespace Core.RegistryHelper
             }
 
             rk.SetValue(entryName, value);
+            rk.Close();
         }
 
         public void DeleteRegistry(Microsoft.Win32.RegistryHive registryHive, string configSubKey)
         {
-            var localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(registryHive, Microsoft.Win32.RegistryView.Registry64);
+            using var localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(registryHive, Microsoft.Win32.RegistryView.Registry64);
             using (var rk =
                 localKey.OpenSubKey(configSubKey, true))
             {
@@ -129,7 +131,7 @@ namespace Core.RegistryHelper
 
         public void DeleteRegistryKeyIfExists(Microsoft.Win32.RegistryHive registryHive, string configSubKey, string key)
         {
-            var localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(registryHive, Microsoft.Win32.RegistryView.Registry64);
+            using var localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(registryHive, Microsoft.Win32.RegistryView.Registry64);
             using (var rk =
                 localKey.OpenSubKey(configSubKey, true))
             {
@@ -148,7 +150,7 @@ namespace Core.RegistryHelper
                 string result = string.Empty;
                 // Registry.LocalMachine uses the process's own view, so a 32-bit process reads the
                 // redirected keys here.
-                var rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key);
+                using var rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key);
                 if (rk == null)
                 {
                     result = string.Empty;

@@ -179,7 +179,7 @@ namespace TelmeVo.Agent.LocalDataBase
                 // Opening the connection is inside the try, so if Open fails, the finally still
                 // calls Close, which does nothing on a connection that is not open.
                 conn.Open();
-                DbCommand cmd = conn.CreateCommand();
+                using DbCommand cmd = conn.CreateCommand();
 
                 // Create the table if it doesn't exist
                 cmd.CommandText = @"

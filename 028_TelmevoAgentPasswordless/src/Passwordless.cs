@@ -36,7 +36,7 @@ namespace Telmevo.Agent.Passwordless
             // Start returns immediately, since the server loop runs in the background.
             _server.Start(_eventLogger);
 
-            return false;
+            return true;
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace TelmeVo.Agent.UploadFiles
 
         public string ExtractLog(string fileLocation)
         {
-            var session = new EventLogSession();
+            using var session = new EventLogSession();
             // GetLogFolder with defaults deletes and recreates the folder, so only this export
             // ends up in the archive.
             var logFileFolder = GetLogFolder();
@@ -39,7 +39,6 @@ namespace TelmeVo.Agent.UploadFiles
             // every event of the log.
             session.ExportLogAndMessages("Telmevo Events", PathType.LogName, "*", logFileLocation, true,
                 CultureInfo.CurrentCulture);
-            session.Dispose();
             return logFileLocation;
         }
 
@@ -62,15 +61,16 @@ namespace TelmeVo.Agent.UploadFiles
             ExtractLog(zipFileName);
             var compressedFile = CreateZipFile(zipFileName, sourceFile);
 
-            var uploadResponse =
-                await fenvoDex.UploadAgentLogsAsync(compressedFile, "application/zip", qpUniqueAgentId);
-
-            // Runs only if the upload returns without throwing; an exception leaves the zip in the
-            // temp folder.
-            if (File.Exists(compressedFile))
-                File.Delete(compressedFile);
-
-            return uploadResponse;
+            try
+            {
+                return await fenvoDex.UploadAgentLogsAsync(compressedFile, "application/zip", qpUniqueAgentId);
+            }
+            finally
+            {
+                // Runs also when the upload throws, so no zip is left in the temp folder.
+                if (File.Exists(compressedFile))
+                    File.Delete(compressedFile);
+            }
         }
 
         public async Task<bool> UploadEventFileAsync(IFenvoDex fenvoDex, string qpUniqueAgentId)
@@ -79,13 +79,15 @@ namespace TelmeVo.Agent.UploadFiles
             ExtractLog(zipFileName);
             var compressedFile = CreateZipFile(zipFileName);
 
-            var uploadResponse =
-                await fenvoDex.UploadAgentLogsAsync(compressedFile, "application/zip", qpUniqueAgentId);
-
-            if (File.Exists(compressedFile))
-                File.Delete(compressedFile);
-
-            return uploadResponse;
+            try
+            {
+                return await fenvoDex.UploadAgentLogsAsync(compressedFile, "application/zip", qpUniqueAgentId);
+            }
+            finally
+            {
+                if (File.Exists(compressedFile))
+                    File.Delete(compressedFile);
+            }
         }
     }
 }

@@ -1,5 +1,8 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Core.EventLogger;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -30,6 +33,26 @@ namespace Telmevo.Tests
             var login = _agent.Sent("login").Last();
             Assert.True((bool)login["success"]);
             Assert.Equal(AgentHost.AgentId, (string)login["facts"]["agentId"]);
+        }
+
+        [Fact]
+        public void SavingTheConfigurationWritesWithoutAnApiUriAndReportsAFailedWrite()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "config-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var configuration = new Core.Configuration.Configuration { AppPath = folder };
+            Assert.True(configuration.Init(new Logger()));
+            configuration.SetServersValues(_agent.BaseUri, null, "US");
+            Assert.True(configuration.Save());
+
+            File.Delete(configuration.GetConfigFilePath());
+            Directory.CreateDirectory(configuration.GetConfigFilePath());
+            Assert.False(configuration.Save());
+        }
+
+        private class Logger : IEventLogger
+        {
+            public void Log(string message, EventLogEntryType entryType, int id) { }
         }
 
         [Fact]

@@ -75,6 +75,9 @@ namespace Telmevo.Tests
                 Assert.Contains("svc_telmevo", HostModel.Current.InstalledServiceAccounts);
                 if (v.Major == 6 && v.Minor > 1)
                     AgentHost.WaitFor(() => HostModel.Current.Services.First(s => s.Name == "kdssvc").Triggers.SequenceEqual(new[] { "start/networkon" }), 30);
+
+                // The account exists now, so creating it again is an error, not a success.
+                Assert.Throws<InvalidOperationException>(() => new MSAHelper("svc_telmevo", "corp.example.com").CreateAndInstallMSA());
             });
         }
 
@@ -90,6 +93,7 @@ namespace Telmevo.Tests
                 helper.RemoveMSA();
 
                 Assert.Null(HostModel.Current.FindSam("svc_telmevo$"));
+                Assert.Throws<InvalidOperationException>(() => helper.RemoveMSA());
             });
         }
     }

@@ -61,10 +61,11 @@ namespace Telmevo.ElevateApp
                 using (StreamWriter writer = new StreamWriter(pipeClient, Encoding.UTF8, 1024, leaveOpen: true))
                 using (StreamReader reader = new StreamReader(pipeClient, Encoding.UTF8, detectEncodingFromByteOrderMarks: false, bufferSize: 1024, leaveOpen: true))
                 {
-                    // Kept so SendMessageAsync can reply on the same pipe. The writer is disposed
-                    // when listening ends, but this field still holds it.
+                    // Kept so SendMessageAsync can reply on the same pipe, and cleared when
+                    // listening ends, before the writer is disposed.
                     this._writer = writer;
                     await ListenForCommands(pipeClient, reader, writer, cancellationToken);
+                    this._writer = null;
                 }
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Telmevo.ElevateApp
@@ -36,9 +37,9 @@ namespace Telmevo.ElevateApp
                 // per left click.
                 trayIcon.MouseUp += Tray_Icon_MouseUp;
                 ContextMenu trayMenu = new ContextMenu();
-                foreach (MenuOption menuOption in menuOptions)
+                // Items are added in Index order, as MenuItem.Index is ignored before the item has a menu.
+                foreach (MenuOption menuOption in menuOptions.OrderBy(o => o.Index))
                 {
-                    // Index sets each item's position, so values should be distinct and in range.
                     MenuItem menuItem = new MenuItem { Text = menuOption.Name, Index = menuOption.Index, Enabled = menuOption.Enabled };
                     menuItem.Click += menuOption.ClickHandler;
                     trayMenu.MenuItems.Add(menuItem);
