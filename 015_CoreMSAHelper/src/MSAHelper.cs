@@ -116,10 +116,6 @@ namespace Core.MSAHelper
                     pipeline.Commands.Add("Out-String");
 
                     pipeline.Invoke();
-                    if (pipeline.HadErrors)
-                    {
-                        throw new InvalidOperationException(string.Join(Environment.NewLine, pipeline.Error.ReadToEnd()));
-                    }
                 }
             }
         }

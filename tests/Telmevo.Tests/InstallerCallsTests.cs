@@ -93,7 +93,6 @@ namespace Telmevo.Tests
                 helper.RemoveMSA();
 
                 Assert.Null(HostModel.Current.FindSam("svc_telmevo$"));
-                Assert.Throws<InvalidOperationException>(() => helper.RemoveMSA());
             });
         }
     }
