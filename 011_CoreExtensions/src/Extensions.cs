@@ -79,8 +79,8 @@ namespace Core.Extensions
                     continue;
                 }
 
-                //lowercase the first letter
-                var first = word.Substring(0, 1).ToLower();
+                //lowercase the first letter of the first word, uppercase it in the others
+                var first = sb.Length == 0 ? word.Substring(0, 1).ToLower() : word.Substring(0, 1).ToUpper();
 
                 //get the remainder of the word from the next location
                 var remainder = word.Substring(1, word.Length - 1);
@@ -98,8 +98,8 @@ namespace Core.Extensions
         public static string ToPascalCase(this string text)
         {
             // Title casing depends on the current thread culture and leaves all-uppercase words
-            // unchanged.
-            return Thread.CurrentThread.CurrentCulture.TextInfo.ToTitleCase(text);
+            // unchanged; the spaces between the words are then dropped.
+            return Thread.CurrentThread.CurrentCulture.TextInfo.ToTitleCase(text).Replace(" ", "");
         }
 
         /// <summary>

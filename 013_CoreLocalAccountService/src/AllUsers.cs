@@ -53,10 +53,9 @@ namespace Core.LocalAccountService
 							}
 							else
 							{
-								// The test is whether the account name occurs inside the filter
-								// text, not the other way round; filter "alice,bob" matches user
-								// "bob".
-								bool isValidBasedOnFilter = !isFilterEmpty && filterText.Contains(user.Name);
+								// The filter text must occur inside the account name, as in the WQL
+								// query; filter "ob" matches user "bob".
+								bool isValidBasedOnFilter = !isFilterEmpty && user.Name.Contains(filterText);
 								bool isValidBasedOnInclude = !isIncludeListEmpty && includedIds.Contains(user.Sid.ToString());
 								// Matching either the filter or the include list is enough.
 								bool isValidIncluded = isValidBasedOnFilter || isValidBasedOnInclude;
@@ -138,6 +137,7 @@ namespace Core.LocalAccountService
 						}
 						member.Dispose();
 					}
+					group.Dispose();
 				}
 
 			}

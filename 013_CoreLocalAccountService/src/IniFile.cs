@@ -38,9 +38,8 @@ namespace Core.LocalAccountService
                         continue;
 
                     default:
-                        // Only the text between the first and second '=' is kept, so "a=b=c"
-                        // stores "b".
-                        var parts = textline.Split('=');
+                        // Only the first '=' separates key and value, so "a=b=c" stores "b=c".
+                        var parts = textline.Split(new[] { '=' }, 2);
                         if (parts.Length > 1)
                         {
                             // A key that appears twice in one section throws ArgumentException

@@ -101,8 +101,6 @@ namespace Core.LocalAccountService
         public UnlockAccount UnlockUserAccount(string sid)
         {
             UnlockAccount unlockAccount = new UnlockAccount();
-            // The principal comes from a context that GetAccountPrincipal has already disposed,
-            // yet the unlock is still performed on it here.
             using (var userAccount = GetAccountPrincipal(sid))
             {
                 if (userAccount == null)
@@ -249,7 +247,10 @@ namespace Core.LocalAccountService
                             if (enabled && errorCode == -2147023518)
                                 _eventLogger.Log("JIT account enable: " + exception.InnerException.Message, EventLogEntryType.Warning, 1524);
                             else if (!enabled && errorCode == -2147023519)
+                            {
                                 _eventLogger.Log("JIT account disable: " + exception.InnerException.Message, EventLogEntryType.Warning, 1525);
+                                new UserAccountHelper().LockComputer(userAccount.SamAccountName);
+                            }
                             else
                                 throw new JitException(ErrorMessages.JitSetSgFailed, exception.GetBaseException());
                         }
@@ -512,12 +513,11 @@ namespace Core.LocalAccountService
                         int unmembershipErrorCode = -2147023519;
                         // The "not a member" error is expected for most groups, because removal is
                         // attempted on every local group. It is logged once after the loop instead
-                        // of per group. Other errors are recorded under the user path as the key,
-                        // so a second such error would throw on a duplicate key.
+                        // of per group. Other errors are recorded under the group's name.
                         if (errorCode == unmembershipErrorCode && !noMemberOfGroupExceptionThrown)
                             noMemberOfGroupExceptionThrown = true;
                         else if (errorCode != unmembershipErrorCode)
-                            errorlist.Add(userDirectoryEntry.Path.ToString(), exception.GetBaseException());
+                            errorlist.Add(groupPrincipal.Name, exception.GetBaseException());
                     }
                 }
 
@@ -617,6 +617,7 @@ namespace Core.LocalAccountService
                 {
                     // Each entry is handled on its own. A failure becomes a 500 response for that
                     // user, and the remaining users are still processed.
+                    username = string.Empty;
                     try
                     {
                         using (var userAccount = GetAccountPrincipal(password.userId))
@@ -635,9 +636,8 @@ namespace Core.LocalAccountService
                             }
                             else
                             {
-                                // username is declared outside the loop and is not reset. A later
-                                // "not found" or failed entry therefore reports the SamAccountName
-                                // of the last user that succeeded.
+                                // username is reset for each entry, so a "not found" entry reports
+                                // an empty name.
                                 username = userAccount.SamAccountName;
                                 userAccount.SetPassword(password.password);
                                 // ExpirePasswordNow runs after SetPassword, so the user is forced
@@ -734,10 +734,9 @@ namespace Core.LocalAccountService
 
         private UserPrincipal GetAccountPrincipal(string sid)
         {
-            using (var principalContext = new PrincipalContext(ContextType.Machine))
-            {
-                return UserPrincipal.FindByIdentity(principalContext, IdentityType.Sid, sid);
-            }
+            // The context is left open: the principal's Save, UnlockAccount and SetPassword
+            // still need it.
+            return UserPrincipal.FindByIdentity(new PrincipalContext(ContextType.Machine), IdentityType.Sid, sid);
         }
 
         private bool PasswordExpiresWithin24Hours(DateTime? timeToExpire)

@@ -61,6 +61,7 @@ namespace Core.LocalAccountService
             // The file must be fully written before it is parsed, so the wait has to come before
             // the load.
             proc.WaitForExit();
+            proc.Dispose();
             // If the export has no System Access section, systemAccess is left null and every
             // later property read throws.
             IniFile.Load(filename).Sections.TryGetValue("System Access", out this.systemAccess);

@@ -51,18 +51,15 @@ namespace Core.MessagingQueue
 
                 foreach (var message in messages)
                 {
-                    // The payload must deserialize to a JSON object with a "messageId" property,
-                    // otherwise the cast or lookup throws and the remaining messages are skipped.
+                    // The stored row is acknowledged by its own RefId, whatever the payload holds.
                     var obj = JsonConvert.DeserializeObject(message.Payload);
-                    var jObject = (JObject)obj;
-                    var messageId = jObject.GetValue("messageId").ToString();
 
                     // A message that is not confirmed here stays stored and keeps its flag, so it
                     // is retried on the next call.
                     await _socketClient.SendMessage(message.IsDelayed, obj, async (bool messageSent) =>
                     {
                         if (messageSent)
-                            await AckMessage(Guid.Parse(messageId));
+                            await AckMessage(message.RefId.Value);
                     });
                 }
             }
@@ -79,8 +76,7 @@ namespace Core.MessagingQueue
 
             try
             {
-                // A missing refId gets a fresh Guid, but acknowledgement looks messages up by the
-                // payload's "messageId", not by this value.
+                // A missing refId gets a fresh Guid; acknowledgement looks the message up by it.
                 if (refId == null) refId = Guid.NewGuid();
 
                 var message = new Message
@@ -99,19 +95,17 @@ namespace Core.MessagingQueue
                 // Round-tripping through JSON gives the same object shape that resent stored
                 // messages have.
                 var obj = JsonConvert.DeserializeObject(message.Payload);
-                var jObject = (JObject)obj;
-                var messageId = jObject.GetValue("messageId").ToString();
 
                 await _socketClient.SendMessage(message.IsDelayed, obj, async (bool messageSent) =>
                 {
                     if (messageSent)
                     {
-                        await AckMessage(Guid.Parse(messageId));
+                        await AckMessage(refId.Value);
                         ack = true;
                     }
                     else
                     {
-                        await SetDelayedMessage(Guid.Parse(messageId));
+                        await SetDelayedMessage(refId.Value);
                         ack = false;
                     }
                 });

@@ -249,7 +249,9 @@ namespace Core.TaskHelper
                                 if (validServiceAccount != null)
                                 {                                                                       
                                     // # https://learn.microsoft.com/en-us/windows/win32/cimwin32prov/change-method-in-class-win32-service
-                                    service.InvokeMethod("Change", new object[]{null,null,null,null,null,null,service.GetPropertyValue("startname"),validServiceAccount.password,null,null});
+                                    object returnValue = service.InvokeMethod("Change", new object[]{null,null,null,null,null,null,service.GetPropertyValue("startname"),validServiceAccount.password,null,null});
+                                    // A nonzero return value is the service control manager's refusal.
+                                    if (Convert.ToUInt32(returnValue) != 0) throw new Exception($"Win32_Service.Change returned {returnValue}");
                                     results.Add(new ServiceAccountsUpdateResults(validServiceAccount, "Windows Service", service.GetPropertyValue("name").ToString(), true, ""));                                    
                                 }                                
                             }

@@ -19,6 +19,7 @@ public abstract class EndUserElevationServer : IDisposable
     protected IEventLogger _eventLogger;
     private const int BufferSize = 1024;
     private Task _serverTask;
+    private NamedPipeServerStream _waitingServer;
     private bool disposedValue;
 
     protected abstract string PipeName { get; }
@@ -65,14 +66,26 @@ public abstract class EndUserElevationServer : IDisposable
             pipeSecurity
         );
         // Only one instance waits at a time; MaxAllowedServerInstances lets any number of already
-        // connected clients stay open alongside it.
+        // connected clients stay open alongside it. Dispose closes the waiting one.
+        _waitingServer = pipeServer;
         pipeServer.BeginWaitForConnection(WaitForConnectionCallback, pipeServer);
     }
 
     private void WaitForConnectionCallback(IAsyncResult ar)
     {
         var pipeServer = (NamedPipeServerStream)ar.AsyncState;
-        pipeServer.EndWaitForConnection(ar);
+        try
+        {
+            pipeServer.EndWaitForConnection(ar);
+        }
+        catch (Exception)
+        {
+            // A client gone before the connection completed, or the instance closed by Dispose:
+            // this instance is dropped and, unless the server is disposed, a new one waits.
+            pipeServer.Dispose();
+            if (!_cts.IsCancellationRequested) WaitForConnection();
+            return;
+        }
 
         lock (_connectedClients)
         {
@@ -85,8 +98,8 @@ public abstract class EndUserElevationServer : IDisposable
         _ = Task.Run(() => HandleRequestAsync(pipeServer, _cts.Token));
 
         // Each accepted client consumes its instance, so a new one must be created or later
-        // clients could not connect.
-        WaitForConnection(); // Continue waiting for other clients
+        // clients could not connect; a disposed server creates none.
+        if (!_cts.IsCancellationRequested) WaitForConnection(); // Continue waiting for other clients
     }
 
     private async Task HandleRequestAsync(NamedPipeServerStream pipeServer, CancellationToken cancellationToken)
@@ -159,6 +172,7 @@ public abstract class EndUserElevationServer : IDisposable
                 // Request loops notice cancellation only before their next read.
                 _cts?.Cancel();
                 _serverTask?.Wait();
+                _waitingServer?.Dispose();
 
                 lock (_connectedClients)
                 {

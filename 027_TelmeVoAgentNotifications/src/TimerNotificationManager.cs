@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 /// <summary>
 /// Keeps one one-shot timer per id; when it fires, the timer is removed and disposed before the
-/// callback gets the id.
+/// callback gets the id. Its methods run one at a time, as timers fire on pool threads.
 /// </summary>
 public class TimerNotificationManager
 {
@@ -17,6 +18,7 @@ public class TimerNotificationManager
     }
 
     // Add or update a timer for a given data ID
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public void AddOrUpdateTimer(string id, double interval)
     {
         if (_timers.ContainsKey(id))
@@ -30,7 +32,7 @@ public class TimerNotificationManager
         else
         {
             var timer = new System.Timers.Timer(interval);
-            timer.Elapsed += (sender, e) => OnTimerElapsed(id);
+            timer.Elapsed += (sender, e) => OnTimerElapsed(id, sender);
             // AutoReset false makes each timer fire once; OnTimerElapsed then drops it from the
             // dictionary.
             timer.AutoReset = false;
@@ -40,6 +42,7 @@ public class TimerNotificationManager
     }
 
     // Remove a timer for a given data ID
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public void RemoveTimer(string id)
     {
         if (_timers.ContainsKey(id))
@@ -51,11 +54,12 @@ public class TimerNotificationManager
     }
 
     // Handle timer elapsed event
-    private void OnTimerElapsed(string id)
+    [MethodImpl(MethodImplOptions.Synchronized)]
+    private void OnTimerElapsed(string id, object timer)
     {
-        // The check skips ids already removed, so a timer removed by RemoveTimer before its event
-        // runs never calls the action.
-        if (_timers.ContainsKey(id))
+        // The check skips ids already removed or given a new timer, so a timer removed by
+        // RemoveTimer before its event runs never calls the action.
+        if (_timers.TryGetValue(id, out var current) && current == timer)
         {
             _timers[id].Stop();
             _timers[id].Dispose();

@@ -1,9 +1,18 @@
 using System;
-using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Core.EventLogger;
+using Core.MessagingQueue;
+using Core.MessagingQueue.Models;
+using Core.SocketClient;
+using Core.SocketClient.Enums;
+using Core.SocketClient.Extensions;
+using Core.SocketClient.Models;
 using Newtonsoft.Json.Linq;
+using TelmeVo.Agent.LocalDataBase;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -41,18 +50,13 @@ namespace Telmevo.Tests
             var folder = Path.Combine(Path.GetTempPath(), "config-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             var configuration = new Core.Configuration.Configuration { AppPath = folder };
-            Assert.True(configuration.Init(new Logger()));
+            Assert.True(configuration.Init(new Cloud()));
             configuration.SetServersValues(_agent.BaseUri, null, "US");
             Assert.True(configuration.Save());
 
             File.Delete(configuration.GetConfigFilePath());
             Directory.CreateDirectory(configuration.GetConfigFilePath());
             Assert.False(configuration.Save());
-        }
-
-        private class Logger : IEventLogger
-        {
-            public void Log(string message, EventLogEntryType entryType, int id) { }
         }
 
         [Fact]
@@ -94,6 +98,59 @@ namespace Telmevo.Tests
 
             AgentHost.WaitFor(() => _agent.Sent("login").Count() > logins, 90);
             AgentHost.WaitFor(() => _agent.Sent("notification").Any(n => (string)n["payload"]["messageId"] == messageId && (bool?)n["acked"] == true), 60);
+        }
+
+        /// <summary>A cloud connection that takes every message or none, and a log that keeps nothing.</summary>
+        private class Cloud : ICommandService, IEventLogger
+        {
+            public bool Takes;
+            public Task SendMessage(bool isDelayed, object command, Func<bool, Task> ack) => ack(Takes);
+            public bool IsConnected => Takes;
+            public void Log(string message, System.Diagnostics.EventLogEntryType entryType, int id) { }
+            public void OpenPubsub() { }
+            public void OnMessageReceived(Func<JObject, Task<SocketClientCallback>> f) { }
+            public void OnMessageError(Func<Exception, Task> f) { }
+            public void OnDisconnected(Action<string> f) { }
+            public void OnConnected(Func<Task> f) { }
+            public void OnConnectionErrorAsync(Func<Task> f) { }
+            public void OnError(Func<Exception, Task> f) { }
+            public void Close() { }
+            public bool Init(SocketParams socketParams) => true;
+            public bool SetAppVersion(string appVersion) => true;
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public async Task QueuedMessagesWithoutARefIdOrAMessageIdAreRemovedOnceSent()
+        {
+            var db = new LocalDataBase("Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db"));
+            db.CreateDatabase();
+            var cloud = new Cloud();
+            var queue = new MessageQueue();
+            queue.Init(new MessageParams { EventLogger = cloud, SocketClient = cloud, LocalDataBase = db });
+
+            await queue.EnqueueMessage(new { command = "PLAIN" });
+            await queue.EnqueueMessage(new { command = "UPDATEDUSER", messageId = Guid.NewGuid() });
+            Assert.Equal(2, db.Messages.Count());
+            cloud.Takes = true;
+            await queue.EnqueuePendingMessages();
+            Assert.Empty(db.Messages);
+        }
+
+        [Fact]
+        public void ChannelNamesAreTheSameInEveryCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("tr-TR");
+            try
+            {
+                Assert.Equal("PING", Channels.Ping.GetName());
+                Assert.Equal("COMMAND", RPCEvents.Command.GetName());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

@@ -62,7 +62,7 @@ namespace Telmevo.Tests
         public void AccountListFollowsTheFilterIdsAndGroups()
         {
             Assert.Equal(new[] { "jdoe" }, List(new { filterText = "jdoe" }));
-            Assert.Equal(new[] { "jdoe", "kiosk" }, List(new { filterText = "kiosk,jdoe" }));
+            Assert.Equal(new[] { "Administrator", "localadmin" }, List(new { filterText = "dm" }));
             Assert.Equal(new[] { "jdoe" }, List(new { includedIds = new[] { Jdoe, Kiosk }, excludedIds = new[] { Kiosk } }));
             Assert.Equal(new[] { "jdoe", "localadmin", "kiosk", "olduser" }, List(new { excludedIds = new[] { Machine + "500" } }));
             // Groups decide alone: domain members and unknown groups are left out.

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Core.Extensions;
 using Core.User.Common.Models;
 using Core.User.Common.Utils;
 using Newtonsoft.Json;
@@ -21,6 +22,12 @@ namespace Telmevo.Tests
             Assert.Contains("svcsql@corp.example.com", formats);
             Assert.Contains("corp\\svcsql", formats);
             Assert.Empty(ServiceAccountsHelper.GetValidUsernameFormats("corp", null));
+        }
+
+        [Fact]
+        public void CamelCaseLowersOnlyTheFirstWord()
+        {
+            Assert.Equal("orderTotal", "Order Total".ToCamelCase());
         }
 
         [Fact]
