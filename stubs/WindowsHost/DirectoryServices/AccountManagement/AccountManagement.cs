@@ -72,7 +72,9 @@ namespace System.DirectoryServices.AccountManagement
         public bool ValidateCredentials(string userName, string password) =>
             HostModel.Logon(userName.Contains("\\") || userName.Contains("@") ? userName : Name + "\\" + userName, password);
 
-        public void Dispose() { }
+        /// <summary>As in AccountManagement, a principal whose context is disposed can no longer write.</summary>
+        internal bool disposed;
+        public void Dispose() { disposed = true; }
     }
 
     public abstract class Principal : IDisposable
@@ -401,6 +403,7 @@ namespace System.DirectoryServices.AccountManagement
         internal static void Apply(Principal p, Action<HostModel, DirObject> domain, Action<HostModel, LocalUser> local) =>
             Run(() => HostModel.Update(m =>
             {
+                if (p.ctx.disposed) throw new ObjectDisposedException(nameof(PrincipalContext));
                 if (IsDomain(p)) domain(m, Obj(m, p));
                 else local(m, m.FindLocalUser(p.key) ?? throw HostError.NoUser());
             }));
@@ -409,6 +412,7 @@ namespace System.DirectoryServices.AccountManagement
         {
             Run(() => HostModel.Update(m =>
             {
+                if (p.ctx.disposed) throw new ObjectDisposedException(nameof(PrincipalContext));
                 if (IsDomain(p)) SaveDomain(m, p);
                 else SaveMachine(m, p);
             }));
