@@ -473,10 +473,10 @@ namespace Core.CommandsAPI
                 StringBuilder failureLogsBuilder = new StringBuilder();
                 // Returns one result per processed account. Each one adds a log line and a
                 // response entry.
-                IEnumerable<Core.User.Common.Models.UserEnabled> disableLocalUsersResult = _localAccountService.SetUsersEnabled(userIds, enabled);
+                IEnumerable<Core.User.Common.Models.UserEnabled> localUsersEnabledResult = _localAccountService.SetUsersEnabled(userIds, enabled);
 
 
-                foreach (Core.User.Common.Models.UserEnabled result in disableLocalUsersResult)
+                foreach (Core.User.Common.Models.UserEnabled result in localUsersEnabledResult)
                 {
                     if (result.Success)
                     {
@@ -745,12 +745,12 @@ namespace Core.CommandsAPI
             {
                 // The JIT flag, group and expiry are passed through. For non-JIT requests, their
                 // values come from whatever the params hold.
-                IEnumerable<Core.User.Common.Models.UserEnabled> disableUsersResult = _adService.SetUsersEnabled(userIds, enable, isJit, group, expirationInMinutes);
+                IEnumerable<Core.User.Common.Models.UserEnabled> usersEnabledResult = _adService.SetUsersEnabled(userIds, enable, isJit, group, expirationInMinutes);
 
                 StringBuilder successLogsBuilder = new StringBuilder();
                 StringBuilder failureLogsBuilder = new StringBuilder();
 
-                foreach (Core.User.Common.Models.UserEnabled result in disableUsersResult)
+                foreach (Core.User.Common.Models.UserEnabled result in usersEnabledResult)
                 {
                     if (result.Success)
                     {
@@ -834,11 +834,11 @@ namespace Core.CommandsAPI
             {
                 // The multi-group directory variant is always treated as JIT, so the labels have
                 // no dashboard form.
-                IEnumerable<UserEnabled> disableUsersResult = _adService.SetUsersEnabledWithMultiGroup(userIds, enable, groups, expirationInMinutes);
+                IEnumerable<UserEnabled> usersEnabledResult = _adService.SetUsersEnabledWithMultiGroup(userIds, enable, groups, expirationInMinutes);
                 StringBuilder successLogsBuilder = new StringBuilder();
                 StringBuilder failureLogsBuilder = new StringBuilder();
 
-                foreach (UserEnabled result in disableUsersResult)
+                foreach (UserEnabled result in usersEnabledResult)
                 {
                     if (result.Success)
                     {
@@ -915,11 +915,11 @@ namespace Core.CommandsAPI
             try
             {
                 // SIDs go to the directory service as received. The log shows account names only.
-                IEnumerable<UserEnabled> disableUsersResult = _adService.SetUsersEnabledWithMultiGroupSIDs(userIds, enable, groups, expirationInMinutes);
+                IEnumerable<UserEnabled> usersEnabledResult = _adService.SetUsersEnabledWithMultiGroupSIDs(userIds, enable, groups, expirationInMinutes);
                 StringBuilder successLogsBuilder = new StringBuilder();
                 StringBuilder failureLogsBuilder = new StringBuilder();
 
-                foreach (UserEnabled result in disableUsersResult)
+                foreach (UserEnabled result in usersEnabledResult)
                 {
                     if (result.Success)
                     {
@@ -1135,8 +1135,8 @@ namespace Core.CommandsAPI
                 
                 // The flag is inverted. "isAdmin" true asks the directory service for the
                 // non-admin set (false), and a missing or false "isAdmin" asks for true.
-                bool getAdminGroups = _commmandsUtils.GetBooleanValueFromParam(commandParams, "isAdmin") ? false : true;
-                IEnumerable<SecurityGroup> securityGroups = _adService.GetSecurityGroups(getAdminGroups);
+                bool excludeDefaultSecurityGroups = _commmandsUtils.GetBooleanValueFromParam(commandParams, "isAdmin") ? false : true;
+                IEnumerable<SecurityGroup> securityGroups = _adService.GetSecurityGroups(excludeDefaultSecurityGroups);
 
                 response.Status = StatusType.Success;
                 response.Payload = new ResponsePayload

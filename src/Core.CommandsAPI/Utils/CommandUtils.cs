@@ -44,27 +44,27 @@ namespace Core.CommandsAPI.Utils
             return list ?? new List<string>();
         }
 
-        public bool GetBooleanValueFromParam(JObject jsonObject, string properties)
+        public bool GetBooleanValueFromParam(JObject jsonObject, string propertyName)
         {
             JToken property;
-            jsonObject.TryGetValue(properties, out property);
+            jsonObject.TryGetValue(propertyName, out property);
             // A missing property reads as false; a present value that cannot convert to bool
             // throws.
             return property != null && (bool)property;
         }
 
-        public string GetStringValueFromParam(JObject jsonObject, string properties)
+        public string GetStringValueFromParam(JObject jsonObject, string propertyName)
         {
             JToken property;
-            jsonObject.TryGetValue(properties, out property);
+            jsonObject.TryGetValue(propertyName, out property);
             // A missing property yields an empty string rather than null.
             return property?.ToString() ?? "";
         }
 
-        public int GetIntValueFromParam(JObject jsonObject, string properties)
+        public int GetIntValueFromParam(JObject jsonObject, string propertyName)
         {
             JToken property;
-            jsonObject.TryGetValue(properties, out property);
+            jsonObject.TryGetValue(propertyName, out property);
             // A missing property yields 0, so absence cannot be told apart from an explicit zero;
             // non-numeric or out-of-range values throw.
             return property != null ? (int)property : 0;
