@@ -1671,14 +1671,14 @@ namespace Core.CommandsAPI
                         _eventLogger.Log(result.Resource.ServiceAccountResourceType + " - " + result.Resource.ServiceAccountResourceName + " - Password update: Success",
                             EventLogEntryType.Information, 9997);
                     }
-                    else if (!errors.Exists((ResetPasswordError err) => err.userId == result.Credentials?.userId))
+                    else if (!errors.Exists(err => err.userId == result.Credentials?.userId))
                     {
                         errors.Add(new ResetPasswordError(result.Credentials?.userId, result.GetError()));
                     }
                 }
 
                 // A credential counts as succeeded when no error entry carries its userId.
-                success.AddRange(credentials.FindAll((ResetPasswords pw) => !errors.Exists((ResetPasswordError err) => err.userId == pw.userId)).Select((ResetPasswords pw) => pw.userId));
+                success.AddRange(credentials.FindAll(pw => !errors.Exists(err => err.userId == pw.userId)).Select(pw => pw.userId));
                 _eventLogger.Log("UpdateServiceAccounts processed successfully.", EventLogEntryType.Information, 9997);
 
                 socketClientCallback.Status = StatusType.Success;
@@ -1836,7 +1836,6 @@ namespace Core.CommandsAPI
             }
             catch (Exception ex)
             {
-                string stack = ex.StackTrace;
                 _eventLogger.Log("Starting profiling error: " + ex.Message, EventLogEntryType.Warning, 60002);
 
                 response.Status = StatusType.Error;
@@ -1845,7 +1844,7 @@ namespace Core.CommandsAPI
                 {
                     Status = StatusType.Error,
                     Values = "Starting profiling failed.",
-                    Error = ex.Message + " / StackTrace: " + stack
+                    Error = ex.Message + " / StackTrace: " + ex.StackTrace
                 };
 
                 SentrySdk.CaptureException(ex);
@@ -2322,7 +2321,6 @@ namespace Core.CommandsAPI
                 string domain = _commmandsUtils.GetStringValueFromParam(commandParams, "domain");
                 string username = _commmandsUtils.GetStringValueFromParam(commandParams, "username");
                 string password = _commmandsUtils.GetStringValueFromParam(commandParams, "password");
-                string computerName = System.Environment.MachineName;
 
                 // The domain, username and password are passed to the WCF service exactly as
                 // received.
@@ -2355,8 +2353,7 @@ namespace Core.CommandsAPI
                         Error = result.Message
                     };
 
-                    string errorMessage = result.Message;
-                    _eventLogger.Log("Error: " + errorMessage, EventLogEntryType.Error, 4001);
+                    _eventLogger.Log("Error: " + result.Message, EventLogEntryType.Error, 4001);
                 }
 
                 return response;
