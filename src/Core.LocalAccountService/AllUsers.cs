@@ -73,10 +73,10 @@ namespace Core.LocalAccountService
 
 							if (withStatus)
 							{
-								List<(string Username, long? RemainingSecondsToExpire, bool IsExpired, DateTime? PasswordExpirationDate, bool UserMustChangePassword, DateTime? LastPasswordSet)> accountSatus = GetUserSatus(new List<string> { user.Name.ToString() });
+								List<(string Username, long? RemainingSecondsToExpire, bool IsExpired, DateTime? PasswordExpirationDate, bool UserMustChangePassword, DateTime? LastPasswordSet)> accountStatus = GetUserStatus(new List<string> { user.Name.ToString() });
 								// If no entry matches, Find returns the default tuple, so the
 								// status fields become null or false.
-								var userStatus = accountSatus.Find(acc => acc.Username == userInfo.SamAccountName);
+								var userStatus = accountStatus.Find(acc => acc.Username == userInfo.SamAccountName);
 								userInfo.RemainingSecondsToExpire = userStatus.RemainingSecondsToExpire;
 								userInfo.PasswordExpirationDate = userStatus.PasswordExpirationDate;
 								userInfo.IsExpired = userStatus.IsExpired;
@@ -123,8 +123,8 @@ namespace Core.LocalAccountService
 
 							if (withStatus)
 							{
-								List<(string Username, long? RemainingSecondsToExpire, bool IsExpired, DateTime? PasswordExpirationDate, bool UserMustChangePassword, DateTime? LastPasswordSet)> accountSatus = GetUserSatus(new List<string> { user.Name.ToString() });
-								var userStatus = accountSatus.Find(acc => acc.Username == userInfo.SamAccountName);
+								List<(string Username, long? RemainingSecondsToExpire, bool IsExpired, DateTime? PasswordExpirationDate, bool UserMustChangePassword, DateTime? LastPasswordSet)> accountStatus = GetUserStatus(new List<string> { user.Name.ToString() });
+								var userStatus = accountStatus.Find(acc => acc.Username == userInfo.SamAccountName);
 								userInfo.RemainingSecondsToExpire = userStatus.RemainingSecondsToExpire;
 								userInfo.PasswordExpirationDate = userStatus.PasswordExpirationDate;
 								userInfo.IsExpired = userStatus.IsExpired;
@@ -166,7 +166,7 @@ namespace Core.LocalAccountService
 			return usrName.Split('\\').Last();
 		}
 
-		private List<(string Username, long? RemainingSecondsToExpire, bool IsExpired, DateTime? PasswordExpirationDate, bool UserMustChangePassword, DateTime? LastPasswordSet)> GetUserSatus(IEnumerable<string> usernames)
+		private List<(string Username, long? RemainingSecondsToExpire, bool IsExpired, DateTime? PasswordExpirationDate, bool UserMustChangePassword, DateTime? LastPasswordSet)> GetUserStatus(IEnumerable<string> usernames)
 		{
 			var path = "WinNT://" + Environment.MachineName + ",computer";
 			var userStatus = new List<(string Username, long? RemainingSecondsToExpire, bool IsExpired, DateTime? PasswordExpirationDate, bool UserMustChangePassword, DateTime? LastPasswordSet)>();			
@@ -245,17 +245,17 @@ namespace Core.LocalAccountService
 			if (includedIds != null && includedIds.Count() > 0)
 			{
 				string whereClause = " AND (";
-				var loadIds = 0;
+				var idCount = 0;
 				foreach (var id in includedIds)
 				{
 					// Every id after the first is joined with OR; ids A and B give " AND ( SID =
 					// 'A' OR  SID = 'B' )".
-					if (loadIds != 0)
+					if (idCount != 0)
 					{
 						whereClause += " OR ";
 					}
 					whereClause += " SID = '" + EscapeWqlValue(id) + "'";
-					loadIds++;
+					idCount++;
 				}
 				whereClause += " )";
 				return whereClause;
@@ -300,7 +300,7 @@ namespace Core.LocalAccountService
 		private IQPUser MapUserInfo(ManagementObject user)
 		{
 			// The WMI flag is inverted into PasswordNeverExpires.
-			bool doesUserPasswordExpire = !Convert.ToBoolean(user["PasswordExpires"]);
+			bool passwordNeverExpires = !Convert.ToBoolean(user["PasswordExpires"]);
 			return new LocalUserInfo
 			{
 				Id = user["SID"].ToString(),
@@ -310,7 +310,7 @@ namespace Core.LocalAccountService
 				Enabled = !Convert.ToBoolean(user["Disabled"]),
 				IsLocked = Convert.ToBoolean(user["Lockout"]),
 				UserCannotChangePassword = !Convert.ToBoolean(user["PasswordChangeable"]),
-				PasswordNeverExpires = doesUserPasswordExpire
+				PasswordNeverExpires = passwordNeverExpires
 			};
 		}
 
@@ -343,8 +343,8 @@ namespace Core.LocalAccountService
 				return null;
 			}
 
-			TimeSpan sessionRemainingtime = expirationDate.Value - DateTime.Now;
-			return sessionRemainingtime.Ticks / 10000000;
+			TimeSpan remainingTime = expirationDate.Value - DateTime.Now;
+			return remainingTime.Ticks / 10000000;
 		}
 
 		private static bool GetUserMustChangePassword(DirectoryEntry userEntry)

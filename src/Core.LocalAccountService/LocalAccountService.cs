@@ -420,11 +420,11 @@ namespace Core.LocalAccountService
         }
 
 
-        private void AddUserToPrivilegedGroups(List<string> privilegedGroups, PrincipalContext ouContext, DirectoryEntry userDirectoryEntry, ref Dictionary<string, Exception> errorlist)
+        private void AddUserToPrivilegedGroups(List<string> privilegedGroups, PrincipalContext principalContext, DirectoryEntry userDirectoryEntry, ref Dictionary<string, Exception> errorlist)
         {
             foreach (var privilegedGroup in privilegedGroups)
             {
-                var group = new GroupPrincipal(ouContext)
+                var group = new GroupPrincipal(principalContext)
                 {
                     Name = privilegedGroup
                 };
@@ -455,11 +455,11 @@ namespace Core.LocalAccountService
             }
         }
 
-        private void AddUserToPrivilegedGroupsUsingSIDs(List<string> privilegedGroupSIDs, PrincipalContext ouContext, DirectoryEntry userDirectoryEntry, ref Dictionary<string, Exception> errorlist)
+        private void AddUserToPrivilegedGroupsUsingSIDs(List<string> privilegedGroupSIDs, PrincipalContext principalContext, DirectoryEntry userDirectoryEntry, ref Dictionary<string, Exception> errorlist)
         {
             foreach (var privilegedGroupSID in privilegedGroupSIDs)
             {
-                var group = new GroupPrincipal(ouContext);
+                var group = new GroupPrincipal(principalContext);
                 using (var searcher = new PrincipalSearcher(group))
                 {
                     var groupPrincipal = searcher.FindAll().ToArray().FirstOrDefault(g => g.Sid.ToString().Equals(privilegedGroupSID, StringComparison.OrdinalIgnoreCase)) as GroupPrincipal;
@@ -492,9 +492,9 @@ namespace Core.LocalAccountService
         
 
         
-        private void DeleteAllGroups(PrincipalContext ouContext, DirectoryEntry userDirectoryEntry, ref Dictionary<string, Exception> errorlist)
+        private void DeleteAllGroups(PrincipalContext principalContext, DirectoryEntry userDirectoryEntry, ref Dictionary<string, Exception> errorlist)
         {
-            var group = new GroupPrincipal(ouContext);
+            var group = new GroupPrincipal(principalContext);
             using (var searcher = new PrincipalSearcher(group))
             using (var groups = searcher.FindAll())
             {
@@ -526,9 +526,9 @@ namespace Core.LocalAccountService
             }
         }
 
-        private List<string> CompareAndDeleteGroups(UserPrincipal user, List<string> privilegedGroups, PrincipalContext ouContext)
+        private List<string> CompareAndDeleteGroups(UserPrincipal user, List<string> privilegedGroups, PrincipalContext principalContext)
         {
-            var localGroupsFiltered = user.GetGroups(ouContext);
+            var localGroupsFiltered = user.GetGroups(principalContext);
             var finalPrivilegedGroups = new List<string>();
             var userGroupNames = localGroupsFiltered.Select(g => g.Name).ToList();
             // When the user has no groups, the input list is returned as is. Otherwise only groups
@@ -556,7 +556,7 @@ namespace Core.LocalAccountService
             {
                 foreach (var groupName in groupsToAdd)
                 {
-                    GroupPrincipal principalGroup = GroupPrincipal.FindByIdentity(ouContext, groupName);
+                    GroupPrincipal principalGroup = GroupPrincipal.FindByIdentity(principalContext, groupName);
                     if (principalGroup != null)
                         finalPrivilegedGroups.Add(principalGroup.Name);
                 }
@@ -564,9 +564,9 @@ namespace Core.LocalAccountService
             return finalPrivilegedGroups;
         }
 
-        private List<string> CompareAndDeleteGroupsUsingSIDs(UserPrincipal user, List<string> privilegedGroupSIDs, PrincipalContext ouContext)
+        private List<string> CompareAndDeleteGroupsUsingSIDs(UserPrincipal user, List<string> privilegedGroupSIDs, PrincipalContext principalContext)
         {
-            var localGroupsFiltered = user.GetGroups(ouContext);
+            var localGroupsFiltered = user.GetGroups(principalContext);
             var finalPrivilegedGroups = new List<string>();
             var userGroupSIDs = localGroupsFiltered.Select(g => g.Sid.ToString()).ToList();
             // When the user has no groups, the input SIDs are returned unchanged, so they are
@@ -599,7 +599,7 @@ namespace Core.LocalAccountService
                 {
                     // The result holds SIDs, as the caller adds by SID. Groups the user already
                     // belongs to are dropped from it, since they need no add.
-                    GroupPrincipal principalGroup = GroupPrincipal.FindByIdentity(ouContext, groupSID);
+                    GroupPrincipal principalGroup = GroupPrincipal.FindByIdentity(principalContext, groupSID);
                     if (principalGroup != null)
                         finalPrivilegedGroups.Add(principalGroup.Sid.Value);
                 }
@@ -609,7 +609,7 @@ namespace Core.LocalAccountService
 
         public IEnumerable<ResetPasswordResponse> ChangePasswordsByAdmin(IEnumerable<ResetPasswords> passwords)
         {
-            var _passwordList = new List<ResetPasswordResponse>();
+            var responses = new List<ResetPasswordResponse>();
             try
             {
                 var username = string.Empty;
@@ -624,7 +624,7 @@ namespace Core.LocalAccountService
                         {
                             if (userAccount == null)
                             {
-                                var _password = new ResetPasswordResponse
+                                var response = new ResetPasswordResponse
                                 {
                                     userId = password.userId,
                                     message = "User not found",
@@ -632,7 +632,7 @@ namespace Core.LocalAccountService
                                     username = username,
                                     success = false
                                 };
-                                _passwordList.Add(_password);
+                                responses.Add(response);
                             }
                             else
                             {
@@ -648,7 +648,7 @@ namespace Core.LocalAccountService
 
                                 userAccount.Save();
 
-                                var _password = new ResetPasswordResponse
+                                var response = new ResetPasswordResponse
                                 {
                                     userId = password.userId,
                                     message = "",
@@ -656,13 +656,13 @@ namespace Core.LocalAccountService
                                     username = username,
                                     success = true
                                 };
-                                _passwordList.Add(_password);
+                                responses.Add(response);
                             }
                         }
                     }
                     catch (Exception ex)
                     {
-                        var _password = new ResetPasswordResponse
+                        var response = new ResetPasswordResponse
                         {
                             userId = password.userId,
                             message = ex.Message,
@@ -670,7 +670,7 @@ namespace Core.LocalAccountService
                             username = username,
                             success = false
                         };
-                        _passwordList.Add(_password);
+                        responses.Add(response);
                     }
                 }
             }
@@ -678,7 +678,7 @@ namespace Core.LocalAccountService
             {
                 throw new OperationException(ex.Message);
             }
-            return _passwordList;
+            return responses;
         }
 
         public UserPasswordExpirationResponse GetUsersByDaysToExpire(int daysInterval)
@@ -967,8 +967,8 @@ namespace Core.LocalAccountService
         {
             string userName = "";
             string machineName = null;
-            var test = new UserPrincipal(new PrincipalContext(ContextType.Machine, machineName));
-            var ps = new PrincipalSearcher(test);
+            var userFilter = new UserPrincipal(new PrincipalContext(ContextType.Machine, machineName));
+            var ps = new PrincipalSearcher(userFilter);
             var userPrincipal = ps.FindAll().Cast<UserPrincipal>().FirstOrDefault(x => x.Sid.Value.Equals(id, StringComparison.OrdinalIgnoreCase));
             if (userPrincipal != null)
             {
