@@ -1,4 +1,5 @@
 using Core.EventLogger;
+using Core.EventLogger.Enums;
 using Core.User.Common;
 using System;
 using System.Collections.Generic;
@@ -158,7 +159,7 @@ namespace Core.LocalAccountService
 			catch (Exception ex)
 			{
 				string message = String.Format("Error while calling Windows Management Instrumentation. {0}", ex.Message);
-				_eventLogger?.Log(message, System.Diagnostics.EventLogEntryType.Error, 10030);
+				_eventLogger?.Log(message, System.Diagnostics.EventLogEntryType.Error, (int)LoggerCodes.WMIError);
 			}
 
 			// The text after the last backslash is returned; on failure or with no user this is an
@@ -344,7 +345,7 @@ namespace Core.LocalAccountService
 			}
 
 			TimeSpan remainingTime = expirationDate.Value - DateTime.Now;
-			return remainingTime.Ticks / 10000000;
+			return remainingTime.Ticks / TimeSpan.TicksPerSecond;
 		}
 
 		private static bool GetUserMustChangePassword(DirectoryEntry userEntry)

@@ -11,6 +11,7 @@ using Core.Configuration;
 using System.Diagnostics;
 using Core.Constants;
 using Core.EventLogger;
+using Core.EventLogger.Enums;
 using Core.User.Common.Exceptions;
 using Core.User.Common.Utils;
 using System.Reflection;
@@ -245,10 +246,10 @@ namespace Core.LocalAccountService
                             // member" result on disable, which are logged as warnings so that
                             // repeating the call still succeeds. Any other HRESULT fails the call.
                             if (enabled && errorCode == -2147023518)
-                                _eventLogger.Log("JIT account enable: " + exception.InnerException.Message, EventLogEntryType.Warning, 1524);
+                                _eventLogger.Log("JIT account enable: " + exception.InnerException.Message, EventLogEntryType.Warning, (int)LoggerCodes.JIT_ACCOUNT_IS_ALREADY_MEMBER_OF_THE_GROUP);
                             else if (!enabled && errorCode == -2147023519)
                             {
-                                _eventLogger.Log("JIT account disable: " + exception.InnerException.Message, EventLogEntryType.Warning, 1525);
+                                _eventLogger.Log("JIT account disable: " + exception.InnerException.Message, EventLogEntryType.Warning, (int)LoggerCodes.JIT_ACCOUNT_IS_NOT_MEMBER_OF_THE_GROUP);
                                 new UserAccountHelper().LockComputer(userAccount.SamAccountName);
                             }
                             else
@@ -447,7 +448,7 @@ namespace Core.LocalAccountService
                         // An "already a member" result is only a warning. Any other failure is
                         // recorded per group so that the caller can count the failures.
                         if (exception.InnerException.HResult == -2147023518)
-                            _eventLogger.Log("JIT account enable: " + privilegedGroup + " " + exception.InnerException.Message, EventLogEntryType.Warning, 1524);
+                            _eventLogger.Log("JIT account enable: " + privilegedGroup + " " + exception.InnerException.Message, EventLogEntryType.Warning, (int)LoggerCodes.JIT_ACCOUNT_IS_ALREADY_MEMBER_OF_THE_GROUP);
                         else
                             errorlist.Add(privilegedGroup, exception.GetBaseException());
                     }
@@ -482,7 +483,7 @@ namespace Core.LocalAccountService
                         // The "already a member" error is logged as a warning and not counted as a
                         // failure, so enabling an already-member account succeeds.
                         if (exception.InnerException.HResult == -2147023518)
-                            _eventLogger.Log("JIT account enable: " + privilegedGroupSID + " " + exception.InnerException.Message, EventLogEntryType.Warning, 1524);
+                            _eventLogger.Log("JIT account enable: " + privilegedGroupSID + " " + exception.InnerException.Message, EventLogEntryType.Warning, (int)LoggerCodes.JIT_ACCOUNT_IS_ALREADY_MEMBER_OF_THE_GROUP);
                         else
                             errorlist.Add(privilegedGroupSID, exception.GetBaseException());
                     }
@@ -522,7 +523,7 @@ namespace Core.LocalAccountService
                 }
 
                 if (noMemberOfGroupExceptionThrown)
-                    _eventLogger.Log("JIT account disable: The specified account name is not a member of some local groups.", EventLogEntryType.Warning, 1525);
+                    _eventLogger.Log("JIT account disable: The specified account name is not a member of some local groups.", EventLogEntryType.Warning, (int)LoggerCodes.JIT_ACCOUNT_IS_NOT_MEMBER_OF_THE_GROUP);
             }
         }
 
