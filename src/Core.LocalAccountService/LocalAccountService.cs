@@ -505,7 +505,7 @@ namespace Core.LocalAccountService
                 {
                     try
                     {
-                        var groupDirectoryEntry = (groupPrincipal as GroupPrincipal).GetUnderlyingObject() as DirectoryEntry;
+                        var groupDirectoryEntry = groupPrincipal.GetUnderlyingObject() as DirectoryEntry;
                         groupDirectoryEntry?.Invoke("Remove", new object[] { userDirectoryEntry.Path.ToString() });
                     }
                     catch (TargetInvocationException exception)
