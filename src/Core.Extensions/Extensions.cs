@@ -50,7 +50,7 @@ namespace Core.Extensions
             {
                 // Any failure, including null or unknown text, yields the value 0 rather than
                 // throwing.
-                return 0;
+                return Commands.None;
             }
         }
 
