@@ -16,7 +16,7 @@ namespace TelmeVo.Agent.Notifications
     public class ADAccountChanges : IADAccountChanges
     {
         private IDomainService _domainService;
-        private readonly string[] ArgumentList = new string[] { "*" };
+        private readonly string[] AttributeList = new string[] { "*" };
         private LdapConnection connection = null;
         private HashSet<IAsyncResult> results = new HashSet<IAsyncResult>();
         private AsyncOperation _asyncOp = null;
@@ -68,7 +68,7 @@ namespace TelmeVo.Agent.Notifications
             _error = error;
             _asyncOp = AsyncOperationManager.CreateOperation(null);
 
-            SearchRequest request = new SearchRequest(domainName, "(objectClass=*)", SearchScope.Subtree, ArgumentList);
+            SearchRequest request = new SearchRequest(domainName, "(objectClass=*)", SearchScope.Subtree, AttributeList);
             // The notification control keeps the search open and returns each changed object as a
             // partial result instead of one finished result set.
             request.Controls.Add(new DirectoryNotificationControl());
@@ -120,8 +120,8 @@ namespace TelmeVo.Agent.Notifications
         {
             try
             {
-                PartialResultsCollection prc = connection.GetPartialResults(readResult);
-                foreach (SearchResultEntry entry in prc)
+                PartialResultsCollection partialResults = connection.GetPartialResults(readResult);
+                foreach (SearchResultEntry entry in partialResults)
                 {
                     // The object class list decides the kind of change; each branch needs the
                     // exact count as well as the names, so an object with extra classes matches
@@ -166,7 +166,7 @@ namespace TelmeVo.Agent.Notifications
                             _ = Task.Run(async () =>
                             {
                                 var tcs = new TaskCompletionSource<bool>();
-                                await UpdatedDomainPoliciyAsync();
+                                await UpdatedDomainPolicyAsync();
                                 tcs.SetResult(true);
                                 return await tcs.Task;
                             }).Result;
@@ -210,7 +210,7 @@ namespace TelmeVo.Agent.Notifications
             }
         }
 
-        private async Task UpdatedDomainPoliciyAsync()
+        private async Task UpdatedDomainPolicyAsync()
         {
             if (_updatedDomainPolicyAsync != null)
             {

@@ -22,7 +22,7 @@ namespace TelmeVo.Agent.Notifications
         private readonly IEventLogger _eventLogger;
         private readonly ILocalDataBase _localDataBase;
         private EventLogWatcher _eventWatcher = null;
-        private EventHandler<EventRecordWrittenEventArgs> _userLogonEventHandler = null;
+        private EventHandler<EventRecordWrittenEventArgs> _accountEventHandler = null;
         private bool disposedValue;
 
         public LocalAccountChanges(IEventLogger eventLogger, ILocalDataBase localDataBase)
@@ -59,10 +59,10 @@ namespace TelmeVo.Agent.Notifications
                 EventLogQuery eventLogQuery = new EventLogQuery("Security", PathType.LogName, queryString);
 
                 _eventWatcher = new EventLogWatcher(eventLogQuery);
-                _userLogonEventHandler = new EventHandler<EventRecordWrittenEventArgs>(AccountOperation);
+                _accountEventHandler = new EventHandler<EventRecordWrittenEventArgs>(AccountOperation);
 
                 // The handler is stored in a field so StopListening can remove the same delegate.
-                _eventWatcher.EventRecordWritten += _userLogonEventHandler;
+                _eventWatcher.EventRecordWritten += _accountEventHandler;
                 _eventWatcher.Enabled = true;
             }
             catch (Exception ex)
@@ -84,11 +84,11 @@ namespace TelmeVo.Agent.Notifications
                     // Every event goes through the same TargetSid path; it names the affected
                     // account.
                     string xPathToTargetSid = "Event/EventData/Data[@Name='TargetSid']";
-                    using (EventLogPropertySelector providerNames = new EventLogPropertySelector(new[] { xPathToTargetSid }))
+                    using (EventLogPropertySelector targetSidSelector = new EventLogPropertySelector(new[] { xPathToTargetSid }))
                     {
-                        if (providerNames != null)
+                        if (targetSidSelector != null)
                         {
-                            targetSid = eventLogRecord.GetPropertyValues(providerNames)[0].ToString();
+                            targetSid = eventLogRecord.GetPropertyValues(targetSidSelector)[0].ToString();
 
                             switch (eventLogRecord.Id)
                             {
@@ -136,7 +136,7 @@ namespace TelmeVo.Agent.Notifications
             {
                 // The handler is detached before the watcher is disabled and disposed, so no
                 // events arrive on a disposed watcher.
-                _eventWatcher.EventRecordWritten -= _userLogonEventHandler;
+                _eventWatcher.EventRecordWritten -= _accountEventHandler;
                 _eventWatcher.Enabled = false;
             }
 

@@ -70,42 +70,42 @@ namespace TelmeVo.Agent.Notifications.Helpers
 
         protected virtual bool HasChangedCore(IQPUser changedValue, UserInfo user)
         {
-            T t1 = ExtractValue(changedValue);
-            T t2 = ExtractValue(user);
+            T changedItem = ExtractValue(changedValue);
+            T storedItem = ExtractValue(user);
 
             // Boxed DateTime? values report DateTime as their type, so nullable dates reach this
             // branch too.
-            if (t1 != null && t2 != null)
+            if (changedItem != null && storedItem != null)
             {
-                if (t1.GetType() == typeof(DateTime) && t2.GetType() == typeof(DateTime))
+                if (changedItem.GetType() == typeof(DateTime) && storedItem.GetType() == typeof(DateTime))
                 {
-                    DateTime t1d;
+                    DateTime changedDate;
                     // Dates are compared only down to whole seconds. For example, 10:00:00.300 and
                     // 10:00:00.900 count as equal, which avoids false changes when stored dates
                     // lose fractional seconds.
-                    DateTime.TryParse(t1.ToString(), out t1d);
+                    DateTime.TryParse(changedItem.ToString(), out changedDate);
 
-                    DateTime t2d;
-                    DateTime.TryParse(t2.ToString(), out t2d);
+                    DateTime storedDate;
+                    DateTime.TryParse(storedItem.ToString(), out storedDate);
 
-                    if (t1d.Year != t2d.Year)
+                    if (changedDate.Year != storedDate.Year)
                         return true;
-                    if (t1d.Month != t2d.Month)
+                    if (changedDate.Month != storedDate.Month)
                         return true;
-                    if (t1d.Day != t2d.Day)
+                    if (changedDate.Day != storedDate.Day)
                         return true;
-                    if (t1d.Hour != t2d.Hour)
+                    if (changedDate.Hour != storedDate.Hour)
                         return true;
-                    if (t1d.Minute != t2d.Minute)
+                    if (changedDate.Minute != storedDate.Minute)
                         return true;
-                    if (t1d.Second != t2d.Second)
+                    if (changedDate.Second != storedDate.Second)
                         return true;
                     return false;
                 }
             }
 
             // Two nulls count as equal. A null on only one side counts as a change.
-            return !EqualityComparer<T>.Default.Equals(t1, t2);
+            return !EqualityComparer<T>.Default.Equals(changedItem, storedItem);
         }
 
         public override void SetNewValue(IQPUser value, UserInfo user)

@@ -93,14 +93,14 @@ namespace TelmeVo.Agent.Notifications.Models
             MapValues(entry);
 
             // Id defaults to the all-zero Guid text when the entry has no objectguid attribute.
-            byte[] ObjectGUID = null;
+            byte[] objectGuid = null;
             var dummyGuid = Guid.Empty;
             Id = dummyGuid.ToString();
-            ObjectGUID = GetValue<byte[]>("objectguid");
+            objectGuid = GetValue<byte[]>("objectguid");
 
-            if (ObjectGUID != null)
+            if (objectGuid != null)
             {
-                Id = new Guid(ObjectGUID).ToString();
+                Id = new Guid(objectGuid).ToString();
             }
 
             // LoadValues must run first, because IsExpired below reads PasswordNeverExpires, which
@@ -239,10 +239,10 @@ namespace TelmeVo.Agent.Notifications.Models
 
         private void MapValues(SearchResultEntry entry)
         {
-            foreach (string lpKey in entry.Attributes.AttributeNames)
+            foreach (string attributeName in entry.Attributes.AttributeNames)
             {
-                DirectoryAttribute val = entry.Attributes[lpKey];
-                AddValue(lpKey, val);
+                DirectoryAttribute val = entry.Attributes[attributeName];
+                AddValue(attributeName, val);
             }
         }
 
