@@ -94,8 +94,7 @@ namespace TelmeVo.Agent.Notifications.Models
 
             // Id defaults to the all-zero Guid text when the entry has no objectguid attribute.
             byte[] objectGuid = null;
-            var dummyGuid = Guid.Empty;
-            Id = dummyGuid.ToString();
+            Id = Guid.Empty.ToString();
             objectGuid = GetValue<byte[]>("objectguid");
 
             if (objectGuid != null)
