@@ -41,7 +41,7 @@ namespace TelmeVo.Agent.Notifications
 
                 var machineName = Environment.MachineName;
                 // The watched security log events are 4720, 4722, 4725, 4726, 4738 and 4740.
-                int[] eventIDs = { 4720, 4722, 4725, 4726, 4738, 4740 };
+                int[] eventIDs = { (int)AccountEvents.UserAdded, (int)AccountEvents.UserEnabled, (int)AccountEvents.UserDisabled, (int)AccountEvents.DeleteUser, (int)AccountEvents.UserChanged, (int)AccountEvents.UserChangedLocal };
                 string queryString = "*[System[(";
 
                 for (int i = 0; i < eventIDs.Length; i++)
