@@ -53,7 +53,7 @@ namespace TelmeVo.Agent.LocalDataBase
         /// saves all wait on it, so no two of them run at the same time; Remove and
         /// RemoveCollection never take it.
         /// </summary>
-        private static readonly SemaphoreSlim _sSyncThreadsSaveLocalDB = new(1, 1);
+        private static readonly SemaphoreSlim _gate = new(1, 1);
 
         /// <summary>
 		/// Sets the location of the database file path needed to connect to the database.
@@ -63,13 +63,13 @@ namespace TelmeVo.Agent.LocalDataBase
         {
             // The directory is created up front because SQLite creates the database file but not
             // its parent folders.
-            string z_assemblyPath = AppDataSystemProfile;
-            if (!Directory.Exists(z_assemblyPath))
-                Directory.CreateDirectory(z_assemblyPath);
+            string profilePath = AppDataSystemProfile;
+            if (!Directory.Exists(profilePath))
+                Directory.CreateDirectory(profilePath);
             // The caller's connection string is a format template, and {0} is replaced with the
             // profile folder. For example, "Data Source={0}\\local.db" becomes that folder path
             // followed by \\local.db.
-            _connectionString = string.Format(connectionString, z_assemblyPath);
+            _connectionString = string.Format(connectionString, profilePath);
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace TelmeVo.Agent.LocalDataBase
         {
             // The cancellation token is not passed to WaitAsync, so a caller waiting for the gate
             // cannot cancel the wait. The token only takes effect once the save has started.
-            await _sSyncThreadsSaveLocalDB.WaitAsync();
+            await _gate.WaitAsync();
             try
             {
                 return await SaveChangesAsync(cancellationToken);
@@ -124,7 +124,7 @@ namespace TelmeVo.Agent.LocalDataBase
             {
                 // Released in finally so that a failed or cancelled save does not leave the gate
                 // held and block every later read, add and save.
-                _sSyncThreadsSaveLocalDB.Release();
+                _gate.Release();
             }
         }
 
@@ -213,7 +213,7 @@ namespace TelmeVo.Agent.LocalDataBase
         {
             // Every read waits behind pending saves and other reads, because they all use the one
             // gate.
-            await _sSyncThreadsSaveLocalDB.WaitAsync();
+            await _gate.WaitAsync();
 
             try
             {
@@ -223,7 +223,7 @@ namespace TelmeVo.Agent.LocalDataBase
             }
             finally
             {
-                _sSyncThreadsSaveLocalDB.Release();
+                _gate.Release();
             }
         }
 
@@ -234,7 +234,7 @@ namespace TelmeVo.Agent.LocalDataBase
 		/// </summary>
 		public async Task<IEnumerable<U>> FindAll<T, U>(T t, Expression<Func<U, bool>> predicate) where T : DbSet<U> where U : class
         {
-            await _sSyncThreadsSaveLocalDB.WaitAsync();
+            await _gate.WaitAsync();
 
             try
             {
@@ -244,7 +244,7 @@ namespace TelmeVo.Agent.LocalDataBase
             }
             finally
             {
-                _sSyncThreadsSaveLocalDB.Release();
+                _gate.Release();
             }
         }
 
@@ -254,18 +254,18 @@ namespace TelmeVo.Agent.LocalDataBase
 		/// save the changes to the database.
 		/// </summary>
 		/// <seealso cref="Database.SaveChanges()"/>
-		public async Task AddCollection<T, U>(T t, IEnumerable<U> users) where T : DbSet<U> where U : class
+		public async Task AddCollection<T, U>(T t, IEnumerable<U> collection) where T : DbSet<U> where U : class
         {
-            await _sSyncThreadsSaveLocalDB.WaitAsync();
+            await _gate.WaitAsync();
             try
             {
                 // This only starts tracking the new entities. They are written only by a later
                 // SaveAllChangesAsync call, and any key clash shows up at that point.
-                await t.AddRangeAsync(users);
+                await t.AddRangeAsync(collection);
             }
             finally
             {
-                _sSyncThreadsSaveLocalDB.Release();
+                _gate.Release();
             }
         }
 
@@ -276,7 +276,7 @@ namespace TelmeVo.Agent.LocalDataBase
 		/// <seealso cref="Database.SaveChanges()"/>
 		public async Task Add<T, U>(T t, U item) where T : DbSet<U> where U : class
         {
-            await _sSyncThreadsSaveLocalDB.WaitAsync();
+            await _gate.WaitAsync();
             try
             {
                 // Tracking the same key twice in one context throws here, before anything is
@@ -285,7 +285,7 @@ namespace TelmeVo.Agent.LocalDataBase
             }
             finally
             {
-                _sSyncThreadsSaveLocalDB.Release();
+                _gate.Release();
             }
         }
 
@@ -318,7 +318,7 @@ namespace TelmeVo.Agent.LocalDataBase
 		/// <returns></returns>
 		public async Task<IEnumerable<U>> GetAll<T, U>(T t) where T : DbSet<U> where U : class
         {
-            await _sSyncThreadsSaveLocalDB.WaitAsync();
+            await _gate.WaitAsync();
 
             try
             {
@@ -327,7 +327,7 @@ namespace TelmeVo.Agent.LocalDataBase
             }
             finally
             {
-                _sSyncThreadsSaveLocalDB.Release();
+                _gate.Release();
             }
         }
     }
