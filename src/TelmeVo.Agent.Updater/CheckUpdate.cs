@@ -43,8 +43,8 @@ namespace TelmeVo.Agent.Updater
             try
             {
                 _eventLogger.Log("Searching for updates", EventLogEntryType.Information, 5000);
-                FileVersionInfo fvi = FileVersionInfo.GetVersionInfo("TelmevoService.exe");
-                var currentVersion = new Version(fvi.FileVersion);
+                FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo("TelmevoService.exe");
+                var currentVersion = new Version(fileVersionInfo.FileVersion);
 
                 var agentVersion = await _fenvoDex.GetNewestAgentVersion(currentVersion, _configuration.QpUniqueAgentId);
 
