@@ -52,11 +52,11 @@ namespace Core.MessagingQueue
                 foreach (var message in messages)
                 {
                     // The stored row is acknowledged by its own RefId, whatever the payload holds.
-                    var obj = JsonConvert.DeserializeObject(message.Payload);
+                    var payloadObject = JsonConvert.DeserializeObject(message.Payload);
 
                     // A message that is not confirmed here stays stored and keeps its flag, so it
                     // is retried on the next call.
-                    await _socketClient.SendMessage(message.IsDelayed, obj, async (bool messageSent) =>
+                    await _socketClient.SendMessage(message.IsDelayed, payloadObject, async (bool messageSent) =>
                     {
                         if (messageSent)
                             await AckMessage(message.RefId.Value);
@@ -94,9 +94,9 @@ namespace Core.MessagingQueue
 
                 // Round-tripping through JSON gives the same object shape that resent stored
                 // messages have.
-                var obj = JsonConvert.DeserializeObject(message.Payload);
+                var payloadObject = JsonConvert.DeserializeObject(message.Payload);
 
-                await _socketClient.SendMessage(message.IsDelayed, obj, async (bool messageSent) =>
+                await _socketClient.SendMessage(message.IsDelayed, payloadObject, async (bool messageSent) =>
                 {
                     if (messageSent)
                     {
