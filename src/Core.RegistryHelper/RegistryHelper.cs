@@ -23,12 +23,12 @@ namespace Core.RegistryHelper
             SubKey = subKey;
         }
 
-        public string GetRegValue(string key)
+        public string GetRegValue(string entryName)
         {
-            return GetSystemRegValue(SubKey, key);
+            return GetSystemRegValue(SubKey, entryName);
         }
 
-        public string GetSystemRegValue(string key, string entryName)
+        public string GetSystemRegValue(string subKey, string entryName)
         {
             try
             {
@@ -38,7 +38,7 @@ namespace Core.RegistryHelper
                 // one, not the redirected WOW6432Node copy.
                 using (var localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
                 {
-                    using (var rk = localKey.OpenSubKey(key))
+                    using (var rk = localKey.OpenSubKey(subKey))
                     {
                         if (rk != null)
                         {
@@ -129,28 +129,28 @@ namespace Core.RegistryHelper
             }
         }
 
-        public void DeleteRegistryKeyIfExists(Microsoft.Win32.RegistryHive registryHive, string configSubKey, string key)
+        public void DeleteRegistryKeyIfExists(Microsoft.Win32.RegistryHive registryHive, string configSubKey, string entryName)
         {
             using var localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(registryHive, Microsoft.Win32.RegistryView.Registry64);
             using (var rk =
                 localKey.OpenSubKey(configSubKey, true))
             {
                 // DeleteValue throws on a missing name, so it is called only for a listed name.
-                if (rk != null && rk.GetValueNames().Contains(key))
+                if (rk != null && rk.GetValueNames().Contains(entryName))
                 {
-                    rk.DeleteValue(key);
+                    rk.DeleteValue(entryName);
                 }
             }
         }
 
-        public string GetLocalMachineRegValue(string key, string entryName)
+        public string GetLocalMachineRegValue(string subKey, string entryName)
         {
             try
             {
                 string result = string.Empty;
                 // Registry.LocalMachine uses the process's own view, so a 32-bit process reads the
                 // redirected keys here.
-                using var rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(key);
+                using var rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subKey);
                 if (rk == null)
                 {
                     result = string.Empty;
