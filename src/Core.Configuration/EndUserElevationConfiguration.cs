@@ -57,7 +57,7 @@ namespace Core.Configuration
 					"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Authentication\\Credential Providers\\{4519BA4E-7A9E-4460-BC6A-33AE715ECEF1}");
 				registryHelper.DeleteRegistry(RegistryHive.ClassesRoot, "CLSID\\{4519BA4E-7A9E-4460-BC6A-33AE715ECEF1}");
 				
-				registryHelper.DeleteRegistryKeyIfExists(RegistryHive.LocalMachine,
+				registryHelper.DeleteRegistryValueIfExists(RegistryHive.LocalMachine,
 					"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", "TelmevoElevateApp");
 			}
 		}
@@ -77,7 +77,7 @@ namespace Core.Configuration
 			Core.RegistryHelper.RegistryHelper registryHelper = new Core.RegistryHelper.RegistryHelper("SOFTWARE\\Telmevo Software");
 			if (string.IsNullOrEmpty(imageName))
 			{
-				registryHelper.DeleteRegistryKeyIfExists(RegistryHive.LocalMachine, "SOFTWARE\\Telmevo Software", isIcon ? "icon" : "image");
+				registryHelper.DeleteRegistryValueIfExists(RegistryHive.LocalMachine, "SOFTWARE\\Telmevo Software", isIcon ? "icon" : "image");
 			}
 			else {
 				string logoKeyValue = registryHelper.GetSystemRegValue("SOFTWARE\\Telmevo Software", isIcon ? "icon" : "image");

@@ -91,7 +91,7 @@ namespace Core.Configuration
             }
             else
             {
-                _regHelper.DeleteRegistryKeyIfExists(RegistryHive.LocalMachine,
+                _regHelper.DeleteRegistryValueIfExists(RegistryHive.LocalMachine,
                     @"SOFTWARE\Telmevo Software", "image");
             }
         }

@@ -129,7 +129,7 @@ namespace Core.RegistryHelper
             }
         }
 
-        public void DeleteRegistryKeyIfExists(Microsoft.Win32.RegistryHive registryHive, string configSubKey, string entryName)
+        public void DeleteRegistryValueIfExists(Microsoft.Win32.RegistryHive registryHive, string configSubKey, string entryName)
         {
             using var localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(registryHive, Microsoft.Win32.RegistryView.Registry64);
             using (var rk =
