@@ -62,7 +62,6 @@ namespace Core.RegistryHelper
         {
             try
             {
-                string result = string.Empty;
                 using (var localKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
                 {
                     // Opened writable; if the subkey does not exist nothing is written and no
