@@ -39,13 +39,13 @@ namespace Core.MSAHelper
             // scripts run.
             state.ImportPSModule(new[] { "ActiveDirectory", "Kds" });
 
-            using (Runspace rs = RunspaceFactory.CreateRunspace(state))
+            using (Runspace runspace = RunspaceFactory.CreateRunspace(state))
             {
                 // open the runspace
-                rs.Open();
+                runspace.Open();
 
                 // create pipeline and feed it the script text
-                using (Pipeline pipeline = rs.CreatePipeline())
+                using (Pipeline pipeline = runspace.CreatePipeline())
                 {
                     // Perform windows version check
                     if (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor < 2)
@@ -100,13 +100,13 @@ namespace Core.MSAHelper
             InitialSessionState state = InitialSessionState.CreateDefault();
             state.ImportPSModule(new[] { "ActiveDirectory", "Kds" });
 
-            using (Runspace rs = RunspaceFactory.CreateRunspace(state))
+            using (Runspace runspace = RunspaceFactory.CreateRunspace(state))
             {
                 // open the runspace
-                rs.Open();
+                runspace.Open();
 
                 // create pipeline and feed it the script text
-                using (Pipeline pipeline = rs.CreatePipeline())
+                using (Pipeline pipeline = runspace.CreatePipeline())
                 {
                     // Turns off confirmation prompts so the removals run unattended inside the
                     // runspace.
