@@ -12,6 +12,7 @@ using System.Reflection;
 using System.Text;
 using System.Xml;
 using Core.EventLogger;
+using Core.EventLogger.Enums;
 
 namespace Core.Configuration
 {
@@ -414,7 +415,7 @@ namespace Core.Configuration
 								   .GetSystemRegValue("SOFTWARE\\WOW6432Node\\Microsoft\\Windows NT\\CurrentVersion\\",
 											"ProductName");
 				string message = string.Format("Error while calling Windows Management Instrumentation. {0}", e.Message);
-				_eventLogger.Log(message, EventLogEntryType.Error, 10030);
+				_eventLogger.Log(message, EventLogEntryType.Error, (int)LoggerCodes.WMIError);
 			}
 			return version;
 		}
