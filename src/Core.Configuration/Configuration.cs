@@ -248,24 +248,19 @@ namespace Core.Configuration
 			XmlNode dataNode = _configXmlFile.DocumentElement.SelectSingleNode("/Data");
 			XmlNode authNode = dataNode.SelectSingleNode("Auth");
 
-			string agentRole = AgentRole;
 			SetAttribute(authNode, "password", Password);
 			SetAttribute(authNode, "agentId", AgentId.ToString());
-			SetAttribute(authNode, "agentRole", agentRole);
+			SetAttribute(authNode, "agentRole", AgentRole);
 
 			XmlNode serversNode = dataNode.SelectSingleNode("Servers");
 			string messagingUri = string.IsNullOrEmpty(MessagingUri) ? _defaultMessagingURI : MessagingUri;
 			var messagingPort = (MessagingPort == 0) ? _defaultMessagingPort : MessagingPort;
-			string messagingPassword = MessagingPassword;
-			var messagingKeepAlive = MessagingKeepAlive;
-			string apiUri = ApiUri;
-			string region = Region;
 			SetAttribute(serversNode, "msgUri", messagingUri);
 			SetAttribute(serversNode, "msgPort", messagingPort.ToString());
-			SetAttribute(serversNode, "msgPassword", messagingPassword);
-			SetAttribute(serversNode, "msgKeepAlive", messagingKeepAlive.ToString());
-			SetAttribute(serversNode, "apiUri", apiUri);
-			SetAttribute(serversNode, "region", region);
+			SetAttribute(serversNode, "msgPassword", MessagingPassword);
+			SetAttribute(serversNode, "msgKeepAlive", MessagingKeepAlive.ToString());
+			SetAttribute(serversNode, "apiUri", ApiUri);
+			SetAttribute(serversNode, "region", Region);
 
 			return SaveAndReloadConfig();
 		}
@@ -434,8 +429,7 @@ namespace Core.Configuration
 				AgentRole = (agentRole ?? "AD Server");
 
 				XmlNode serversNode = dataNode.SelectSingleNode("Servers");
-				string MessagingUri = GetAttributeValue(serversNode, "msgUri");
-				this.MessagingUri = MessagingUri;
+				MessagingUri = GetAttributeValue(serversNode, "msgUri");
 				string portValue = GetAttributeValue(serversNode, "msgPort");
 				if (!string.IsNullOrEmpty(portValue))
 				{
@@ -443,8 +437,7 @@ namespace Core.Configuration
 					int.TryParse(portValue, out MessagingPort);
 					this.MessagingPort = MessagingPort;
 				}
-				string MessagingPassword = (GetAttributeValue(serversNode, "msgPassword") ?? "");
-				this.MessagingPassword = MessagingPassword;
+				MessagingPassword = (GetAttributeValue(serversNode, "msgPassword") ?? "");
 				string keepAliveValue = GetAttributeValue(serversNode, "msgKeepAlive");
 				if (!string.IsNullOrEmpty(keepAliveValue))
 				{
@@ -462,8 +455,7 @@ namespace Core.Configuration
 				}
 				else
 				{
-					string value = Environment;
-					ApiUri = $"https://{value.ToLower()}-api.gettelmevo.example";
+					ApiUri = $"https://{Environment.ToLower()}-api.gettelmevo.example";
 				}
 				this.ApiUri = ApiUri;
 				string region = GetAttributeValue(serversNode, "region");
