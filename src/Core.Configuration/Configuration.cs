@@ -433,31 +433,31 @@ namespace Core.Configuration
 				string portValue = GetAttributeValue(serversNode, "msgPort");
 				if (!string.IsNullOrEmpty(portValue))
 				{
-					int MessagingPort;
-					int.TryParse(portValue, out MessagingPort);
-					this.MessagingPort = MessagingPort;
+					int messagingPort;
+					int.TryParse(portValue, out messagingPort);
+					MessagingPort = messagingPort;
 				}
 				MessagingPassword = (GetAttributeValue(serversNode, "msgPassword") ?? "");
 				string keepAliveValue = GetAttributeValue(serversNode, "msgKeepAlive");
 				if (!string.IsNullOrEmpty(keepAliveValue))
 				{
-					int MessagingKeepAlive;
-					int.TryParse(keepAliveValue, out MessagingKeepAlive);
-					this.MessagingKeepAlive = MessagingKeepAlive;
+					int messagingKeepAlive;
+					int.TryParse(keepAliveValue, out messagingKeepAlive);
+					MessagingKeepAlive = messagingKeepAlive;
 				}
 				this.MessagingWaitToReconnect = DEFAULT_MESSAGING_WAIT_RECONNECT;
-				string ApiUri = string.Empty;
+				string apiUri = string.Empty;
 				Core.RegistryHelper.RegistryHelper registryHelper = new Core.RegistryHelper.RegistryHelper("SOFTWARE\\Telmevo Software");
-				string Environment = registryHelper.GetRegValue("Environment");
-				if (string.IsNullOrEmpty(Environment))
+				string environment = registryHelper.GetRegValue("Environment");
+				if (string.IsNullOrEmpty(environment))
 				{
-					ApiUri = GetAttributeValue(serversNode, "apiUri");
+					apiUri = GetAttributeValue(serversNode, "apiUri");
 				}
 				else
 				{
-					ApiUri = $"https://{Environment.ToLower()}-api.gettelmevo.example";
+					apiUri = $"https://{environment.ToLower()}-api.gettelmevo.example";
 				}
-				this.ApiUri = ApiUri;
+				ApiUri = apiUri;
 				string region = GetAttributeValue(serversNode, "region");
 				if (string.IsNullOrEmpty(region)) {
 					region = Core.Constants.Constants.DEFAULT_REGION;

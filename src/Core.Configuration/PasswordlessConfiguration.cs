@@ -14,31 +14,31 @@ namespace Core.Configuration
     {
         public void SetPasswordlessConfig(bool enabled)
         {
-            RegistryHelper.RegistryHelper _regHelper = new RegistryHelper.RegistryHelper();
+            RegistryHelper.RegistryHelper registryHelper = new RegistryHelper.RegistryHelper();
             if (enabled)
             {
                 // The provider is registered under Credential Providers and as a COM class with
                 // the same CLSID; both entries must exist for the provider to be active.
-                _regHelper.SetRegKeyValue(RegistryHive.LocalMachine,
+                registryHelper.SetRegKeyValue(RegistryHive.LocalMachine,
                     @"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\Credential Providers\{67D6B25B-3419-4C60-A4B5-A7CE535AD300}", string.Empty,
                     "WelbeNiaCredentialProvider");
-                _regHelper.SetRegKeyValue(RegistryHive.ClassesRoot,
+                registryHelper.SetRegKeyValue(RegistryHive.ClassesRoot,
                     @"CLSID\{67D6B25B-3419-4C60-A4B5-A7CE535AD300}", string.Empty,
                     "WelbeNiaCredentialProvider");
-                _regHelper.SetRegKeyValue(RegistryHive.ClassesRoot,
+                registryHelper.SetRegKeyValue(RegistryHive.ClassesRoot,
                     @"CLSID\{67D6B25B-3419-4C60-A4B5-A7CE535AD300}\InprocServer32", string.Empty, "WelbeNiaCredentialProvider.dll");
                 // ThreadingModel sits under InprocServer32 beside the DLL path, so it is written
                 // after that key is created.
-                _regHelper.SetRegKeyValue(RegistryHive.ClassesRoot, 
+                registryHelper.SetRegKeyValue(RegistryHive.ClassesRoot, 
                     @"CLSID\{67D6B25B-3419-4C60-A4B5-A7CE535AD300}\InprocServer32", "ThreadingModel", "Apartment");
             }
             else
             {
                 // Deleting both keys removes the provider; IsPasswordlessEnabled then reads no
                 // value for it.
-                _regHelper.DeleteRegistry(RegistryHive.LocalMachine,
+                registryHelper.DeleteRegistry(RegistryHive.LocalMachine,
                    @"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\Credential Providers\{67D6B25B-3419-4C60-A4B5-A7CE535AD300}");
-                _regHelper.DeleteRegistry(RegistryHive.ClassesRoot,
+                registryHelper.DeleteRegistry(RegistryHive.ClassesRoot,
                     @"CLSID\{67D6B25B-3419-4C60-A4B5-A7CE535AD300}");
             }
         }
@@ -49,10 +49,10 @@ namespace Core.Configuration
         /// </summary>
         public void ProcessImage(string imageName)
         {
-            var _regHelper = new RegistryHelper.RegistryHelper(@"SOFTWARE\Telmevo Software");
+            var registryHelper = new RegistryHelper.RegistryHelper(@"SOFTWARE\Telmevo Software");
             if (!string.IsNullOrEmpty(imageName))
             {
-                var currentImage = _regHelper.GetSystemRegValue(@"SOFTWARE\Telmevo Software", "image");
+                var currentImage = registryHelper.GetSystemRegValue(@"SOFTWARE\Telmevo Software", "image");
                 if (!imageName.Equals(currentImage))
                 {
                     var path = Core.Constants.Constants.AppDataSystemProfile + "Logo";
@@ -75,31 +75,31 @@ namespace Core.Configuration
                     // An existing file with this name is reused instead of downloaded.
                     if(!File.Exists(imagePath))
                     {
-                        using (WebClient Client = new WebClient())
+                        using (WebClient client = new WebClient())
                         {
-                            Uri baseUri = new Uri(_regHelper.GetSystemRegValue(@"SOFTWARE\Telmevo Software", "TenantLogoPath") + "/");
+                            Uri baseUri = new Uri(registryHelper.GetSystemRegValue(@"SOFTWARE\Telmevo Software", "TenantLogoPath") + "/");
                             Uri relativeUri = new Uri(imageName, UriKind.Relative);
                             Uri absoluteUri = new Uri(baseUri, relativeUri);
-                            Client.DownloadFile(absoluteUri, imagePath);
+                            client.DownloadFile(absoluteUri, imagePath);
                         }
                     }
                     // The name is recorded only after the file exists, so a failed download leaves
                     // the old name in place and the next call tries again.
-                    _regHelper.SetRegKeyValue(RegistryHive.LocalMachine, @"SOFTWARE\Telmevo Software",
+                    registryHelper.SetRegKeyValue(RegistryHive.LocalMachine, @"SOFTWARE\Telmevo Software",
                             "image", imageName);
                 }
             }
             else
             {
-                _regHelper.DeleteRegistryValueIfExists(RegistryHive.LocalMachine,
+                registryHelper.DeleteRegistryValueIfExists(RegistryHive.LocalMachine,
                     @"SOFTWARE\Telmevo Software", "image");
             }
         }
 
         public bool IsPasswordlessEnabled()
         {
-            var _regHelper = new RegistryHelper.RegistryHelper();
-            var credentialProvider = _regHelper.GetSystemRegValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\Credential Providers\{67D6B25B-3419-4C60-A4B5-A7CE535AD300}", string.Empty);
+            var registryHelper = new RegistryHelper.RegistryHelper();
+            var credentialProvider = registryHelper.GetSystemRegValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\Credential Providers\{67D6B25B-3419-4C60-A4B5-A7CE535AD300}", string.Empty);
             // The comparison is exact and case-sensitive against the value written by
             // SetPasswordlessConfig.
             return credentialProvider.Equals("WelbeNiaCredentialProvider");
