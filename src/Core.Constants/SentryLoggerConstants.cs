@@ -9,6 +9,6 @@ namespace Core.Constants
         /// <summary>
         /// The DSN is static, not const, so it can be set at runtime.
         /// </summary>
-        public static string DNS = "https://PUBLIC_KEY@ORGANIZATION_ID.ingest.sentry.io/PROJECT_ID";
+        public static string DSN = "https://PUBLIC_KEY@ORGANIZATION_ID.ingest.sentry.io/PROJECT_ID";
     }
 }
