@@ -4,6 +4,7 @@ using Core.DomainService.Enum;
 using Core.DomainService.Interfaces;
 using Core.DomainService.Models;
 using Core.EventLogger;
+using Core.EventLogger.Enums;
 using Core.RegistryHelper;
 using System;
 using System.Diagnostics;
@@ -105,7 +106,7 @@ namespace Core.DomainService
             catch (Exception e)
             {
                 var msg = $"Error while calling Windows Management Instrumentation. {e.Message}";
-                _eventLogger.Log(msg, EventLogEntryType.Error, 10030);
+                _eventLogger.Log(msg, EventLogEntryType.Error, (int)LoggerCodes.WMIError);
             }
 
             return isDomainController;
@@ -169,7 +170,7 @@ namespace Core.DomainService
             catch (Exception e)
             {
                 var msg = $"Error while calling Windows Management Instrumentation. {e.Message}";
-                _eventLogger.Log(msg, EventLogEntryType.Error, 10030);
+                _eventLogger.Log(msg, EventLogEntryType.Error, (int)LoggerCodes.WMIError);
             }
 
             return isMember;
@@ -246,9 +247,9 @@ namespace Core.DomainService
             int intValue = this.GetIntValue(domain, "pwdProperties");
             // The complexity bit comes first, then the clear-text bit. Example: 17 gives COMPLEX,
             // 16 gives STORE_CLEARTEXT and 0 gives PasswordPolicyNone.
-            return ((Enum.PasswordPolicy)(intValue & 1) == Enum.PasswordPolicy.DOMAIN_PASSWORD_COMPLEX
+            return (((Enum.PasswordPolicy)intValue & Enum.PasswordPolicy.DOMAIN_PASSWORD_COMPLEX) == Enum.PasswordPolicy.DOMAIN_PASSWORD_COMPLEX
                      ? Enum.PasswordPolicy.DOMAIN_PASSWORD_COMPLEX
-                     : (Enum.PasswordPolicy)(intValue & 16)).ToString();
+                     : (Enum.PasswordPolicy)intValue & Enum.PasswordPolicy.DOMAIN_PASSWORD_STORE_CLEARTEXT).ToString();
         }
 
         /// <summary>
