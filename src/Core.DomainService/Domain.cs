@@ -68,11 +68,11 @@ namespace Core.DomainService
             // entry and the entry before the domain object.
             using (System.DirectoryServices.ActiveDirectory.Domain currentDomain = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain())
             using (DirectoryEntry directoryEntry = currentDomain.GetDirectoryEntry())
-            using (DirectorySearcher domain = new DirectorySearcher(directoryEntry, "(objectClass=domainDNS)", this.policyAttributes, SearchScope.Base))
+            using (DirectorySearcher searcher = new DirectorySearcher(directoryEntry, "(objectClass=domainDNS)", this.policyAttributes, SearchScope.Base))
             {
                 // A Base-scope search with an objectClass=domainDNS filter returns the root itself
                 // or nothing, so null means the root is not a domain object.
-                SearchResult searchResult = domain.FindOne();
+                SearchResult searchResult = searcher.FindOne();
                 if (searchResult == null)
                     throw new ArgumentException("domainRoot is not a domainDNS object.");
 
@@ -161,10 +161,10 @@ namespace Core.DomainService
                 using (computer = new ManagementObject($"Win32_ComputerSystem.Name='{Environment.MachineName}'"))
                 {
                     computer.Get();
-                    var domain = computer["PartOfDomain"];
+                    var partOfDomain = computer["PartOfDomain"];
 
                     // PartOfDomain is a nullable boolean; null counts as not joined.
-                    isMember = domain != null && (bool)domain;
+                    isMember = partOfDomain != null && (bool)partOfDomain;
                 }
             }
             catch (Exception e)
@@ -244,12 +244,12 @@ namespace Core.DomainService
         /// </summary>
         private string GetPasswordProperties(SearchResult domain)
         {
-            int intValue = this.GetIntValue(domain, "pwdProperties");
+            int pwdProperties = this.GetIntValue(domain, "pwdProperties");
             // The complexity bit comes first, then the clear-text bit. Example: 17 gives COMPLEX,
             // 16 gives STORE_CLEARTEXT and 0 gives PasswordPolicyNone.
-            return (((Enum.PasswordPolicy)intValue & Enum.PasswordPolicy.DOMAIN_PASSWORD_COMPLEX) == Enum.PasswordPolicy.DOMAIN_PASSWORD_COMPLEX
+            return (((Enum.PasswordPolicy)pwdProperties & Enum.PasswordPolicy.DOMAIN_PASSWORD_COMPLEX) == Enum.PasswordPolicy.DOMAIN_PASSWORD_COMPLEX
                      ? Enum.PasswordPolicy.DOMAIN_PASSWORD_COMPLEX
-                     : (Enum.PasswordPolicy)intValue & Enum.PasswordPolicy.DOMAIN_PASSWORD_STORE_CLEARTEXT).ToString();
+                     : (Enum.PasswordPolicy)pwdProperties & Enum.PasswordPolicy.DOMAIN_PASSWORD_STORE_CLEARTEXT).ToString();
         }
 
         /// <summary>
@@ -275,10 +275,10 @@ namespace Core.DomainService
         /// <summary>
         /// Get the settings
         /// </summary>
-        private TimeSpan GetTicks(SearchResult domain, string value, TimeSpan? defaultValue = null)
+        private TimeSpan GetTicks(SearchResult domain, string property, TimeSpan? defaultValue = null)
         {
             // defaultValue stands for zero when given; a missing attribute throws on index 0.
-            long ticks = this.GetAbsValue(domain.Properties[value][0]);
+            long ticks = this.GetAbsValue(domain.Properties[property][0]);
             // Zero means never or none in these attributes, so it maps to TimeSpan.MaxValue unless
             // a default is given. Example: -36288000000000 ticks gives 42 days.
             return ticks > 0 ? TimeSpan.FromTicks(ticks) : defaultValue ?? TimeSpan.MaxValue;
