@@ -226,7 +226,7 @@ namespace Core.IoCContainer
 
         private async Task<bool> SyncSocketUri()
         {
-            TaskCompletionSource<bool> cts = new TaskCompletionSource<bool>();
+            TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
 
             try
             {
@@ -237,7 +237,7 @@ namespace Core.IoCContainer
                 {
                     Configuration.SetMessagingUri(agentConfiguration.MessagingUri);
                     Configuration.Save();
-                    UpdateFenvoDexConfguration();
+                    UpdateFenvoDexConfiguration();
 
                 }
                 Configuration.SetReconnectionInterval(agentConfiguration.MinReconnectionInterval, agentConfiguration.MaxReconnectionInterval, agentConfiguration.MaxReconnectionAttempts);
@@ -263,9 +263,9 @@ namespace Core.IoCContainer
             }
 
             // The result is always true. Download errors are logged above rather than returned.
-            cts.SetResult(true);
+            tcs.SetResult(true);
 
-            return await cts.Task;
+            return await tcs.Task;
         }
     }
 }

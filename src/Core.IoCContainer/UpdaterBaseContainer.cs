@@ -35,24 +35,24 @@ namespace Core.IoCContainer
 
             FenvoDex = DependencyServices.Get<IFenvoDex>();
 
-            UpdateFenvoDexConfguration();
+            UpdateFenvoDexConfiguration();
         }
 
         /// <summary>
         /// Passes the shared configuration and consumer API to the singleton client; calling again
         /// re-initialises it for all users.
         /// </summary>
-        protected void UpdateFenvoDexConfguration()
+        protected void UpdateFenvoDexConfiguration()
         {
             var consumerAPI = DependencyServices.Get<IConsumerAPI>();
 
-            FenvoDexParams qApiParams = new FenvoDexParams
+            FenvoDexParams fenvoDexParams = new FenvoDexParams
             {
                 Configuration = Configuration,
                 ConsumerAPI = consumerAPI
             };
             
-            FenvoDex.Init(qApiParams);
+            FenvoDex.Init(fenvoDexParams);
         }
     }
 }
