@@ -652,18 +652,18 @@ namespace Core.ADService
                                     searcher.SearchScope = SearchScope.Subtree;
                                     using (var results = searcher.FindAll())
                                     {
-                                        foreach (SearchResult item2 in results) // For each OU
+                                        foreach (SearchResult ouResult in results) // For each OU
                                         {
                                             // The just-in-time unit is left out by exact,
                                             // case-insensitive comparison with its full LDAP path.
                                             // An OU that only contains that name is still listed.
-                                            if (includeJitOU || item2.Path.ToLower() != jitPath)
+                                            if (includeJitOU || ouResult.Path.ToLower() != jitPath)
                                             {
-                                                using (var entry2 = item2.GetDirectoryEntry())
+                                                using (var ouEntry = ouResult.GetDirectoryEntry())
                                                 {
                                                     if (calculateUsers)
                                                     {
-                                                        using (DirectorySearcher dirSearch = new DirectorySearcher(entry2))
+                                                        using (DirectorySearcher dirSearch = new DirectorySearcher(ouEntry))
                                                         {
                                                             var filterUser = adUtils.GetExcludedUserFilter();
                                                             dirSearch.Filter = "(&(objectClass=user)(objectCategory=Person)" + filterUser + ")";
@@ -686,7 +686,7 @@ namespace Core.ADService
                                                                     // as a separator. An OU name containing "/" would
                                                                     // otherwise break any path built from OriginalName
                                                                     // later.
-                                                                    string originalName = item2.Properties["distinguishedname"][0].ToString().Replace("/", @"\/");
+                                                                    string originalName = ouResult.Properties["distinguishedname"][0].ToString().Replace("/", @"\/");
                                                                     string parsedOu = adUserUtils.GetParsedOrganizationalUnit(originalName);
 
                                                                     var adUnit = new OrganizatinalUnit
@@ -703,7 +703,7 @@ namespace Core.ADService
                                                     else
                                                     {
 
-                                                        string originalName = item2.Properties["distinguishedname"][0].ToString().Replace("/", @"\/");
+                                                        string originalName = ouResult.Properties["distinguishedname"][0].ToString().Replace("/", @"\/");
                                                         string parsedOu = adUserUtils.GetParsedOrganizationalUnit(originalName);
                                                         var adUnit = new OrganizatinalUnit
                                                         {
@@ -768,7 +768,7 @@ namespace Core.ADService
 
         private IEnumerable<IQPUser> SearchADUsers(IEnumerable<string> includedIds = null, IEnumerable<string> excludedIds = null, String filterText = "", IEnumerable<string> forceIncludeIds = null, IEnumerable<string> organizationalUnits = null, IEnumerable<string> securityGroups = null, bool calculateProperties = true)
         {
-            var usersEnabled = new List<IQPUser>();
+            var users = new List<IQPUser>();
             var adUtils = new ADUtils();
 
             IEnumerable<string> securityGroupsPath = new List<string>();
@@ -809,12 +809,12 @@ namespace Core.ADService
                             {
                                 IQPUser user = adUtils.ParseLDAPUser(result, currentDomain, calculateProperties, cachedKeys);
                                 if (user != null)
-                                    usersEnabled.Add(user);
+                                    users.Add(user);
                             }
                         }
                     }
                 }
-                return usersEnabled;
+                return users;
             }
 
             // The names passed in are matched against the known OUs with the just-in-time unit
@@ -847,7 +847,7 @@ namespace Core.ADService
                             {
                                 IQPUser user = adUtils.ParseLDAPUser(result, currentDomain, calculateProperties, cachedKeys);
                                 if (user != null)
-                                    usersEnabled.Add(user);
+                                    users.Add(user);
                             }
                         }
                     }
@@ -855,7 +855,7 @@ namespace Core.ADService
                 }
 
             }
-            return usersEnabled;
+            return users;
         }
 
         public UserPasswordExpirationResponse GetUsersByDaysToExpire(int intervalDays)
@@ -920,24 +920,24 @@ namespace Core.ADService
                     {
                         foreach (SearchResult item in results)
                         {
-                            using (var ouEntry = item.GetDirectoryEntry())
+                            using (var groupEntry = item.GetDirectoryEntry())
                             {
-                                var name = ouEntry.Name.Replace("CN=", "");
+                                var name = groupEntry.Name.Replace("CN=", "");
                                 var securityGroup = new SecurityGroup
                                 {
                                     Name = name,
-                                    Path = ouEntry.Path.Substring(ouEntry.Path.IndexOf("CN="))
+                                    Path = groupEntry.Path.Substring(groupEntry.Path.IndexOf("CN="))
                                 };
 
                                 if (excludeDefaultSecurityGroups)
                                 {
                                     // Default groups are filtered only when a CN index is found. A
                                     // path with no such index is always kept.
-                                    int dcIndex = adUtils.GetCNIndex(ouEntry.Path);
+                                    int folderIndex = adUtils.GetCNIndex(groupEntry.Path);
 
-                                    if (dcIndex >= 0)
+                                    if (folderIndex >= 0)
                                     {
-                                        if (adUtils.IsDefaultSecurityGroup(ouEntry.Path, dcIndex))
+                                        if (adUtils.IsDefaultSecurityGroup(groupEntry.Path, folderIndex))
                                         {
                                             continue;
                                         }
@@ -1022,16 +1022,16 @@ namespace Core.ADService
                     {
                         foreach (SearchResult item in results)
                         {
-                            using (var ouEntry = item.GetDirectoryEntry())
+                            using (var msaEntry = item.GetDirectoryEntry())
                             {
-                                var name = ouEntry.Name.Replace("CN=", "");
+                                var name = msaEntry.Name.Replace("CN=", "");
                                 var managedServiceAccount = new ManagedServiceAccount
                                 {
                                     Name = name,
                                     SamAccountName = item.GetPropertyValue("samaccountname"),
                                     Description = item.GetPropertyValue("description"),
-                                    Path = ouEntry.Path.Substring(ouEntry.Path.IndexOf("CN=")),
-                                    Guid = ouEntry.Guid
+                                    Path = msaEntry.Path.Substring(msaEntry.Path.IndexOf("CN=")),
+                                    Guid = msaEntry.Guid
                                 };
 
                                 managedServiceAccounts.Add(managedServiceAccount);
@@ -1489,9 +1489,9 @@ namespace Core.ADService
         private List<String> CompareAndDeleteGroups(UserPrincipal user, List<String> privilegedGroups)
         {
             var groups = user.GetGroups();
-            var userGroupsWithoutOU = groups.Select(g => g.Name).ToList();
+            var userGroupNames = groups.Select(g => g.Name).ToList();
 
-            if (userGroupsWithoutOU.Count == 0)
+            if (userGroupNames.Count == 0)
             {
                 // With no current groups there is nothing to remove, so every requested group must
                 // be added.
@@ -1499,10 +1499,10 @@ namespace Core.ADService
             }
 
             //Get groups that user does not have
-            var groupsToAdd = privilegedGroups.Except(userGroupsWithoutOU).ToList();
+            var groupsToAdd = privilegedGroups.Except(userGroupNames).ToList();
 
             //Get groups that user has but it shouldn't
-            var groupsToRemove = userGroupsWithoutOU.Except(privilegedGroups).ToList();
+            var groupsToRemove = userGroupNames.Except(privilegedGroups).ToList();
             // "Domain Users" is kept out of the removal list so the account keeps its default
             // group, even though callers never ask for it. Group names are compared exactly as
             // returned by GetGroups, so a caller spelling a name in a different case counts as a
@@ -1528,9 +1528,9 @@ namespace Core.ADService
         private List<String> CompareAndDeleteGroupsUsingSIDs(UserPrincipal user, List<String> privilegedGroupSIDs, string domainSid)
         {
             var groups = user.GetGroups();
-            var privilegedGroupSIDsWithoutOU = groups.Select(g => g.Sid.ToString()).ToList();
+            var userGroupSIDs = groups.Select(g => g.Sid.ToString()).ToList();
 
-            if (privilegedGroupSIDsWithoutOU.Count == 0)
+            if (userGroupSIDs.Count == 0)
             {
                 // With no current groups, every requested SID still has to be added, and nothing
                 // is removed.
@@ -1541,10 +1541,10 @@ namespace Core.ADService
             var requestedSIDs = privilegedGroupSIDs.Select(sid => sid.Contains("domain") ? domainSid + "-" + ADUtils.GetRid(sid) : sid).ToList();
 
             //Get groups that user does not have
-            var groupsToAdd = privilegedGroupSIDs.Where((sid, index) => !privilegedGroupSIDsWithoutOU.Contains(requestedSIDs[index])).ToList();
+            var groupsToAdd = privilegedGroupSIDs.Where((sid, index) => !userGroupSIDs.Contains(requestedSIDs[index])).ToList();
 
             //Get groups that user has but it shouldn't
-            var groupsToRemove = privilegedGroupSIDsWithoutOU.Except(requestedSIDs).ToList();
+            var groupsToRemove = userGroupSIDs.Except(requestedSIDs).ToList();
             // The domain SID plus "-513" is the well-known Domain Users group. It is kept out of
             // the removal list because it is normally the account's primary group, and it must not
             // be stripped when trimming memberships down to the requested SIDs.
@@ -1667,7 +1667,7 @@ namespace Core.ADService
             var currentDomain = _domainService.GetCurrentDomainPolicy();
             // The target is assumed to sit in the just-in-time unit with the logon name as its CN.
             // Any other account name will not resolve.
-            string orgUnit = "CN=" + samAccountName + ",OU=Just In Time Accounts," + currentDomain.DistinguishedName;
+            string accountDN = "CN=" + samAccountName + ",OU=Just In Time Accounts," + currentDomain.DistinguishedName;
             Runspace runspace = RunspaceFactory.CreateRunspace();
             // Open Runspace    
             runspace.Open();
@@ -1676,7 +1676,7 @@ namespace Core.ADService
 
             // Create the replication command with its parameters
             var syncCommand = new Command("Sync-ADObject");
-            syncCommand.Parameters.Add("Object", orgUnit);
+            syncCommand.Parameters.Add("Object", accountDN);
             syncCommand.Parameters.Add("Source", sourceServer);
             // The object is replicated from sourceServer to the machine running this code.
             syncCommand.Parameters.Add("Destination", Environment.MachineName);

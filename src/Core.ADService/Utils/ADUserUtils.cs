@@ -51,9 +51,9 @@ namespace Core.ADService.Utils
 			return this.GetIsLockedAccount(lockoutime, currentDomain);
 		}
 
-		public int? GetAccountContol(string userAccountControl)
+		public int? GetAccountControl(string userAccountControl)
 		{
-			return this.TryToParseStringToInt(userAccountControl);
+			return this.ParseStringToInt(userAccountControl);
 		}
 
 		public bool GetIsEnabled(int? accountControl)
@@ -82,12 +82,12 @@ namespace Core.ADService.Utils
 
 		public bool GetUserMustChangePassword(string lastPasswordSet, int? userAccountControl)
 		{
-			long? lastPasswordSetInTics = this.ParseStringToLong(lastPasswordSet);
+			long? lastPasswordSetInTicks = this.ParseStringToLong(lastPasswordSet);
 			bool passwordNeverExpires = (userAccountControl & DONT_EXPIRE_PASSWORD_BIT) == DONT_EXPIRE_PASSWORD_BIT;
 
 			// A pwdLastSet of 0 means the user must change at next logon, unless the password
 			// never expires. A null string gives false here.
-			return lastPasswordSetInTics == 0 && !passwordNeverExpires;
+			return lastPasswordSetInTicks == 0 && !passwordNeverExpires;
 		}
 
 		public bool GetUserMustChangePassword(UserPrincipal userPrincipal)
@@ -151,7 +151,7 @@ namespace Core.ADService.Utils
 			return lastPasswordSetTime.Add(domainMaxPasswordAge);
 		}
 
-		public long? GetRemainingSeconndsToExpire(DateTime? passwordExpirationDate)
+		public long? GetRemainingSecondsToExpire(DateTime? passwordExpirationDate)
 		{
 			DateTime? expirationDate = passwordExpirationDate == null ? (DateTime?)null : ((DateTime)(passwordExpirationDate)).ToLocalTime();
 
@@ -311,7 +311,7 @@ namespace Core.ADService.Utils
 			return numberInString == null ? (long?)null : long.Parse(numberInString);
 		}
 
-		public int? TryToParseStringToInt(string numberInString)
+		public int? ParseStringToInt(string numberInString)
 		{
 			return numberInString == null ? (int?)null : int.Parse(numberInString);
 		}

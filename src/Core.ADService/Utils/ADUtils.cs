@@ -93,11 +93,11 @@ namespace Core.ADService.Utils
         {
             try
             {
-                string[] users = filePath != null ? File.ReadAllLines(filePath) : new string[] {""};
+                string[] lines = filePath != null ? File.ReadAllLines(filePath) : new string[] {""};
 
-                users = users.Count() > 0 ? users : new string[] {""};
+                lines = lines.Count() > 0 ? lines : new string[] {""};
 
-                return users;
+                return lines;
             }
             catch
             {
@@ -122,9 +122,9 @@ namespace Core.ADService.Utils
             string forceIdFilter = GetIncludedIdsFilter(forceIncludeIds);
             string textFilter = GetTextFilter(filterText, forceIdFilter);
             string securityGroupsFilter = GetSecurityGroupsFilter(includedSecurityGroupsPath);
-            string excluddUsersFilter = GetExcludedUserFilter();
+            string excludedUsersFilter = GetExcludedUserFilter();
 
-            string filter = $"(&(objectClass=user)(objectCategory=person){includedFilter}{excludedFilter}{securityGroupsFilter}{textFilter}{excluddUsersFilter})";
+            string filter = $"(&(objectClass=user)(objectCategory=person){includedFilter}{excludedFilter}{securityGroupsFilter}{textFilter}{excludedUsersFilter})";
 
             return filter;
         }
@@ -387,7 +387,7 @@ namespace Core.ADService.Utils
 
             string userAccountControl = sr.GetPropertyValue("useraccountcontrol");
 
-            int? userAccountControlInt = utils.GetAccountContol(userAccountControl);
+            int? userAccountControlInt = utils.GetAccountControl(userAccountControl);
 
             enabled = utils.GetIsEnabled(userAccountControlInt);
 
@@ -401,7 +401,7 @@ namespace Core.ADService.Utils
                 passwordExpirationDate = utils.GetPasswordExpirationDate(convertedLastPasswordSet, currentDomain);
                 isExpired = utils.GetIsPasswordExpired(passwordNeverExpires, passwordExpirationDate);
                 userMustChangePassword = utils.GetUserMustChangePassword(convertedLastPasswordSet, userAccountControlInt);
-                remainingSecondsToExpire = utils.GetRemainingSeconndsToExpire(passwordExpirationDate);
+                remainingSecondsToExpire = utils.GetRemainingSecondsToExpire(passwordExpirationDate);
                 lastPasswordSet = utils.GetLastPasswordSet(convertedLastPasswordSet);
 
                 object UserSecurityDescriptor = sr.GetPropertyValueWithoutParse("ntSecurityDescriptor");
@@ -504,7 +504,7 @@ namespace Core.ADService.Utils
                 passwordExpirationDate = utils.GetPasswordExpirationDate(usr.LastPasswordSet, currentDomain);
                 isExpired = utils.GetIsPasswordExpired(passwordNeverExpires, passwordExpirationDate);
                 userMustChangePassword = utils.GetUserMustChangePassword(usr);
-                remainingSecondsToExpire = utils.GetRemainingSeconndsToExpire(passwordExpirationDate);
+                remainingSecondsToExpire = utils.GetRemainingSecondsToExpire(passwordExpirationDate);
                 lastPasswordSet = usr.LastPasswordSet;
                 userCannotChangePassword = usr.UserCannotChangePassword;
             }
@@ -722,10 +722,10 @@ namespace Core.ADService.Utils
                 foreach (var password in passwords)
                 {
                     if (result.FirstOrDefault(passwordObject => {
-                        var r = passwordObject.userId.ToLower();
-                        var q = password.userId.ToLower();
+                        var responseId = passwordObject.userId.ToLower();
+                        var requestedId = password.userId.ToLower();
 
-                        return r.Equals(q);
+                        return responseId.Equals(requestedId);
                     }) == null)
                     {
                         ResetPasswordResponse notFound = new ResetPasswordResponse
@@ -752,12 +752,12 @@ namespace Core.ADService.Utils
                 {
                     if (results.FirstOrDefault(result =>
                     {
-                        var q = result.AccountId.ToLower();
+                        var responseId = result.AccountId.ToLower();
                         // AccountId is not null-checked, but id may be null. A null id never
                         // matches, so it gets a not-found entry.
-                        var r = id?.ToLower();
+                        var requestedId = id?.ToLower();
 
-                        return q.Equals(r);
+                        return responseId.Equals(requestedId);
                     }) == null)
                     {
                         UserEnabled notFound = new UserEnabled
@@ -799,8 +799,8 @@ namespace Core.ADService.Utils
         public static void ChangePasswordByUser(string distinguishedName = "", string newPassword = "", string domainName = "")
         {
             int port = 389;
-            string path1 = domainName + string.Format(":{0}", (object)port);
-            using (LdapConnection ldapCon = new LdapConnection(new LdapDirectoryIdentifier(path1)))
+            string ldapServer = domainName + string.Format(":{0}", (object)port);
+            using (LdapConnection ldapCon = new LdapConnection(new LdapDirectoryIdentifier(ldapServer)))
             {
                 // Sealing encrypts the session. Active Directory accepts unicodePwd changes only
                 // over an encrypted connection.
@@ -823,7 +823,7 @@ namespace Core.ADService.Utils
 
         private static void ChangePasswordWithHistory(LdapConnection ldapCon, string distinguishedName, string newPassword = null, bool useOldOID=false)
         {
-            bool flag = false;
+            bool hasRequest = false;
             string attributeName = "unicodePwd";
             DirectoryAttributeModification[] directoryAttributeModificationArray = null;
             ModifyRequest request = null;
@@ -832,21 +832,21 @@ namespace Core.ADService.Utils
             {
                 // Doing a Replace on unicodePwd is an administrative reset. Without the
                 // policy-hints control, that path would skip the password-history check.
-                DirectoryAttributeModification attributeModification1 = new DirectoryAttributeModification() { Name = attributeName };
-                attributeModification1.Add(BuildBytePWD(newPassword));
-                attributeModification1.Operation = DirectoryAttributeOperation.Replace;
-                directoryAttributeModificationArray = new DirectoryAttributeModification[1] { attributeModification1 };
+                DirectoryAttributeModification attributeModification = new DirectoryAttributeModification() { Name = attributeName };
+                attributeModification.Add(BuildBytePWD(newPassword));
+                attributeModification.Operation = DirectoryAttributeOperation.Replace;
+                directoryAttributeModificationArray = new DirectoryAttributeModification[1] { attributeModification };
                 request = new ModifyRequest(distinguishedName, directoryAttributeModificationArray);
                 string OID = useOldOID ? LDAP_SERVER_POLICY_HINTS_DEPRECATED_OID : LDAP_SERVER_POLICY_HINTS_OID;
                 // The BER value {1} turns on policy enforcement. The control is marked
                 // non-critical and server-side.
-                byte[] numArray = BerConverter.Encode("{i}", new object[1] { 1 });
-                DirectoryControl directoryControl = new DirectoryControl(OID, numArray, false, true);
+                byte[] controlValue = BerConverter.Encode("{i}", new object[1] { 1 });
+                DirectoryControl directoryControl = new DirectoryControl(OID, controlValue, false, true);
                 request.Controls.Add((DirectoryControl)directoryControl);
                 // An empty password sends nothing, and the method returns without error.
-                flag = true;
+                hasRequest = true;
             }
-            if (flag)
+            if (hasRequest)
             {
                 DirectoryResponse directoryResponse = null;
                 try
@@ -874,9 +874,9 @@ namespace Core.ADService.Utils
             return Encoding.Unicode.GetBytes(string.Format("\"{0}\"", (object)pwd));
         }
 
-        private static string TranslateEx(DirectoryResponse directoryResponse, Exception exeption, string distinguishedName)
+        private static string TranslateEx(DirectoryResponse directoryResponse, Exception exception, string distinguishedName)
         {
-            string str = "";
+            string message = "";
             int num;
             // Success means there was a response and its result code is 0. Otherwise, when an
             // exception is present, PasswordException is thrown. If there is neither a successful
@@ -889,46 +889,46 @@ namespace Core.ADService.Utils
             {
                 num = 1;
             }
-            bool flag = num != 0;
-            if (flag)
+            bool succeeded = num != 0;
+            if (succeeded)
             {
-                str = string.Format("Update pwd result: {0} \n\tfor {1}\n", (object)directoryResponse.ResultCode.ToString(), (object)distinguishedName);
+                message = string.Format("Update pwd result: {0} \n\tfor {1}\n", (object)directoryResponse.ResultCode.ToString(), (object)distinguishedName);
             }
-            else if (!flag && exeption != null)
+            else if (!succeeded && exception != null)
             {
-                if (exeption is DirectoryOperationException)
+                if (exception is DirectoryOperationException)
                 {
-                    DirectoryOperationException operationException = (DirectoryOperationException)exeption;
-                    str = string.Format("Update pwd result: {0} \n\tfor {1}\n", (object)operationException.Response.ResultCode.ToString(), (object)distinguishedName);
+                    DirectoryOperationException operationException = (DirectoryOperationException)exception;
+                    message = string.Format("Update pwd result: {0} \n\tfor {1}\n", (object)operationException.Response.ResultCode.ToString(), (object)distinguishedName);
                     // Active Directory error messages begin with a hex Win32 code before the first
                     // ':', and this code is turned into readable text.
-                    string[] strArray = operationException.Response.ErrorMessage.Split(':');
-                    int result;
-                    if (int.TryParse(strArray[0], NumberStyles.HexNumber, (IFormatProvider)null, out result))
+                    string[] errorParts = operationException.Response.ErrorMessage.Split(':');
+                    int errorCode;
+                    if (int.TryParse(errorParts[0], NumberStyles.HexNumber, (IFormatProvider)null, out errorCode))
                     {
                         try
                         {
-                            Win32Exception win32Exception = new Win32Exception(result);
-                            str += string.Format("{0} ({1}) [{2}]\n", (object)((Exception)win32Exception).Message, (object)operationException.Response.ErrorMessage, (object)operationException.Message);
+                            Win32Exception win32Exception = new Win32Exception(errorCode);
+                            message += string.Format("{0} ({1}) [{2}]\n", (object)((Exception)win32Exception).Message, (object)operationException.Response.ErrorMessage, (object)operationException.Message);
                         }
                         catch
                         {
-                            str += string.Format("{0} [{1}]\n", (object)operationException.Response.ErrorMessage, (object)operationException.Message);
+                            message += string.Format("{0} [{1}]\n", (object)operationException.Response.ErrorMessage, (object)operationException.Message);
                         }
                     }
                     else {
-                        str += string.Format("{0} [{1}]\n", (object)operationException.Response.ErrorMessage, (object)operationException.Message);
+                        message += string.Format("{0} [{1}]\n", (object)operationException.Response.ErrorMessage, (object)operationException.Message);
                     }
                 }
                 else
                 {
-                    str = string.Format("Update pwd result: Error \n\tfor {0}\n", (object)distinguishedName);
-                    str += string.Format("{0}\n", (object)exeption.Message);
+                    message = string.Format("Update pwd result: Error \n\tfor {0}\n", (object)distinguishedName);
+                    message += string.Format("{0}\n", (object)exception.Message);
                 }
-                throw new System.DirectoryServices.AccountManagement.PasswordException(str);
+                throw new System.DirectoryServices.AccountManagement.PasswordException(message);
             }
 
-            return str;
+            return message;
         }
         public string GetExcludedUserFilter()
         {

@@ -109,7 +109,7 @@ namespace TelmeVo.Agent.Notifications.Models
             IsLocked = _aDUserUtils.GetIsLocked(GetStringValue("lockouttime"), _domainAccountPolicy);
             PasswordExpirationDate = _aDUserUtils.GetPasswordExpirationDate(GetStringValue("pwdlastset"), _domainAccountPolicy);
             IsExpired = _aDUserUtils.GetIsPasswordExpired(PasswordNeverExpires, PasswordExpirationDate);
-            RemainingSecondsToExpire = _aDUserUtils.GetRemainingSeconndsToExpire(PasswordExpirationDate);
+            RemainingSecondsToExpire = _aDUserUtils.GetRemainingSecondsToExpire(PasswordExpirationDate);
             // Any non-empty isdeleted value marks the user deleted. The attribute's content is not
             // parsed.
             IsDeleted = !String.IsNullOrEmpty(GetStringValue("isdeleted"));
@@ -212,7 +212,7 @@ namespace TelmeVo.Agent.Notifications.Models
             DisplayName = GetStringValue("displayname") != null ? GetStringValue("displayname") : "";
             GivenName = GetStringValue("givenname") != null ? GetStringValue("givenname") : "";
             Surname = GetStringValue("sn") != null ? GetStringValue("sn") : "";
-            UserAccountControl = _aDUserUtils.TryToParseStringToInt(GetStringValue("useraccountcontrol"));
+            UserAccountControl = _aDUserUtils.ParseStringToInt(GetStringValue("useraccountcontrol"));
             Enabled = _aDUserUtils.GetIsEnabled(UserAccountControl);
             PasswordNeverExpires = _aDUserUtils.GetPasswordNeverExpires(UserAccountControl);
             Email = GetStringValue("mail");
@@ -227,7 +227,7 @@ namespace TelmeVo.Agent.Notifications.Models
             var badpasswordtimevalue = _aDUserUtils.ParseStringToLong(GetStringValue("badpasswordtime"));
             BadPasswordTime = _aDUserUtils.GetDateTimeFixedYear(badpasswordtimevalue);
 
-            var badPasswordCountValue = _aDUserUtils.TryToParseStringToInt(GetStringValue("badpwdcount"));
+            var badPasswordCountValue = _aDUserUtils.ParseStringToInt(GetStringValue("badpwdcount"));
 
             UserMustChangePassword = _aDUserUtils.GetUserMustChangePassword(GetStringValue("pwdlastset"), UserAccountControl);
             // A missing or unparsable badpwdcount counts as 0.
