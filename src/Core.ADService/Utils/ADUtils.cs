@@ -799,7 +799,7 @@ namespace Core.ADService.Utils
         public static void ChangePasswordByUser(string distinguishedName = "", string newPassword = "", string domainName = "")
         {
             int port = 389;
-            string ldapServer = domainName + string.Format(":{0}", (object)port);
+            string ldapServer = domainName + string.Format(":{0}", port);
             using (LdapConnection ldapCon = new LdapConnection(new LdapDirectoryIdentifier(ldapServer)))
             {
                 // Sealing encrypts the session. Active Directory accepts unicodePwd changes only
@@ -814,7 +814,7 @@ namespace Core.ADService.Utils
                     DirectoryEntry RootDSE = directoryEntry;
                     // Checks the supportedControl list on RootDSE. This uses the default
                     // DirectoryEntry binding, not domainName.
-                    useOldOID = !RootDSE.Properties["supportedControl"].Contains((object)LDAP_SERVER_POLICY_HINTS_OID);
+                    useOldOID = !RootDSE.Properties["supportedControl"].Contains(LDAP_SERVER_POLICY_HINTS_OID);
                 }
 
                 ChangePasswordWithHistory(ldapCon, distinguishedName, newPassword, useOldOID);
@@ -842,7 +842,7 @@ namespace Core.ADService.Utils
                 // non-critical and server-side.
                 byte[] controlValue = BerConverter.Encode("{i}", new object[1] { 1 });
                 DirectoryControl directoryControl = new DirectoryControl(OID, controlValue, false, true);
-                request.Controls.Add((DirectoryControl)directoryControl);
+                request.Controls.Add(directoryControl);
                 // An empty password sends nothing, and the method returns without error.
                 hasRequest = true;
             }
@@ -851,19 +851,19 @@ namespace Core.ADService.Utils
                 DirectoryResponse directoryResponse = null;
                 try
                 {
-                    directoryResponse = ldapCon.SendRequest((DirectoryRequest)request);
+                    directoryResponse = ldapCon.SendRequest(request);
                     // A successful response still goes through TranslateEx, which throws
                     // PasswordException on any failure, whether it comes from the result code or
                     // an exception.
-                    ADUtils.TranslateEx(directoryResponse, (Exception)null, distinguishedName);
+                    ADUtils.TranslateEx(directoryResponse, null, distinguishedName);
                 }
                 catch (DirectoryOperationException ex)
                 {
-                    ADUtils.TranslateEx(directoryResponse, (Exception)ex, distinguishedName);
+                    ADUtils.TranslateEx(directoryResponse, ex, distinguishedName);
                 }
                 catch (Exception ex)
                 {
-                    ADUtils.TranslateEx(directoryResponse, (Exception)ex, distinguishedName);
+                    ADUtils.TranslateEx(directoryResponse, ex, distinguishedName);
                 }
             }
         }
@@ -871,7 +871,7 @@ namespace Core.ADService.Utils
         private static byte[] BuildBytePWD(string pwd)
         {
             // The server expects the password wrapped in double quotes and encoded as UTF-16LE.
-            return Encoding.Unicode.GetBytes(string.Format("\"{0}\"", (object)pwd));
+            return Encoding.Unicode.GetBytes(string.Format("\"{0}\"", pwd));
         }
 
         private static string TranslateEx(DirectoryResponse directoryResponse, Exception exception, string distinguishedName)
@@ -892,38 +892,38 @@ namespace Core.ADService.Utils
             bool succeeded = num != 0;
             if (succeeded)
             {
-                message = string.Format("Update pwd result: {0} \n\tfor {1}\n", (object)directoryResponse.ResultCode.ToString(), (object)distinguishedName);
+                message = string.Format("Update pwd result: {0} \n\tfor {1}\n", directoryResponse.ResultCode.ToString(), distinguishedName);
             }
             else if (!succeeded && exception != null)
             {
                 if (exception is DirectoryOperationException)
                 {
                     DirectoryOperationException operationException = (DirectoryOperationException)exception;
-                    message = string.Format("Update pwd result: {0} \n\tfor {1}\n", (object)operationException.Response.ResultCode.ToString(), (object)distinguishedName);
+                    message = string.Format("Update pwd result: {0} \n\tfor {1}\n", operationException.Response.ResultCode.ToString(), distinguishedName);
                     // Active Directory error messages begin with a hex Win32 code before the first
                     // ':', and this code is turned into readable text.
                     string[] errorParts = operationException.Response.ErrorMessage.Split(':');
                     int errorCode;
-                    if (int.TryParse(errorParts[0], NumberStyles.HexNumber, (IFormatProvider)null, out errorCode))
+                    if (int.TryParse(errorParts[0], NumberStyles.HexNumber, null, out errorCode))
                     {
                         try
                         {
                             Win32Exception win32Exception = new Win32Exception(errorCode);
-                            message += string.Format("{0} ({1}) [{2}]\n", (object)((Exception)win32Exception).Message, (object)operationException.Response.ErrorMessage, (object)operationException.Message);
+                            message += string.Format("{0} ({1}) [{2}]\n", win32Exception.Message, operationException.Response.ErrorMessage, operationException.Message);
                         }
                         catch
                         {
-                            message += string.Format("{0} [{1}]\n", (object)operationException.Response.ErrorMessage, (object)operationException.Message);
+                            message += string.Format("{0} [{1}]\n", operationException.Response.ErrorMessage, operationException.Message);
                         }
                     }
                     else {
-                        message += string.Format("{0} [{1}]\n", (object)operationException.Response.ErrorMessage, (object)operationException.Message);
+                        message += string.Format("{0} [{1}]\n", operationException.Response.ErrorMessage, operationException.Message);
                     }
                 }
                 else
                 {
-                    message = string.Format("Update pwd result: Error \n\tfor {0}\n", (object)distinguishedName);
-                    message += string.Format("{0}\n", (object)exception.Message);
+                    message = string.Format("Update pwd result: Error \n\tfor {0}\n", distinguishedName);
+                    message += string.Format("{0}\n", exception.Message);
                 }
                 throw new System.DirectoryServices.AccountManagement.PasswordException(message);
             }
