@@ -80,9 +80,7 @@ namespace Core.ADService.Utils
             }
 
             string idsFilter = GetIncludedIdsFilter(guids);
-            string filter = $"(&(objectClass=user)(objectCategory=person){idsFilter})";
-
-            return filter;
+            return $"(&(objectClass=user)(objectCategory=person){idsFilter})";
         }
 
         /// <summary>
@@ -124,16 +122,12 @@ namespace Core.ADService.Utils
             string securityGroupsFilter = GetSecurityGroupsFilter(includedSecurityGroupsPath);
             string excludedUsersFilter = GetExcludedUserFilter();
 
-            string filter = $"(&(objectClass=user)(objectCategory=person){includedFilter}{excludedFilter}{securityGroupsFilter}{textFilter}{excludedUsersFilter})";
-
-            return filter;
+            return $"(&(objectClass=user)(objectCategory=person){includedFilter}{excludedFilter}{securityGroupsFilter}{textFilter}{excludedUsersFilter})";
         }
 
         public string GetUsersNextToExpireFilter()
         {
-            string filter = $"(&(objectCategory=person)(objectClass=user){ACCOUNT_CONTROL_AVOID_USER_DONT_EXPIRE}{ACCOUNT_CONTROL_AVOID_USER_ENABLED})";
-
-            return filter;
+            return $"(&(objectCategory=person)(objectClass=user){ACCOUNT_CONTROL_AVOID_USER_DONT_EXPIRE}{ACCOUNT_CONTROL_AVOID_USER_ENABLED})";
         }
 
         public string GetSecurityGroupFilter(IEnumerable<string> securityGroupsList = null, bool excludeDefaultSecurityGroups = false)
@@ -158,8 +152,7 @@ namespace Core.ADService.Utils
 
         public string GetMSAFilter()
         {
-            string filter = $"{GET_MSA_QUERY}";
-            return filter;
+            return $"{GET_MSA_QUERY}";
         }
 
         /// <summary>
@@ -224,9 +217,7 @@ namespace Core.ADService.Utils
 
             int index = distinguishedName.IndexOf(removeableString);
 
-            string path = distinguishedName.Remove(index, removeableString.Length).Insert(index, "");
-
-            return path;
+            return distinguishedName.Remove(index, removeableString.Length).Insert(index, "");
         }
 
         public string GetOrganizationalUnitPath(string ou, string domain)
@@ -545,8 +536,7 @@ namespace Core.ADService.Utils
 
         public string GetCurrentDomainContext()
         {
-            DirectoryEntry dirEntry = new DirectoryEntry("LDAP://RootDSE");
-            using (dirEntry)
+            using (DirectoryEntry dirEntry = new DirectoryEntry("LDAP://RootDSE"))
             {
                 return dirEntry.Properties["defaultNamingContext"][0].ToString();
             }
@@ -579,9 +569,7 @@ namespace Core.ADService.Utils
                     ouList.Add($"OU={items[index]}");
                 }
             }
-            string ouPath = string.Join(",", ouList);
-
-            return ouPath;
+            return string.Join(",", ouList);
         }
 
         public string GetIncludedIdsFilter(IEnumerable<string> includedIds = null)
@@ -809,12 +797,11 @@ namespace Core.ADService.Utils
                 ldapCon.Bind();
 
                 bool useOldOID = false;
-                using (DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE"))
+                using (DirectoryEntry rootDSE = new DirectoryEntry("LDAP://RootDSE"))
                 {
-                    DirectoryEntry RootDSE = directoryEntry;
                     // Checks the supportedControl list on RootDSE. This uses the default
                     // DirectoryEntry binding, not domainName.
-                    useOldOID = !RootDSE.Properties["supportedControl"].Contains(LDAP_SERVER_POLICY_HINTS_OID);
+                    useOldOID = !rootDSE.Properties["supportedControl"].Contains(LDAP_SERVER_POLICY_HINTS_OID);
                 }
 
                 ChangePasswordWithHistory(ldapCon, distinguishedName, newPassword, useOldOID);
@@ -989,8 +976,7 @@ namespace Core.ADService.Utils
                 SearchResponse response = (SearchResponse)connection.SendRequest(searchRequest);
                 if (response.Entries.Count > 0)
                 {
-                    var entry = response.Entries[0];
-                    return entry;
+                    return response.Entries[0];
                 }
                 else
                 {
