@@ -132,10 +132,10 @@ namespace Core.ADService
         /// <summary>
         /// Replicates the underlying account from a specific server
         /// </summary>
-        /// <param name="distinguishedNameAccount">The distinguised name of the account to replicate</param>
-        /// <param name="serverSource">The server where the account will be replicate from</param>
+        /// <param name="samAccountName">The sam account name of the account to replicate</param>
+        /// <param name="sourceServer">The server where the account will be replicate from</param>
         /// <returns></returns>
-        bool ReplicateAccountFromServer(string distinguishedNameAccount, string serverSource);
+        bool ReplicateAccountFromServer(string samAccountName, string sourceServer);
 
         /// <summary>
         /// Reports whether the directory recycle bin feature is turned on.
