@@ -66,7 +66,7 @@ public class EndUserElevationUACServer : EndUserElevationServer
                 return;
 
             // Only status 0 counts as accepted; any other value goes down the reject path.
-            if (endUserElevationResponse.Status == 0)
+            if (endUserElevationResponse.Status == (int)EndUserElevationStatus.PENDING)
             {
                 await AcceptRequestAsync(pipeServer, credentialProviderRequest.AccountId, endUserElevationResponse);
             }
@@ -83,7 +83,7 @@ public class EndUserElevationUACServer : EndUserElevationServer
 
     public async Task AcceptRequestAsync(NamedPipeServerStream pipeServer, string userSID, EndUserElevationResponse endUserElevationResponse)
     {
-        endUserElevationResponse.Command = 0;
+        endUserElevationResponse.Command = (int)EndUserElevationCommands.UpdateRequest;
         endUserElevationResponse.UserSid = userSID;
         await SendCommandToClientAsync(pipeServer, endUserElevationResponse);
         await EndUserElevation.SendCommandToTrayClient(userSID, endUserElevationResponse);
@@ -97,20 +97,20 @@ public class EndUserElevationUACServer : EndUserElevationServer
         switch (endUserElevationResponse.RejectReason)
         {
             case "REQUEST_ALREADY_ACTIVE":
-                status = 8;
+                status = (int)EndUserElevationStatus.REQUEST_ALREADY_ACTIVE;
                 break;
             case "ACCOUNT_NOT_FOUND":
-                status = 9;
+                status = (int)EndUserElevationStatus.ACCOUNT_NOT_FOUND;
                 break;
             default:
-                status = 10;
+                status = (int)EndUserElevationStatus.IS_ERROR;
                 break;
         }
 
         // Status is overwritten here, so the client sees the mapped code rather than the status
         // returned by the approval step.
         endUserElevationResponse.Status = status;
-        endUserElevationResponse.Command = 0;
+        endUserElevationResponse.Command = (int)EndUserElevationCommands.UpdateRequest;
 
         // The requester on the pipe is told first; if that send throws, the tray client is never
         // notified.
