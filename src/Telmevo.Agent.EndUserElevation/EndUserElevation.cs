@@ -1,6 +1,7 @@
 using Core.CheckSumUtils.Helpers;
 using Core.Constants;
 using Core.EventLogger;
+using Core.EventLogger.Enums;
 using Microsoft.EntityFrameworkCore;
 using TelmeVo.Agent.LocalDataBase;
 using TelmeVo.Agent.LocalDataBase.Models;
@@ -89,7 +90,7 @@ namespace Telmevo.Agent.EndUserElevation
             }
             catch (Exception e)
             {
-                _eventLogger.Log("End user elevation request failed: " + e.Message, EventLogEntryType.Error, 1550);
+                _eventLogger.Log("End user elevation request failed: " + e.Message, EventLogEntryType.Error, (int)LoggerCodes.END_USER_ELEVATION_REQUEST_FAILED);
                 return new EndUserElevationResponse { Status = (int)EndUserElevationStatus.IS_ERROR, Message = e.Message };
             }
         }
@@ -102,7 +103,7 @@ namespace Telmevo.Agent.EndUserElevation
             }
             catch (Exception e)
             {
-                _eventLogger.Log("Failed to send the configuration update to the tray clients: " + e.Message, EventLogEntryType.Error, 1567);
+                _eventLogger.Log("Failed to send the configuration update to the tray clients: " + e.Message, EventLogEntryType.Error, (int)LoggerCodes.ENDUSERELEVATION_CONFIG_FAILED);
             }
         }
 
@@ -160,7 +161,7 @@ namespace Telmevo.Agent.EndUserElevation
             }
             catch (Exception e)
             {
-                _eventLogger.Log($"Failed to update the elevation request status for {accountId}: {e.Message}", EventLogEntryType.Error, 1569);
+                _eventLogger.Log($"Failed to update the elevation request status for {accountId}: {e.Message}", EventLogEntryType.Error, (int)LoggerCodes.ENDUSERELEVATION_REQUEST_ERROR);
             }
         }
 
@@ -194,7 +195,7 @@ namespace Telmevo.Agent.EndUserElevation
             }
             catch (Exception e)
             {
-                _eventLogger.Log($"Failed to activate the elevation request {requestId} for {accountId}: {e.Message}", EventLogEntryType.Error, 1570);
+                _eventLogger.Log($"Failed to activate the elevation request {requestId} for {accountId}: {e.Message}", EventLogEntryType.Error, (int)LoggerCodes.ENDUSERELEVATION_ACTIVATION_ERROR);
                 return false;
             }
             finally
@@ -222,7 +223,7 @@ namespace Telmevo.Agent.EndUserElevation
 
                 request.CompletedAt = DateTime.UtcNow;
                 await _localDataBase.SaveAllChangesAsync();
-                _eventLogger.Log($"Elevation Request Completed\nRequest Id: {request.RequestId}\nAccount SID: {accountSID}", EventLogEntryType.Information, 1574);
+                _eventLogger.Log($"Elevation Request Completed\nRequest Id: {request.RequestId}\nAccount SID: {accountSID}", EventLogEntryType.Information, (int)LoggerCodes.ENDUSERELEVATION_REQUEST_COMPLETED);
 
                 await _trayServer.CompleteRequest(accountSID);
                 await SendCompletedRequestAsync(request);
@@ -230,7 +231,7 @@ namespace Telmevo.Agent.EndUserElevation
             }
             catch (Exception e)
             {
-                _eventLogger.Log($"Failed to complete the elevation request for {accountSID}: {e.Message}", EventLogEntryType.Error, 1571);
+                _eventLogger.Log($"Failed to complete the elevation request for {accountSID}: {e.Message}", EventLogEntryType.Error, (int)LoggerCodes.ENDUSERELEVATION_COMPLETE_ERROR);
                 return false;
             }
             finally
@@ -255,7 +256,7 @@ namespace Telmevo.Agent.EndUserElevation
             }
             catch (Exception e)
             {
-                _eventLogger.Log("Failed to send the pending elevation completions: " + e.Message, EventLogEntryType.Error, 1571);
+                _eventLogger.Log("Failed to send the pending elevation completions: " + e.Message, EventLogEntryType.Error, (int)LoggerCodes.ENDUSERELEVATION_COMPLETE_ERROR);
             }
             finally
             {
@@ -278,7 +279,7 @@ namespace Telmevo.Agent.EndUserElevation
             }
             catch (Exception e)
             {
-                _eventLogger.Log("Failed to resume the open elevation requests: " + e.Message, EventLogEntryType.Error, 1569);
+                _eventLogger.Log("Failed to resume the open elevation requests: " + e.Message, EventLogEntryType.Error, (int)LoggerCodes.ENDUSERELEVATION_REQUEST_ERROR);
             }
         }
 
@@ -300,7 +301,7 @@ namespace Telmevo.Agent.EndUserElevation
             }
             catch (Exception e)
             {
-                _eventLogger.Log($"Failed to send the completion of elevation request {request.RequestId}: {e.Message}", EventLogEntryType.Error, 1571);
+                _eventLogger.Log($"Failed to send the completion of elevation request {request.RequestId}: {e.Message}", EventLogEntryType.Error, (int)LoggerCodes.ENDUSERELEVATION_COMPLETE_ERROR);
             }
         }
 
@@ -391,7 +392,7 @@ namespace Telmevo.Agent.EndUserElevation
             }
             catch (Exception e)
             {
-                _eventLogger.Log($"Failed to read the program details of {request.FilePath}: {e.Message}", EventLogEntryType.Warning, 1552);
+                _eventLogger.Log($"Failed to read the program details of {request.FilePath}: {e.Message}", EventLogEntryType.Warning, (int)LoggerCodes.GET_PROGRAM_DETAILS_FAILED);
             }
             return programDetails;
         }
@@ -432,7 +433,7 @@ namespace Telmevo.Agent.EndUserElevation
             }
             catch (Exception e)
             {
-                _eventLogger.Log($"No certificate read from {filePath}: {e.Message}", EventLogEntryType.Warning, 1553);
+                _eventLogger.Log($"No certificate read from {filePath}: {e.Message}", EventLogEntryType.Warning, (int)LoggerCodes.GET_CERTIFICATE_INFO_FAILED);
                 return null;
             }
         }
@@ -448,7 +449,7 @@ namespace Telmevo.Agent.EndUserElevation
             }
             catch (Exception e)
             {
-                _eventLogger.Log("Failed to send a command to the tray client: " + e.Message, EventLogEntryType.Error, 1562);
+                _eventLogger.Log("Failed to send a command to the tray client: " + e.Message, EventLogEntryType.Error, (int)LoggerCodes.ENDUSERELEVATION_CLIENT_ERROR);
             }
         }
         #endregion

@@ -1,4 +1,5 @@
 using Core.EventLogger;
+using Core.EventLogger.Enums;
 using Newtonsoft.Json;
 using Telmevo.Agent.EndUserElevation;
 using System;
@@ -127,13 +128,13 @@ public abstract class EndUserElevationServer : IDisposable
                 }
                 else
                 {
-                    _eventLogger.Log($"Unknown command: {data.command}", EventLogEntryType.Warning, 1561);
+                    _eventLogger.Log($"Unknown command: {data.command}", EventLogEntryType.Warning, (int)LoggerCodes.ENDUSERELEVATION_CLIENT_UNKNOWN_COMMAND);
                 }
             }
         }
         catch (Exception ex)
         {
-            _eventLogger.Log($"Error while handling request: {ex.Message}", EventLogEntryType.Error, 1562);
+            _eventLogger.Log($"Error while handling request: {ex.Message}", EventLogEntryType.Error, (int)LoggerCodes.ENDUSERELEVATION_CLIENT_ERROR);
         }
         finally
         {

@@ -1,4 +1,5 @@
 using System;
+using Core.EventLogger.Enums;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO.Pipes;
@@ -57,7 +58,7 @@ public class EndUserElevationTrayServer : EndUserElevationServer
         }
         if (targetClient == null)
         {
-            this._eventLogger.Log($"Failed to send command to tray client with SID {userSID}. Client not found.", EventLogEntryType.Error, 1559);
+            this._eventLogger.Log($"Failed to send command to tray client with SID {userSID}. Client not found.", EventLogEntryType.Error, (int)LoggerCodes.ENDUSERELEVATION_CLIENT_NOT_FOUND);
             // A missing client is only logged. The caller gets a completed task, not an exception.
             return Task.CompletedTask;
         }
@@ -93,7 +94,7 @@ public class EndUserElevationTrayServer : EndUserElevationServer
             _connectedClientsWithSids[pipeServer] = sid;
         }
         var sidString = sid?.Value ?? "unknown";
-        this._eventLogger.Log($"Client connected to EndUserElevationTrayServer. SID: {sidString}", EventLogEntryType.Information, 1558);
+        this._eventLogger.Log($"Client connected to EndUserElevationTrayServer. SID: {sidString}", EventLogEntryType.Information, (int)LoggerCodes.ENDUSERELEVATION_CLIENT_REGISTERED);
 
         // When a client connects, send the latest request information
         EndUserElevation.UpdateRequestStatusAsync(sidString);
@@ -111,7 +112,7 @@ public class EndUserElevationTrayServer : EndUserElevationServer
             }
         }
         var sidString = sid?.Value ?? "unknown";
-        this._eventLogger.Log($"Client with SID {sidString} disconnected from EndUserElevationTrayServer", EventLogEntryType.Information, 1560);
+        this._eventLogger.Log($"Client with SID {sidString} disconnected from EndUserElevationTrayServer", EventLogEntryType.Information, (int)LoggerCodes.ENDUSERELEVATION_CLIENT_UNREGISTERED);
     }
 
     private async Task<bool> HandleCompleteRequestAsync(object request, NamedPipeServerStream pipeServer)

@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using Telmevo.Agent.EndUserElevation;
 using Telmevo.Agent.FenvoDex.Models;
 using Core.EventLogger;
+using Core.EventLogger.Enums;
 
 public class EndUserElevationUACServer : EndUserElevationServer
 {
@@ -43,12 +44,12 @@ public class EndUserElevationUACServer : EndUserElevationServer
 
     private void OnClientConnected(NamedPipeServerStream pipeServer)
     {
-        _eventLogger.Log("Client connected to EndUserElevationUACServer", System.Diagnostics.EventLogEntryType.Information, 1558);
+        _eventLogger.Log("Client connected to EndUserElevationUACServer", System.Diagnostics.EventLogEntryType.Information, (int)LoggerCodes.ENDUSERELEVATION_CLIENT_REGISTERED);
     }
 
     private void OnClientDisconnected(NamedPipeServerStream pipeServer)
     {
-        _eventLogger.Log("Client disconnected from EndUserElevationUACServer", System.Diagnostics.EventLogEntryType.Information, 1560);
+        _eventLogger.Log("Client disconnected from EndUserElevationUACServer", System.Diagnostics.EventLogEntryType.Information, (int)LoggerCodes.ENDUSERELEVATION_CLIENT_UNREGISTERED);
     }
 
     private async Task HandleRequestElevationCommandAsync(dynamic request, NamedPipeServerStream pipeServer)
@@ -77,7 +78,7 @@ public class EndUserElevationUACServer : EndUserElevationServer
         }
         catch (Exception e)
         {
-            _eventLogger.Log("Failed to process RequestElevation command: " + e.Message, System.Diagnostics.EventLogEntryType.Error, 1564);
+            _eventLogger.Log("Failed to process RequestElevation command: " + e.Message, System.Diagnostics.EventLogEntryType.Error, (int)LoggerCodes.ENDUSERELEVATION_COMMAND_FAILED);
         }
     }
 
