@@ -58,7 +58,7 @@ public class EndUserElevationUACServer : EndUserElevationServer
         {
             // The dynamic payload is turned back into JSON text and bound to the typed request
             // model.
-            dynamic credentialProviderRequest = JsonConvert.DeserializeObject<CredentialProviderRequest>(request.ToString());
+            CredentialProviderRequest credentialProviderRequest = JsonConvert.DeserializeObject<CredentialProviderRequest>(request.ToString());
             EndUserElevationResponse endUserElevationResponse = await EndUserElevation.ProcessRequest(credentialProviderRequest);
 
             // A null response sends nothing back, so the pipe client gets no reply for this
