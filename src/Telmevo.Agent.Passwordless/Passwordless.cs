@@ -1,5 +1,6 @@
 using System;
 using Core.EventLogger;
+using Core.EventLogger.Enums;
 using System.Diagnostics;
 using Telmevo.Agent.FenvoDex;
 using System.Threading.Tasks;
@@ -52,7 +53,7 @@ namespace Telmevo.Agent.Passwordless
             }
             catch (Exception e)
             {
-                _eventLogger.Log($"Exception on ProcessRequest:{e.Message}", EventLogEntryType.Error, 1531);
+                _eventLogger.Log($"Exception on ProcessRequest:{e.Message}", EventLogEntryType.Error, (int)LoggerCodes.PASSWORDLESS_PROCESSREQUEST_FAILED);
             }
 
             return pwdlessResponse;

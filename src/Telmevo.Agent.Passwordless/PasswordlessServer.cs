@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Core.EventLogger;
+using Core.EventLogger.Enums;
 using Telmevo.Agent.FenvoDex.Models;
 
 namespace Telmevo.Agent.Passwordless
@@ -72,7 +73,7 @@ namespace Telmevo.Agent.Passwordless
                         }
                         catch (Exception ex)
                         {
-                            _eventLogger.Log($"Passwordless Error: {ex.Message}", EventLogEntryType.Error, 1530);
+                            _eventLogger.Log($"Passwordless Error: {ex.Message}", EventLogEntryType.Error, (int)LoggerCodes.PASSWORDLESS_STARTPIPE_FAILED);
                             // Nulling the field makes the next pass create a fresh pipe instead of
                             // reusing a broken one.
                             _pipeServer?.Dispose();
@@ -113,7 +114,7 @@ namespace Telmevo.Agent.Passwordless
             }
             catch (Exception ex)
             {
-                _eventLogger.Log($"Passwordless pipe could not be created: {ex.Message}", EventLogEntryType.Error, 1530);
+                _eventLogger.Log($"Passwordless pipe could not be created: {ex.Message}", EventLogEntryType.Error, (int)LoggerCodes.PASSWORDLESS_STARTPIPE_FAILED);
             }
         }
 
