@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.ServiceModel;
 using Core.EventLogger;
+using Core.EventLogger.Enums;
 
 namespace Core.WCFServer
 {
@@ -56,7 +57,7 @@ namespace Core.WCFServer
                     exception.Message, exception.StackTrace, exception.Data, exception.Source);
                 // All three failure kinds are logged with the same event id, 4001; the text prefix
                 // tells them apart.
-                _eventLogger.Log("Error: " + msg, EventLogEntryType.Error, 4001);
+                _eventLogger.Log("Error: " + msg, EventLogEntryType.Error, (int)LoggerCodes.CACHED_CREDENTIAL_FAILED);
                 result.Success = false;
                 // The full exception text, including stack trace, is returned to the caller in the
                 // reply.
@@ -67,7 +68,7 @@ namespace Core.WCFServer
                 pipeFactory.Abort();
                 var msg = string.Format("Communication error: {0} \n stacktrace: {1} \n data: {2} \n source: {3}",
                     exception.Message, exception.StackTrace, exception.Data, exception.Source);
-                _eventLogger.Log("Error: " + msg, EventLogEntryType.Error, 4001);
+                _eventLogger.Log("Error: " + msg, EventLogEntryType.Error, (int)LoggerCodes.CACHED_CREDENTIAL_FAILED);
                 result.Success = false;
                 result.Message = msg;
             }
@@ -76,7 +77,7 @@ namespace Core.WCFServer
                 pipeFactory.Abort();
                 var msg = string.Format("message: {0} \n stacktrace: {1} \n data: {2} \n source: {3}",
                     exception.Message, exception.StackTrace, exception.Data, exception.Source);
-                _eventLogger.Log("Error: " + msg, EventLogEntryType.Error, 4001);
+                _eventLogger.Log("Error: " + msg, EventLogEntryType.Error, (int)LoggerCodes.CACHED_CREDENTIAL_FAILED);
                 result.Success = false;
                 result.Message = msg;
             }
