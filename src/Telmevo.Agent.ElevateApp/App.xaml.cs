@@ -63,7 +63,7 @@ namespace Telmevo.Agent.ElevateApp
 				this._eventLogger = host.Services.GetRequiredService<IEventLogger>();
 				this._elevationClient = host.Services.GetRequiredService<IEndUserElevationClient>();
 				this._elevationClient.Init(this._eventLogger, this._endUserElevationConfig);
-				this.InitilizeTray();
+				this.InitializeTray();
 			}
 
 			// The client can call UpdateConfig when settings change; the null-conditional skips
@@ -71,7 +71,7 @@ namespace Telmevo.Agent.ElevateApp
 			this._elevationClient?.SetUpdateConfigAction(UpdateConfig);
 		}
 
-		private void InitilizeTray()
+		private void InitializeTray()
 		{
 			this.trayIcon = new TrayIcon();
 			var menu = new System.Collections.Generic.List<MenuOption>()
@@ -84,8 +84,8 @@ namespace Telmevo.Agent.ElevateApp
 					ClickHandler = OpenEndUserElevation
 				}
 			};
-			Icon iconPath1 =  new Icon(Application.GetResourceStream(new Uri("pack://application:,,,/Assets/companyIcon.ico")).Stream);
-			trayIcon.InitializeTray(iconPath1, menu);
+			Icon icon =  new Icon(Application.GetResourceStream(new Uri("pack://application:,,,/Assets/companyIcon.ico")).Stream);
+			trayIcon.InitializeTray(icon, menu);
 
 
 			// Applies the current settings right away so the tray starts enabled or disabled and

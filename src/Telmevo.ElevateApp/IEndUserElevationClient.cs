@@ -13,7 +13,7 @@ namespace Telmevo.ElevateApp
     /// </summary>
     public interface IEndUserElevationClient
     {
-        void Init(IEventLogger eventLogger, IEndUserElevationConfiguration _endUserElevationConfig);
+        void Init(IEventLogger eventLogger, IEndUserElevationConfiguration endUserElevationConfig);
         Task ListenForCommands(CancellationToken cancellationToken);
         /// <summary>
         /// The action is run when the configuration changes.

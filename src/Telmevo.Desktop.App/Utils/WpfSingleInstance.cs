@@ -18,23 +18,23 @@ namespace Telmevo.Desktop.App.Utils
 				return;
 			AlreadyProcessedOnThisInstance = true; // ignore second time
 			// create unique app name
-			var inputName = (uniquePerUser)
+			var mutexName = (uniquePerUser)
 				? appName + @"-" + Environment.MachineName + @"-" + Environment.UserDomainName + @"-" + Environment.UserName
 				: appName + @"-" + Environment.MachineName;
 			// mutex create
-			bool tmp;
+			bool createdNew;
 			try
 			{
 				// The mutex is held in a static field so it stays owned; if creation throws, the
 				// app treats it as already running and exits.
-				mutex = new Mutex(true, inputName, out tmp);
+				mutex = new Mutex(true, mutexName, out createdNew);
 			}
 			catch ( Exception error )
 			{
-				tmp = false;
+				createdNew = false;
 			}
 
-			if (tmp) return; // ok
+			if (createdNew) return; // ok
 			Environment.Exit(0); // app is already running
 		}
 	}
