@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Core.Configuration;
 using Core.EventLogger;
+using Core.EventLogger.Enums;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -124,7 +125,7 @@ namespace Telmevo.Agent.ElevateApp
 				this._eventLogger.Log(
 					"Unable to set tray icon: " + e.Message,
 					EventLogEntryType.Error,
-					1567
+					(int)LoggerCodes.ENDUSERELEVATION_CONFIG_FAILED
 				);
 			}
 		}
@@ -169,7 +170,7 @@ namespace Telmevo.Agent.ElevateApp
 				this._eventLogger.Log(
 					"Unable to run UAC prompt: " + e.Message,
 					EventLogEntryType.Error,
-					1562
+					(int)LoggerCodes.ENDUSERELEVATION_CLIENT_ERROR
 				);
 			}
 		}

@@ -2,6 +2,7 @@ namespace Telmevo.ElevateApp
 {
     using Core.Configuration;
     using Core.EventLogger;
+    using Core.EventLogger.Enums;
     using Microsoft.Extensions.DependencyInjection;
     using Newtonsoft.Json;
     using Telmevo.Agent.FenvoDex.Models;
@@ -88,7 +89,7 @@ namespace Telmevo.ElevateApp
                 }
                 else
                 {
-                    this._eventLogger.Log("Pipe is not connected.", EventLogEntryType.Error, 1562);
+                    this._eventLogger.Log("Pipe is not connected.", EventLogEntryType.Error, (int)LoggerCodes.ENDUSERELEVATION_CLIENT_ERROR);
                 }
             }
         }
@@ -150,7 +151,7 @@ namespace Telmevo.ElevateApp
                                 responseDialog.DialogMessage = "This feature has not been enabled for your account.\r\n\r\nPlease contact your helpdesk for further assistance.";
                                 break;
                             case EndUserElevationStatus.RequestFailed:
-                                this._eventLogger.Log("End user elevation request failed: " + message.message, EventLogEntryType.Error, 1550);
+                                this._eventLogger.Log("End user elevation request failed: " + message.message, EventLogEntryType.Error, (int)LoggerCodes.END_USER_ELEVATION_REQUEST_FAILED);
 
                                 responseDialog.DialogTitle = "End user elevation request failed";
                                 responseDialog.DialogMessage = "The request to elevate your access has failed. Please try again later.";
@@ -207,11 +208,11 @@ namespace Telmevo.ElevateApp
                     // The tray reloads its settings through the callback. If no callback was set,
                     // it still logs that the configuration was updated.
                     this._updateConfigAction?.Invoke();
-                    this._eventLogger.Log("End-User Elevation configruation updated", EventLogEntryType.Information, 1568);
+                    this._eventLogger.Log("End-User Elevation configruation updated", EventLogEntryType.Information, (int)LoggerCodes.ENDUSERELEVATION_CONFIG_UPDATE);
                 }
 
                 // This runs for every command, including ones that match neither branch above.
-                this._eventLogger.Log(string.Format("Received command: {0}", message.command), EventLogEntryType.Information, 1563);
+                this._eventLogger.Log(string.Format("Received command: {0}", message.command), EventLogEntryType.Information, (int)LoggerCodes.ENDUSERELEVATION_CLIENT_COMMAND);
             }
         }
     }
