@@ -21,22 +21,22 @@ namespace Telmevo.Agent.FenvoDex
         /// read the configuration. A null argument or a null configuration or API client throws, so
         /// the method never returns false.
         /// </summary>
-        public bool Init(FenvoDexParams repositoryParams)
+        public bool Init(FenvoDexParams fenvoDexParams)
         {
-            if (repositoryParams is null)
+            if (fenvoDexParams is null)
             {
                 throw new ArgumentException("Invalid argument");
             }
 
-            if (repositoryParams.Configuration is null
-                || repositoryParams.ConsumerAPI is null)
+            if (fenvoDexParams.Configuration is null
+                || fenvoDexParams.ConsumerAPI is null)
             {
                 throw new ArgumentException("Invalid argument");
             }
 
-            _configuration = repositoryParams.Configuration;
-            _api = repositoryParams.ConsumerAPI;
-            return repositoryParams.Configuration != null && repositoryParams.ConsumerAPI != null;
+            _configuration = fenvoDexParams.Configuration;
+            _api = fenvoDexParams.ConsumerAPI;
+            return fenvoDexParams.Configuration != null && fenvoDexParams.ConsumerAPI != null;
         }
 
         /// <summary>

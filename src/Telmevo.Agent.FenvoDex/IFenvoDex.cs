@@ -10,7 +10,7 @@ namespace Telmevo.Agent.FenvoDex
   /// </summary>
   public interface IFenvoDex : IDisposable
   {
-    bool Init(FenvoDexParams repositoryParams);
+    bool Init(FenvoDexParams fenvoDexParams);
 
     /// <summary>
     /// One overload signs in with an install token and customer GUID, the other with an agent id

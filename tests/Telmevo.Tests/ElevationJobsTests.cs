@@ -192,7 +192,7 @@ namespace Telmevo.Tests
         {
             public EndUserElevationResponse Next;
             public Task<EndUserElevationResponse> EndUserElevationRequest(EndUserElevationRequest request) => Next != null ? Task.FromResult(Next) : throw new Exception("Service unavailable");
-            public bool Init(FenvoDexParams repositoryParams) => throw new NotImplementedException();
+            public bool Init(FenvoDexParams fenvoDexParams) => throw new NotImplementedException();
             public Task<AgentConfiguration> DownloadConfiguration(string installToken, Guid customerGuid, string apiUri, string qpUniqueAgentId) => throw new NotImplementedException();
             public Task<AgentConfiguration> DownloadConfiguration(Guid agentId, string password, string apiUri, string qpUniqueAgentId) => throw new NotImplementedException();
             public Task<AgentVersionInfo> GetNewestAgentVersion(Version currentVersion, string qpUniqueAgentId) => throw new NotImplementedException();
