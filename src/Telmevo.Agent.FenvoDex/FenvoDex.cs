@@ -61,7 +61,7 @@ namespace Telmevo.Agent.FenvoDex
                     installToken = installToken,
                     customerGuid = customerGuid.ToString(),
                 };
-                var result = await _api.PostDataAsync("/Customer/getAgentConfiguration", data);
+                var result = await _api.PostDataAsync(Constants.GetAgentConfig, data);
                 if (result.Success)
                 {
                     dynamic datas = result.Data;
@@ -129,7 +129,7 @@ namespace Telmevo.Agent.FenvoDex
                     agentId = agentId.ToString(),
                     password = password
                 };
-                var result = await _api.PostDataAsync("/Customer/getAgentConfigurationUpdate", data);
+                var result = await _api.PostDataAsync(Constants.GetAgentConfigUpdate, data);
                 if (result.Success)
                 {
                     // Unlike the first overload, no field is checked for null here, and the id and
@@ -186,7 +186,7 @@ namespace Telmevo.Agent.FenvoDex
                     password = _configuration.Password,
                     agentVersion = currentVersion.ToString()
                 };
-                var result = await _api.PostDataAsync("/Customer/getLastestAgentVersionInfo", data);
+                var result = await _api.PostDataAsync(Constants.GetLatestAgentVersionInfo, data);
                 if (result.Success)
                 {
                     dynamic datas = result.Data;
@@ -228,7 +228,7 @@ namespace Telmevo.Agent.FenvoDex
                 deviceName = Environment.MachineName,
                 success = success
             };
-            var result = await _api.PostDataAsync("/Customer/agentInstallNotification", data);
+            var result = await _api.PostDataAsync(Constants.AgentInstallNotification, data);
             if (!result.Success)
             {
                 throw new Exception(result.Message);
@@ -256,7 +256,7 @@ namespace Telmevo.Agent.FenvoDex
                 deviceName = Environment.MachineName,
                 success = success
             };
-            var result = await _api.PostDataAsync("/Customer/agentUpdateNotification", data);
+            var result = await _api.PostDataAsync(Constants.AgentUpdateNotification, data);
             if (!result.Success)
             {
                 throw new Exception(result.Message);
@@ -284,7 +284,7 @@ namespace Telmevo.Agent.FenvoDex
                 deviceName = Environment.MachineName,
                 success = success
             };
-            var result = await _api.PostDataAsync("/Customer/agentUninstallNotification", data);
+            var result = await _api.PostDataAsync(Constants.AgentUninstallNotification, data);
             if (!result.Success)
             {
                 throw new Exception(result.Message);
@@ -310,7 +310,7 @@ namespace Telmevo.Agent.FenvoDex
             };
             // The file is sent together with the agent credentials; a failed upload throws instead
             // of returning false.
-            var result = await _api.PostFileAsync("/Customer/uploadLogsFile", file, contentType, data);
+            var result = await _api.PostFileAsync(Constants.AgentUploadLogFile, file, contentType, data);
             if (!result.Success)
             {
                 throw new Exception(result.Message);
@@ -334,7 +334,7 @@ namespace Telmevo.Agent.FenvoDex
                 agentId = _configuration.AgentId,
                 password = _configuration.Password
             };
-            var result = await _api.PostFileAsync("/Customer/uploadSnapshotFile", file, contentType, data);
+            var result = await _api.PostFileAsync(Constants.AgentUploadSnapshotFile, file, contentType, data);
             if (!result.Success)
             {
                 throw new Exception(result.Message);
@@ -358,7 +358,7 @@ namespace Telmevo.Agent.FenvoDex
                 password = _configuration.Password,
                 sha256Sum = sha256Sum,
             };
-            var result = await _api.PostDataAsync("/Customer/checkSumLastestAgent", data);
+            var result = await _api.PostDataAsync(Constants.AgentCheckSumFile, data);
             if (!result.Success)
             {
                 throw new Exception(result.Message);
@@ -384,7 +384,7 @@ namespace Telmevo.Agent.FenvoDex
                 requestID = requestID,
                 email = email
             };
-            var result = await _api.PostDataAsync("/v2/passwordless/request", data);
+            var result = await _api.PostDataAsync(Constants.PasswordlessAgentRequest, data);
             if (result.Success)
             {
                 dynamic datas = result.Data;
@@ -431,7 +431,7 @@ namespace Telmevo.Agent.FenvoDex
             endUserElevationRequest.QpUniqueAgentId = _configuration.qpUniqueAgentId;
             endUserElevationRequest.Password = _configuration.Password;
             endUserElevationRequest.AgentId = _configuration.AgentId.ToString();
-            var result = await _api.PostAsync("/features/elevation/request", endUserElevationRequest);
+            var result = await _api.PostAsync(Constants.EndUserElevationRequest, endUserElevationRequest);
             if (result.Success)
             {
                 dynamic datas = result.Data;
@@ -473,7 +473,7 @@ namespace Telmevo.Agent.FenvoDex
             endUserElevationRequestComplete.QpUniqueAgentId = _configuration.qpUniqueAgentId;
             endUserElevationRequestComplete.Password = _configuration.Password;
             endUserElevationRequestComplete.AgentId = _configuration.AgentId.ToString();
-            var result = await _api.PostAsync("/features/elevation/completeRequest", endUserElevationRequestComplete);
+            var result = await _api.PostAsync(Constants.EndUserElevationRequestComplete, endUserElevationRequestComplete);
             if (result.Success)
             {
                 dynamic datas = result.Data;
