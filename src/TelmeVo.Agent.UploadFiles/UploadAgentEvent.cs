@@ -27,13 +27,13 @@ namespace TelmeVo.Agent.UploadFiles
             return zipFilePath;
         }
 
-        public string ExtractLog(string fileLocation)
+        public string ExtractLog(string fileName)
         {
             using var session = new EventLogSession();
             // GetLogFolder with defaults deletes and recreates the folder, so only this export
             // ends up in the archive.
             var logFileFolder = GetLogFolder();
-            var logFileName = $"{fileLocation}.evtx";
+            var logFileName = $"{fileName}.evtx";
             var logFileLocation = Path.Combine(logFileFolder, logFileName);
             // The final true overwrites an existing export of the same name; the query "*" exports
             // every event of the log.
@@ -42,10 +42,10 @@ namespace TelmeVo.Agent.UploadFiles
             return logFileLocation;
         }
 
-        public string GetLogFolder(string sourceFile = null, bool deleteFile = true)
+        public string GetLogFolder(string sourceFile = null, bool deleteFolder = true)
         {
             var logFolder = Path.Combine(Path.GetTempPath(), "TelmevoAgentLog");
-            if (deleteFile)
+            if (deleteFolder)
                 if (Directory.Exists(logFolder))
                     Directory.Delete(logFolder, true);
             Directory.CreateDirectory(logFolder);

@@ -31,16 +31,16 @@ namespace TelmeVo.Agent.UploadFiles
              var zipFilePath = Path.Combine(tempPath, zipFile);
              if(File.Exists(zipFilePath))
                    File.Delete(zipFilePath);
-             // Uses the default deleteFile, so the folder is emptied before the single source file
+             // Uses the default deleteFolder, so the folder is emptied before the single source file
              // is copied in.
              ZipHelper.CreateZipFile(GetLogFolder(sourceFile), zipFilePath);
              return zipFilePath;
         }
 
-        public string GetLogFolder(string sourceFile = null, bool deleteFile=true)
+        public string GetLogFolder(string sourceFile = null, bool deleteFolder=true)
         {
             var logFolder = Path.Combine(Path.GetTempPath(), "TelmevoAgentInstallerLog");
-            if (deleteFile)
+            if (deleteFolder)
                 if (Directory.Exists(logFolder))
                     Directory.Delete(logFolder, true);
             

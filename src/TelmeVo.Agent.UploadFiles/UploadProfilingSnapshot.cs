@@ -24,10 +24,10 @@ namespace TelmeVo.Agent.UploadFiles
             return zipFilePath;
         }
         
-        public string GetLogFolder(string sourceFile = null, bool deleteFile = true)
+        public string GetLogFolder(string sourceFile = null, bool deleteFolder = true)
         {
             var profileSnapshotFolder = Path.Combine(Path.GetTempPath(), "TelmevoProfileSnapshot");
-            if (deleteFile)
+            if (deleteFolder)
                 if (Directory.Exists(profileSnapshotFolder))
                     Directory.Delete(profileSnapshotFolder, true);
             

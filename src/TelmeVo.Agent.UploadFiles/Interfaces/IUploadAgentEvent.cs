@@ -5,6 +5,6 @@ namespace TelmeVo.Agent.UploadFiles.Interfaces
          /// <summary>
          /// Returns the full path of the written export file.
          /// </summary>
-         string ExtractLog(string fileLocation);
+         string ExtractLog(string fileName);
     }
 }
