@@ -30,7 +30,7 @@ namespace Core.TaskHelper
         private const int SERVICE_CONTROL_WAIT = 30;
         private const int SERVICE_RESTART_DELAY = 30;
 
-        private int? FirstLaunchTime;
+        private int? _firstLaunchDelayMinutes;
 
         private IMessageQueue _messageQueue;
         private IConfiguration _configuration;
@@ -66,9 +66,9 @@ namespace Core.TaskHelper
             {
                 TaskDefinition taskDefinition = taskService.NewTask();
                 DateTime firstLaunchTime;
-                if (FirstLaunchTime.HasValue)
+                if (_firstLaunchDelayMinutes.HasValue)
                 {
-                    firstLaunchTime = DateTime.Now.AddMinutes(FirstLaunchTime.Value);
+                    firstLaunchTime = DateTime.Now.AddMinutes(_firstLaunchDelayMinutes.Value);
                 }
                 else
                 {
@@ -125,7 +125,7 @@ namespace Core.TaskHelper
         {
             // Stored and never cleared, so every later CreateUpdateTask call also schedules its
             // first run this many minutes from now instead of after the interval.
-            FirstLaunchTime = minutes;
+            _firstLaunchDelayMinutes = minutes;
             CreateUpdateTask(installPath);
         }
 
@@ -297,7 +297,7 @@ namespace Core.TaskHelper
             {
                 // Waits before restarting so the password changes have time to apply.
                 await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(SERVICE_RESTART_DELAY));
-                List<(ServiceAccountResource, bool, string)> servicesRe = new List<(ServiceAccountResource, bool, string)>();
+                List<(ServiceAccountResource, bool, string)> restartResults = new List<(ServiceAccountResource, bool, string)>();
                 for (int i = 0; i < services.Count; i++)
                 {
                     ServiceAccountResource service = services[i];
@@ -315,21 +315,21 @@ namespace Core.TaskHelper
                     }
                     // Every service is reported, succeeded or failed, with its error message if
                     // any.
-                    servicesRe.Add((service, restartSuccess, error));
+                    restartResults.Add((service, restartSuccess, error));
                 }
                 // The same new GUID serves as the message ID and as the queue key.
-                Guid timestamp = Guid.NewGuid();
+                Guid messageId = Guid.NewGuid();
                 _messageQueue.EnqueueMessage(new {
                     Command = $"{UPDATED_SERVICE_ACCOUNT_EVENT}",
-                    messageId = timestamp,
+                    messageId = messageId,
                     AgentId = _configuration.AgentId,
                     Data = new
                     {
-                        Data = servicesRe,
+                        Data = restartResults,
                         ServerName = _configuration.ServerName,
                         IsLocalAccounts = isLocalAccounts
                     }
-                }, timestamp).Wait();
+                }, messageId).Wait();
 
             } catch (Exception e)
             {
