@@ -6,6 +6,7 @@ using System.Linq;
 using System.ServiceProcess;
 using Core.Configuration;
 using Core.EventLogger;
+using Core.EventLogger.Enums;
 using Core.MessagingQueue;
 using Core.RegistryHelper;
 using Core.TaskHelper.Interfaces;
@@ -78,7 +79,7 @@ namespace Core.TaskHelper
                 }                
                 var trigger = new TimeTrigger(firstLaunchTime);
                 taskDefinition.RegistrationInfo.Description =
-                    $"Keeps your Telmevo agent up to date.  If this task is disabled or stopped, your Telmevo agent will not be kept up to date, meaning security vulnerabilities that may arise cannot be fixed and features may not work.";
+                    "Keeps your Telmevo agent up to date.  If this task is disabled or stopped, your Telmevo agent will not be kept up to date, meaning security vulnerabilities that may arise cannot be fixed and features may not work.";
                 taskDefinition.RegistrationInfo.Author = "WelbeNia";
                 // The time trigger repeats every UpdateInterval hours; the boot trigger below also
                 // runs it BootLaunchDelay minutes after each startup.
@@ -93,7 +94,7 @@ namespace Core.TaskHelper
                 taskDefinition.Settings.DisallowStartIfOnBatteries = false;
                 taskDefinition.Settings.StopIfGoingOnBatteries = false;
 
-                taskDefinition.Actions.Add(new ExecAction($"{updaterPath}", null, installPath));
+                taskDefinition.Actions.Add(new ExecAction(updaterPath, null, installPath));
 
                 if (useModernApis)
                 {
@@ -269,7 +270,7 @@ namespace Core.TaskHelper
                 // of per-service entries.
                 results.Add(new ServiceAccountsUpdateResults(null, "Windows Service", "Win32_Service", false, e.ToString()));
                 string message = $"Error while calling Windows Management Instrumentation. {e.Message}";
-                _eventLogger.Log(message, EventLogEntryType.Error, 10030);
+                _eventLogger.Log(message, EventLogEntryType.Error, (int)LoggerCodes.WMIError);
             }
 
             return results;
@@ -320,7 +321,7 @@ namespace Core.TaskHelper
                 // The same new GUID serves as the message ID and as the queue key.
                 Guid messageId = Guid.NewGuid();
                 _messageQueue.EnqueueMessage(new {
-                    Command = $"{UPDATED_SERVICE_ACCOUNT_EVENT}",
+                    Command = UPDATED_SERVICE_ACCOUNT_EVENT,
                     messageId = messageId,
                     AgentId = _configuration.AgentId,
                     Data = new
@@ -369,7 +370,7 @@ namespace Core.TaskHelper
                 }
                 else
                 {
-                    throw new Exception($"Service is not currently running");
+                    throw new Exception("Service is not currently running");
                 }
             }
         }
