@@ -11,13 +11,13 @@ namespace Core.CheckSumUtils.Helpers
             try
             {
                 byte[] hash;
-                using (SHA256Managed sha1 = new SHA256Managed())
+                using (SHA256Managed sha256 = new SHA256Managed())
                 {
                     // FileShare.ReadWrite lets files that other programs hold open for writing
                     // still be read, so the sum reflects the content at the time of reading.
                     using (Stream stream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
-                        using (Stream cryptoStream = new CryptoStream(stream, sha1, CryptoStreamMode.Read))
+                        using (Stream cryptoStream = new CryptoStream(stream, sha256, CryptoStreamMode.Read))
                         {
                             do
                             {
@@ -26,7 +26,7 @@ namespace Core.CheckSumUtils.Helpers
                             } while (cryptoStream.ReadByte() != -1);
                             // Hash is set only once the crypto stream has read to the end, which
                             // finalizes the transform.
-                            hash = sha1.Hash;
+                            hash = sha256.Hash;
                         }
                     }
                 }
