@@ -3,10 +3,10 @@ namespace Core.ZipHelper.Helpers
 {
     public class ZipHelper
     {
-        public static void CreateZipFile(string path, string filenamePath)
+        public static void CreateZipFile(string sourceFolder, string zipPath)
         {
             // Throws IOException if the archive file already exists.
-            ZipFile.CreateFromDirectory(path, filenamePath);
+            ZipFile.CreateFromDirectory(sourceFolder, zipPath);
         }
 
         public static void ExtractZipFile(string zipPath, string folder)
