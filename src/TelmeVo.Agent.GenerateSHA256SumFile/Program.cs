@@ -30,9 +30,7 @@ namespace TelmeVo.Agent.GenerateSHA256SumFile
             var sha256Sum = Sha256SumComputeHelper.GetSHA256Sum(inputFilePath);
 
             // construct a string representing the SHA256 Sum Info
-            var textSha256SumInfo = $"sha256Sum: {sha256Sum}";
-
-            return textSha256SumInfo;
+            return $"sha256Sum: {sha256Sum}";
         }
 
         private static void GenerateFile(string textSha256SumInfo)
