@@ -40,7 +40,7 @@ namespace Core.CommandsAPI
     {
         private const string justInTimeLogTitle = "Just-In-Time Account";
         ICommandService _socketClient;
-        CommandUtils _commmandsUtils;
+        CommandUtils _commandUtils;
         IADService _adService;
         IEventLogger _eventLogger;
         IDomainService _domainService;
@@ -74,7 +74,7 @@ namespace Core.CommandsAPI
             _wcfService = commandParams.WCFServer;
             // The command utilities are created here, not injected, so every instance parses
             // params the same way.
-            _commmandsUtils = new CommandUtils();
+            _commandUtils = new CommandUtils();
             _pwdlessConfig = commandParams.PasswordlessConfiguration;
             _pwdless = commandParams.Passwordless;
             _endUserElevationConfig = commandParams.EndUserElevationConfiguration;
@@ -99,7 +99,7 @@ namespace Core.CommandsAPI
             // Every command carries a "guid" in its params that must equal this agent's id. A
             // mismatch is rejected before the command name is read, so no handler runs for
             // commands meant for another agent.
-            if (_commmandsUtils.GetStringValueFromParam(commandParams, "guid") != _configuration.AgentId.ToString())
+            if (_commandUtils.GetStringValueFromParam(commandParams, "guid") != _configuration.AgentId.ToString())
             {
                 response.Status = StatusType.Error;
                 response.Payload = new ResponsePayload
@@ -111,7 +111,7 @@ namespace Core.CommandsAPI
             }
 
             string commandStr = receivedCommand.GetValue("command").ToString();
-            Commands parsedCommand = _commmandsUtils.GetParsedCommand(commandStr);
+            Commands parsedCommand = _commandUtils.GetParsedCommand(commandStr);
             switch (parsedCommand)
             {
                 // Each command name maps to exactly one handler. The synced and unsynced user
@@ -298,10 +298,10 @@ namespace Core.CommandsAPI
         {
             SocketClientCallback response = new SocketClientCallback();
             JObject commandParams = (JObject)data.GetValue("params");
-            string resetType = _commmandsUtils.GetStringValueFromParam(commandParams, "resetType");
+            string resetType = _commandUtils.GetStringValueFromParam(commandParams, "resetType");
             // Deserialization runs before the try block. Malformed or missing "passwords" JSON
             // therefore escapes this method instead of becoming an error payload.
-            List<ResetPasswords> passwordsList = JsonConvert.DeserializeObject<List<ResetPasswords>>(_commmandsUtils.GetStringValueFromParam(commandParams, "passwords"));
+            List<ResetPasswords> passwordsList = JsonConvert.DeserializeObject<List<ResetPasswords>>(_commandUtils.GetStringValueFromParam(commandParams, "passwords"));
 
             List<ResetPasswordResponse> success = new List<ResetPasswordResponse>();
             List<ResetPasswordResponse> failure = new List<ResetPasswordResponse>();
@@ -386,8 +386,8 @@ namespace Core.CommandsAPI
         {
             JObject commandParams = (JObject)data.GetValue("params");
             SocketClientCallback response = new SocketClientCallback();
-            string password = _commmandsUtils.GetStringValueFromParam(commandParams, "newPassword");
-            string userGuid = _commmandsUtils.GetStringValueFromParam(commandParams, "userId");
+            string password = _commandUtils.GetStringValueFromParam(commandParams, "newPassword");
+            string userGuid = _commandUtils.GetStringValueFromParam(commandParams, "userId");
             try
             {
 
@@ -425,8 +425,8 @@ namespace Core.CommandsAPI
         {
             JObject commandParams = (JObject)data.GetValue("params");
             SocketClientCallback response = new SocketClientCallback();
-            string password = _commmandsUtils.GetStringValueFromParam(commandParams, "newPassword");
-            string userGuid = _commmandsUtils.GetStringValueFromParam(commandParams, "userId");
+            string password = _commandUtils.GetStringValueFromParam(commandParams, "newPassword");
+            string userGuid = _commandUtils.GetStringValueFromParam(commandParams, "userId");
             try
             {
 
@@ -464,8 +464,8 @@ namespace Core.CommandsAPI
             SocketClientCallback response = new SocketClientCallback();
             var responseList = new List<dynamic>();
             JObject commandParams = (JObject)data.GetValue("params");
-            List<string> userIds = _commmandsUtils.GetStringsFromParam(commandParams, "userIds");
-            bool enabled = _commmandsUtils.GetBooleanValueFromParam(commandParams, "enabled");
+            List<string> userIds = _commandUtils.GetStringsFromParam(commandParams, "userIds");
+            bool enabled = _commandUtils.GetBooleanValueFromParam(commandParams, "enabled");
             string operation = enabled ? "Web Dashboard enable account" : "Web Dashboard disable account";
             try
             {
@@ -539,9 +539,9 @@ namespace Core.CommandsAPI
             List<UnlockAccount> accountsResult = new List<UnlockAccount>();
             List<UnlockAccount> errors = new List<UnlockAccount>();
             JObject commandParams = (JObject)data.GetValue("params");
-            string id = _commmandsUtils.GetStringValueFromParam(commandParams, "id");
-            string group = _commmandsUtils.GetStringValueFromParam(commandParams, "privilegedGroup");
-            int expirationInMinutes = _commmandsUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
+            string id = _commandUtils.GetStringValueFromParam(commandParams, "id");
+            string group = _commandUtils.GetStringValueFromParam(commandParams, "privilegedGroup");
+            int expirationInMinutes = _commandUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
             string operation = enable ? "Just-In-Time Account Enabled" : "Just-In-Time Account Disabled";
             try
             {
@@ -600,9 +600,9 @@ namespace Core.CommandsAPI
             List<UnlockAccount> accountsResult = new List<UnlockAccount>();
             List<UnlockAccount> errors = new List<UnlockAccount>();
             JObject commandParams = (JObject)data.GetValue("params");
-            string id = _commmandsUtils.GetStringValueFromParam(commandParams, "id");
-            List<string> groups = _commmandsUtils.GetStringsFromParam(commandParams, "privilegedGroup");
-            int expirationInMinutes = _commmandsUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
+            string id = _commandUtils.GetStringValueFromParam(commandParams, "id");
+            List<string> groups = _commandUtils.GetStringsFromParam(commandParams, "privilegedGroup");
+            int expirationInMinutes = _commandUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
             string operation = enable ? "Just-In-Time Account Enabled" : "Just-In-Time Account Disabled";
             try
             {
@@ -660,9 +660,9 @@ namespace Core.CommandsAPI
             List<UnlockAccount> accountsResult = new List<UnlockAccount>();
             List<UnlockAccount> errors = new List<UnlockAccount>();
             JObject commandParams = (JObject)data.GetValue("params");
-            string id = _commmandsUtils.GetStringValueFromParam(commandParams, "id");
-            List<string> groups = _commmandsUtils.GetStringsFromParam(commandParams, "privilegedGroupSIDs");
-            int expirationInMinutes = _commmandsUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
+            string id = _commandUtils.GetStringValueFromParam(commandParams, "id");
+            List<string> groups = _commandUtils.GetStringsFromParam(commandParams, "privilegedGroupSIDs");
+            int expirationInMinutes = _commandUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
             string operation = enable ? "Just-In-Time Account Enabled" : "Just-In-Time Account Disabled";
             try
             {
@@ -722,11 +722,11 @@ namespace Core.CommandsAPI
             SocketClientCallback response = new SocketClientCallback();
             var responseList = new List<dynamic>();
             JObject commandParams = (JObject)data.GetValue("params");
-            List<string> userIds = _commmandsUtils.GetStringsFromParam(commandParams, "userIds");
-            bool enable = _commmandsUtils.GetBooleanValueFromParam(commandParams, "enabled");
-            bool isJit = _commmandsUtils.GetBooleanValueFromParam(commandParams, "isJit");
-            string group = _commmandsUtils.GetStringValueFromParam(commandParams, "privilegedGroup");
-            int expirationInMinutes = _commmandsUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
+            List<string> userIds = _commandUtils.GetStringsFromParam(commandParams, "userIds");
+            bool enable = _commandUtils.GetBooleanValueFromParam(commandParams, "enabled");
+            bool isJit = _commandUtils.GetBooleanValueFromParam(commandParams, "isJit");
+            string group = _commandUtils.GetStringValueFromParam(commandParams, "privilegedGroup");
+            int expirationInMinutes = _commandUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
 
             string operation = "";
             if (enable)
@@ -814,10 +814,10 @@ namespace Core.CommandsAPI
             SocketClientCallback response = new SocketClientCallback();
             var responseList = new List<dynamic>();
             JObject commandParams = (JObject)data.GetValue("params");
-            List<string> userIds = _commmandsUtils.GetStringsFromParam(commandParams, "userIds");
-            bool enable = _commmandsUtils.GetBooleanValueFromParam(commandParams, "enabled");
-            List<string> groups = _commmandsUtils.GetStringsFromParam(commandParams, "privilegedGroup");
-            int expirationInMinutes = _commmandsUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
+            List<string> userIds = _commandUtils.GetStringsFromParam(commandParams, "userIds");
+            bool enable = _commandUtils.GetBooleanValueFromParam(commandParams, "enabled");
+            List<string> groups = _commandUtils.GetStringsFromParam(commandParams, "privilegedGroup");
+            int expirationInMinutes = _commandUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
 
             string operation = "";
             if (enable)
@@ -896,10 +896,10 @@ namespace Core.CommandsAPI
             SocketClientCallback response = new SocketClientCallback();
             var responseList = new List<dynamic>();
             JObject commandParams = (JObject)data.GetValue("params");
-            List<string> userIds = _commmandsUtils.GetStringsFromParam(commandParams, "userIds");
-            bool enable = _commmandsUtils.GetBooleanValueFromParam(commandParams, "enabled");
-            List<string> groups = _commmandsUtils.GetStringsFromParam(commandParams, "privilegedGroupSIDs");
-            int expirationInMinutes = _commmandsUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
+            List<string> userIds = _commandUtils.GetStringsFromParam(commandParams, "userIds");
+            bool enable = _commandUtils.GetBooleanValueFromParam(commandParams, "enabled");
+            List<string> groups = _commandUtils.GetStringsFromParam(commandParams, "privilegedGroupSIDs");
+            int expirationInMinutes = _commandUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
 
             string operation = "";
             if (enable)
@@ -1001,12 +1001,12 @@ namespace Core.CommandsAPI
             try
             {
                 JObject commandParams = (JObject)data.GetValue("params");
-                List<string> includedIds = _commmandsUtils.GetStringsFromParam(commandParams, "includedIds" );
-                List<string> excludedIds = _commmandsUtils.GetStringsFromParam(commandParams, "excludedIds");
-                int currentPage = _commmandsUtils.GetIntValueFromParam(commandParams, "currentPage");
-                string filterText = _commmandsUtils.GetStringValueFromParam(commandParams, "filterText");
-                List<string> securityGroups = _commmandsUtils.GetStringsFromParam(commandParams, "securityGroups");
-                bool withStatus = _commmandsUtils.GetBooleanValueFromParam(commandParams, "withStatus");
+                List<string> includedIds = _commandUtils.GetStringsFromParam(commandParams, "includedIds" );
+                List<string> excludedIds = _commandUtils.GetStringsFromParam(commandParams, "excludedIds");
+                int currentPage = _commandUtils.GetIntValueFromParam(commandParams, "currentPage");
+                string filterText = _commandUtils.GetStringValueFromParam(commandParams, "filterText");
+                List<string> securityGroups = _commandUtils.GetStringsFromParam(commandParams, "securityGroups");
+                bool withStatus = _commandUtils.GetBooleanValueFromParam(commandParams, "withStatus");
 
                 IEnumerable<IQPUser> usersResult = null;
                 // When security groups are given, they decide the result. Paging, filter text and
@@ -1135,7 +1135,7 @@ namespace Core.CommandsAPI
                 
                 // The flag is inverted. "isAdmin" true asks the directory service for the
                 // non-admin set (false), and a missing or false "isAdmin" asks for true.
-                bool excludeDefaultSecurityGroups = _commmandsUtils.GetBooleanValueFromParam(commandParams, "isAdmin") ? false : true;
+                bool excludeDefaultSecurityGroups = _commandUtils.GetBooleanValueFromParam(commandParams, "isAdmin") ? false : true;
                 IEnumerable<SecurityGroup> securityGroups = _adService.GetSecurityGroups(excludeDefaultSecurityGroups);
 
                 response.Status = StatusType.Success;
@@ -1169,13 +1169,13 @@ namespace Core.CommandsAPI
             try
             {
                 JObject commandParams = (JObject)data.GetValue("params");
-                List<string> includedIds = _commmandsUtils.GetStringsFromParam(commandParams, "includedIds");
-                List<string> excludedIds = _commmandsUtils.GetStringsFromParam(commandParams, "excludedIds");
-                string filterText = _commmandsUtils.GetStringValueFromParam(commandParams, "filterText");
-                List<string> forceIncludeIds = _commmandsUtils.GetStringsFromParam(commandParams, "forceIncludeIds");
-                List<string> ous = _commmandsUtils.GetStringsFromParam(commandParams, "ous");
-                List<string> groups = _commmandsUtils.GetStringsFromParam(commandParams, "securityGroups");
-                bool calculateProperties = _commmandsUtils.GetBooleanValueFromParam(commandParams, "calculateProperties");
+                List<string> includedIds = _commandUtils.GetStringsFromParam(commandParams, "includedIds");
+                List<string> excludedIds = _commandUtils.GetStringsFromParam(commandParams, "excludedIds");
+                string filterText = _commandUtils.GetStringValueFromParam(commandParams, "filterText");
+                List<string> forceIncludeIds = _commandUtils.GetStringsFromParam(commandParams, "forceIncludeIds");
+                List<string> ous = _commandUtils.GetStringsFromParam(commandParams, "ous");
+                List<string> groups = _commandUtils.GetStringsFromParam(commandParams, "securityGroups");
+                bool calculateProperties = _commandUtils.GetBooleanValueFromParam(commandParams, "calculateProperties");
 
                 IEnumerable<IQPUser> usersResult = _adService.GetAllUsers(includedIds, excludedIds,filterText, forceIncludeIds, ous, groups, calculateProperties);
 
@@ -1223,8 +1223,8 @@ namespace Core.CommandsAPI
             SocketClientCallback response = new SocketClientCallback();
 
             JObject commandParams = (JObject)data.GetValue("params");
-            string userId = _commmandsUtils.GetStringValueFromParam(commandParams, "userId");
-            bool calculateProperties = _commmandsUtils.GetBooleanValueFromParam(commandParams, "calculateProperties"); ;
+            string userId = _commandUtils.GetStringValueFromParam(commandParams, "userId");
+            bool calculateProperties = _commandUtils.GetBooleanValueFromParam(commandParams, "calculateProperties"); ;
 
             // No try block: a lookup exception leaves the handler instead of becoming an error
             // payload.
@@ -1244,10 +1244,10 @@ namespace Core.CommandsAPI
         {
             SocketClientCallback response = new SocketClientCallback();
             JObject commandParams = (JObject)data.GetValue("params");
-            string resetType = _commmandsUtils.GetStringValueFromParam(commandParams, "resetType");
+            string resetType = _commandUtils.GetStringValueFromParam(commandParams, "resetType");
             // Same as the directory reset: parsing happens outside the try, so a bad "passwords"
             // value is not caught here.
-            List<ResetPasswords> passwordsList = JsonConvert.DeserializeObject<List<ResetPasswords>>(_commmandsUtils.GetStringValueFromParam(commandParams, "passwords"));
+            List<ResetPasswords> passwordsList = JsonConvert.DeserializeObject<List<ResetPasswords>>(_commandUtils.GetStringValueFromParam(commandParams, "passwords"));
 
             List<ResetPasswordResponse> success = new List<ResetPasswordResponse>();
             List<ResetPasswordResponse> failure = new List<ResetPasswordResponse>();
@@ -1397,7 +1397,7 @@ namespace Core.CommandsAPI
             JObject commandParams = (JObject)data.GetValue("params");
 
             SocketClientCallback response = new SocketClientCallback();
-            string userId = _commmandsUtils.GetStringValueFromParam(commandParams, "userId");
+            string userId = _commandUtils.GetStringValueFromParam(commandParams, "userId");
 
             try
             {
@@ -1441,8 +1441,8 @@ namespace Core.CommandsAPI
             SocketClientCallback response = new SocketClientCallback();
             // "byAdmin" decides whether the unlock is logged as a dashboard action or a self-serve
             // action.
-            string inAppOrigin = _commmandsUtils.GetBooleanValueFromParam(commandParams, "byAdmin") ? "Web Dashboard account unlock" : "Self-serve account unlock";
-            string userId = _commmandsUtils.GetStringValueFromParam(commandParams, "userId");
+            string inAppOrigin = _commandUtils.GetBooleanValueFromParam(commandParams, "byAdmin") ? "Web Dashboard account unlock" : "Self-serve account unlock";
+            string userId = _commandUtils.GetStringValueFromParam(commandParams, "userId");
             
 
             try
@@ -1610,8 +1610,8 @@ namespace Core.CommandsAPI
             try
             {
                 JObject commandParams = (JObject)data.GetValue("params");
-                string domain = _commmandsUtils.GetStringValueFromParam(commandParams, "domain");
-                List<ResetPasswords> passwordsList = JsonConvert.DeserializeObject<List<ResetPasswords>>(_commmandsUtils.GetStringValueFromParam(commandParams, "passwords"));
+                string domain = _commandUtils.GetStringValueFromParam(commandParams, "domain");
+                List<ResetPasswords> passwordsList = JsonConvert.DeserializeObject<List<ResetPasswords>>(_commandUtils.GetStringValueFromParam(commandParams, "passwords"));
 
                 List<ResetPasswords> credentials = new List<ResetPasswords>();
                 List<string> success = new List<string>();
@@ -1958,11 +1958,11 @@ namespace Core.CommandsAPI
         {
             SocketClientCallback response = new SocketClientCallback();
             JObject commandParams = (JObject)data.GetValue("params");
-            string username = _commmandsUtils.GetStringValueFromParam(commandParams, "username");
-            string password = _commmandsUtils.GetStringValueFromParam(commandParams, "password");
-            string displayName = _commmandsUtils.GetStringValueFromParam(commandParams, "displayName");
-            string group = _commmandsUtils.GetStringValueFromParam(commandParams, "privilegedGroup");
-            int expirationInMinutes = _commmandsUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
+            string username = _commandUtils.GetStringValueFromParam(commandParams, "username");
+            string password = _commandUtils.GetStringValueFromParam(commandParams, "password");
+            string displayName = _commandUtils.GetStringValueFromParam(commandParams, "displayName");
+            string group = _commandUtils.GetStringValueFromParam(commandParams, "privilegedGroup");
+            int expirationInMinutes = _commandUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
             Exception exceptionToReport = null;
             try
             {
@@ -2023,11 +2023,11 @@ namespace Core.CommandsAPI
         {
             SocketClientCallback response = new SocketClientCallback();
             JObject commandParams = (JObject)data.GetValue("params");
-            string username = _commmandsUtils.GetStringValueFromParam(commandParams, "username");
-            string password = _commmandsUtils.GetStringValueFromParam(commandParams, "password");
-            string displayName = _commmandsUtils.GetStringValueFromParam(commandParams, "displayName");
-            List<string> groups = _commmandsUtils.GetStringsFromParam(commandParams, "privilegedGroup");
-            int expirationInMinutes = _commmandsUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
+            string username = _commandUtils.GetStringValueFromParam(commandParams, "username");
+            string password = _commandUtils.GetStringValueFromParam(commandParams, "password");
+            string displayName = _commandUtils.GetStringValueFromParam(commandParams, "displayName");
+            List<string> groups = _commandUtils.GetStringsFromParam(commandParams, "privilegedGroup");
+            int expirationInMinutes = _commandUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
             Exception exceptionToReport = null;
             try
             {
@@ -2084,11 +2084,11 @@ namespace Core.CommandsAPI
         {
             SocketClientCallback response = new SocketClientCallback();
             JObject commandParams = (JObject)data.GetValue("params");
-            string username = _commmandsUtils.GetStringValueFromParam(commandParams, "username");
-            string password = _commmandsUtils.GetStringValueFromParam(commandParams, "password");
-            string displayName = _commmandsUtils.GetStringValueFromParam(commandParams, "displayName");
-            List<string> groups = _commmandsUtils.GetStringsFromParam(commandParams, "privilegedGroupSIDs");
-            int expirationInMinutes = _commmandsUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
+            string username = _commandUtils.GetStringValueFromParam(commandParams, "username");
+            string password = _commandUtils.GetStringValueFromParam(commandParams, "password");
+            string displayName = _commandUtils.GetStringValueFromParam(commandParams, "displayName");
+            List<string> groups = _commandUtils.GetStringsFromParam(commandParams, "privilegedGroupSIDs");
+            int expirationInMinutes = _commandUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
             Exception exceptionToReport = null;
             try
             {
@@ -2145,11 +2145,11 @@ namespace Core.CommandsAPI
         {
             SocketClientCallback response = new SocketClientCallback();
             JObject commandParams = (JObject)data.GetValue("params");
-            string username = _commmandsUtils.GetStringValueFromParam(commandParams, "username");
-            string password = _commmandsUtils.GetStringValueFromParam(commandParams, "password");
-            string displayName = _commmandsUtils.GetStringValueFromParam(commandParams, "displayName");
-            string group = _commmandsUtils.GetStringValueFromParam(commandParams, "privilegedGroup");
-            int expirationInMinutes = _commmandsUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
+            string username = _commandUtils.GetStringValueFromParam(commandParams, "username");
+            string password = _commandUtils.GetStringValueFromParam(commandParams, "password");
+            string displayName = _commandUtils.GetStringValueFromParam(commandParams, "displayName");
+            string group = _commandUtils.GetStringValueFromParam(commandParams, "privilegedGroup");
+            int expirationInMinutes = _commandUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
             Exception exceptionToReport = null;
             try
             {
@@ -2202,11 +2202,11 @@ namespace Core.CommandsAPI
         {
             SocketClientCallback response = new SocketClientCallback();
             JObject commandParams = (JObject)data.GetValue("params");
-            string username = _commmandsUtils.GetStringValueFromParam(commandParams, "username");
-            string password = _commmandsUtils.GetStringValueFromParam(commandParams, "password");
-            string displayName = _commmandsUtils.GetStringValueFromParam(commandParams, "displayName");
-            List<string> groups = _commmandsUtils.GetStringsFromParam(commandParams, "privilegedGroup");
-            int expirationInMinutes = _commmandsUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
+            string username = _commandUtils.GetStringValueFromParam(commandParams, "username");
+            string password = _commandUtils.GetStringValueFromParam(commandParams, "password");
+            string displayName = _commandUtils.GetStringValueFromParam(commandParams, "displayName");
+            List<string> groups = _commandUtils.GetStringsFromParam(commandParams, "privilegedGroup");
+            int expirationInMinutes = _commandUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
             Exception exceptionToReport = null;
             try
             {
@@ -2259,11 +2259,11 @@ namespace Core.CommandsAPI
         {
             SocketClientCallback response = new SocketClientCallback();
             JObject commandParams = (JObject)data.GetValue("params");
-            string username = _commmandsUtils.GetStringValueFromParam(commandParams, "username");
-            string password = _commmandsUtils.GetStringValueFromParam(commandParams, "password");
-            string displayName = _commmandsUtils.GetStringValueFromParam(commandParams, "displayName");
-            List<string> groups = _commmandsUtils.GetStringsFromParam(commandParams, "privilegedGroupSIDs");
-            int expirationInMinutes = _commmandsUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
+            string username = _commandUtils.GetStringValueFromParam(commandParams, "username");
+            string password = _commandUtils.GetStringValueFromParam(commandParams, "password");
+            string displayName = _commandUtils.GetStringValueFromParam(commandParams, "displayName");
+            List<string> groups = _commandUtils.GetStringsFromParam(commandParams, "privilegedGroupSIDs");
+            int expirationInMinutes = _commandUtils.GetIntValueFromParam(commandParams, "expirationInMinutes");
             Exception exceptionToReport = null;
             try
             {
@@ -2318,9 +2318,9 @@ namespace Core.CommandsAPI
             try
             {
                 JObject commandParams = (JObject)data.GetValue("params");
-                string domain = _commmandsUtils.GetStringValueFromParam(commandParams, "domain");
-                string username = _commmandsUtils.GetStringValueFromParam(commandParams, "username");
-                string password = _commmandsUtils.GetStringValueFromParam(commandParams, "password");
+                string domain = _commandUtils.GetStringValueFromParam(commandParams, "domain");
+                string username = _commandUtils.GetStringValueFromParam(commandParams, "username");
+                string password = _commandUtils.GetStringValueFromParam(commandParams, "password");
 
                 // The domain, username and password are passed to the WCF service exactly as
                 // received.
@@ -2390,7 +2390,7 @@ namespace Core.CommandsAPI
             try
             {
                 JObject commandParams = (JObject)data.GetValue("params");
-                string userId = _commmandsUtils.GetStringValueFromParam(commandParams, "userId");
+                string userId = _commandUtils.GetStringValueFromParam(commandParams, "userId");
 
             
                 string username;
@@ -2492,8 +2492,8 @@ namespace Core.CommandsAPI
 
             SocketClientCallback response = new SocketClientCallback();
             JObject commandParams = (JObject)data.GetValue("params");
-            string sourceServer = _commmandsUtils.GetStringValueFromParam(commandParams, "sourceServer");
-            string samAccountName = _commmandsUtils.GetStringValueFromParam(commandParams, "samAccountName");
+            string sourceServer = _commandUtils.GetStringValueFromParam(commandParams, "sourceServer");
+            string samAccountName = _commandUtils.GetStringValueFromParam(commandParams, "samAccountName");
 
             try
             {
@@ -2529,7 +2529,7 @@ namespace Core.CommandsAPI
             try
             {
                 JObject commandParams = (JObject)data.GetValue("params");
-                string userId = _commmandsUtils.GetStringValueFromParam(commandParams, "userId");
+                string userId = _commandUtils.GetStringValueFromParam(commandParams, "userId");
 
             
                 // The deletion returns the account name for the log. The response message still
@@ -2574,13 +2574,13 @@ namespace Core.CommandsAPI
             try
             {
                 JObject commandParams = (JObject)data.GetValue("params");
-                bool enabled = _commmandsUtils.GetBooleanValueFromParam(commandParams, "enabled");
+                bool enabled = _commandUtils.GetBooleanValueFromParam(commandParams, "enabled");
                 _pwdlessConfig.SetPasswordlessConfig(enabled);
 
                 // A logo is processed only when passwordless sign-in is being enabled and the key
                 // exists.
-                if(enabled && _commmandsUtils.ContainsProperty(commandParams, "logo")) {
-                    string logo = _commmandsUtils.GetStringValueFromParam(commandParams, "logo");
+                if(enabled && _commandUtils.ContainsProperty(commandParams, "logo")) {
+                    string logo = _commandUtils.GetStringValueFromParam(commandParams, "logo");
                     _pwdlessConfig.ProcessImage(logo);
                 }
 
@@ -2628,26 +2628,26 @@ namespace Core.CommandsAPI
                     throw new Exception("EndUserElevation is not allowed for this agent");
                 }
                 JObject commandParams = (JObject)data.GetValue("params");
-                bool enabled = _commmandsUtils.GetBooleanValueFromParam(commandParams, "enabled");
+                bool enabled = _commandUtils.GetBooleanValueFromParam(commandParams, "enabled");
                 _endUserElevationConfig.SetEndUserElevationConfig(enabled);
 
                 // Logo, icon and company name are applied only when enabling, and each only if its
                 // key is present. Disabling leaves the stored branding untouched.
-                if (enabled && _commmandsUtils.ContainsProperty(commandParams, "logo"))
+                if (enabled && _commandUtils.ContainsProperty(commandParams, "logo"))
                 {
-                    string logo = _commmandsUtils.GetStringValueFromParam(commandParams, "logo");
+                    string logo = _commandUtils.GetStringValueFromParam(commandParams, "logo");
                     _endUserElevationConfig.ProcessImage(logo);
                 }
                 
-                if (enabled && _commmandsUtils.ContainsProperty(commandParams, "icon"))
+                if (enabled && _commandUtils.ContainsProperty(commandParams, "icon"))
                 {
-                    string icon = _commmandsUtils.GetStringValueFromParam(commandParams, "icon");
+                    string icon = _commandUtils.GetStringValueFromParam(commandParams, "icon");
                     _endUserElevationConfig.ProcessIcon(icon);
                 }
                 
-                if (enabled && _commmandsUtils.ContainsProperty(commandParams, "companyName"))
+                if (enabled && _commandUtils.ContainsProperty(commandParams, "companyName"))
                 {
-                    string companyName = _commmandsUtils.GetStringValueFromParam(commandParams, "companyName");
+                    string companyName = _commandUtils.GetStringValueFromParam(commandParams, "companyName");
                     _endUserElevationConfig.ProcessCompanyName(companyName);
                 }
 
@@ -2690,10 +2690,10 @@ namespace Core.CommandsAPI
             try
             {
                 JObject commandParams = (JObject)data.GetValue("params");
-                string requestId = _commmandsUtils.GetStringValueFromParam(commandParams, "requestId");
-                string username = _commmandsUtils.GetStringValueFromParam(commandParams, "username");
-                string password = _commmandsUtils.GetStringValueFromParam(commandParams, "password");
-                string status = _commmandsUtils.GetStringValueFromParam(commandParams, "status");
+                string requestId = _commandUtils.GetStringValueFromParam(commandParams, "requestId");
+                string username = _commandUtils.GetStringValueFromParam(commandParams, "username");
+                string password = _commandUtils.GetStringValueFromParam(commandParams, "password");
+                string status = _commandUtils.GetStringValueFromParam(commandParams, "status");
 
                 // The request is approved only when both username and password are non-empty.
                 // Otherwise it is rejected with the supplied status.
@@ -2739,7 +2739,7 @@ namespace Core.CommandsAPI
             try
             {
                 JObject commandParams = (JObject)data.GetValue("params");
-                string requestId = _commmandsUtils.GetStringValueFromParam(commandParams, "requestId");
+                string requestId = _commandUtils.GetStringValueFromParam(commandParams, "requestId");
                 // Denial needs only the request id.
                 _pwdless.DenyRequest(requestId);
 
@@ -2779,9 +2779,9 @@ namespace Core.CommandsAPI
                     throw new Exception("EndUserElevation is not allowed for this agent");
                 }
                 JObject commandParams = (JObject)data.GetValue("params");
-                string accountSID = _commmandsUtils.GetStringValueFromParam(commandParams, "accountSID");
-                string link = _commmandsUtils.GetStringValueFromParam(commandParams, "link");
-                string duration = _commmandsUtils.GetStringValueFromParam(commandParams, "duration");
+                string accountSID = _commandUtils.GetStringValueFromParam(commandParams, "accountSID");
+                string link = _commandUtils.GetStringValueFromParam(commandParams, "link");
+                string duration = _commandUtils.GetStringValueFromParam(commandParams, "duration");
 
                 // Convert.ToInt32 turns a null duration into 0 and throws FormatException on
                 // non-numeric text. That exception is caught below and reported as an approval
@@ -2827,7 +2827,7 @@ namespace Core.CommandsAPI
                     throw new Exception("EndUserElevation is not allowed for this agent");
                 }
                 JObject commandParams = (JObject)data.GetValue("params");
-                string accountSID = _commmandsUtils.GetStringValueFromParam(commandParams, "accountSID");
+                string accountSID = _commandUtils.GetStringValueFromParam(commandParams, "accountSID");
                 // Denial is keyed by account SID, not by request id.
                 _endUserElevation.DenyRequest(accountSID);
 
@@ -2873,9 +2873,9 @@ namespace Core.CommandsAPI
                     throw new Exception("EndUserElevation is not allowed for this agent");
                 }
                 JObject commandParams = (JObject)data.GetValue("params");
-                string requestId = _commmandsUtils.GetStringValueFromParam(commandParams, "requestId");
-                string accountSID = _commmandsUtils.GetStringValueFromParam(commandParams, "accountSID");
-                string duration = _commmandsUtils.GetStringValueFromParam(commandParams, "duration");
+                string requestId = _commandUtils.GetStringValueFromParam(commandParams, "requestId");
+                string accountSID = _commandUtils.GetStringValueFromParam(commandParams, "accountSID");
+                string duration = _commandUtils.GetStringValueFromParam(commandParams, "duration");
                 // The duration conversion follows the same rules as approval: null becomes 0 and
                 // non-numeric text throws into the catch.
                 bool wasActivated = await _endUserElevation.ActivateRequestAsync(requestId, accountSID, Convert.ToInt32(duration));
@@ -2921,7 +2921,7 @@ namespace Core.CommandsAPI
             JObject commandParams = (JObject)data.GetValue("params");
 
             SocketClientCallback response = new SocketClientCallback();
-            string username = _commmandsUtils.GetStringValueFromParam(commandParams, "username");
+            string username = _commandUtils.GetStringValueFromParam(commandParams, "username");
 
             try
             {
